@@ -13,7 +13,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
     /// Wraps a PLC force table. It can be exported, checked and opened in the editor. Deletion and
     /// source generation always throw NotSupportedException.
     /// </summary>
-    public sealed class ForceTable : PlcDataBase, IForceTable
+    public sealed class ForceTable : PlcDataBase, IForceTable, OpennessContracts.Interfaces.Base.IShowableEditor
     {
         private readonly PlcForceTable _plcForceTable;
         ILog _log = LogManager.GetLogger(typeof(ForceTable));

@@ -505,6 +505,80 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
 
         #region Methods
 
+        /// <summary>
+        /// All types of the library, or those named typeName in the root folder and the user folders.
+        /// </summary>
+        private List<Siemens.Engineering.Library.Types.LibraryType> SelectTypes(string typeName)
+        {
+            var types = new List<Siemens.Engineering.Library.Types.LibraryType>();
+            if (!string.IsNullOrEmpty(typeName))
+            {
+                types.AddRange(_globalLibrary.TypeFolder.Types.Where(t => t.Name == typeName));
+                types.AddRange(TraverseUserFolders(_globalLibrary.TypeFolder.Folders, typeName));
+                return types;
+            }
+            var folders = new Stack<Siemens.Engineering.Library.Types.LibraryTypeFolder>();
+            folders.Push(_globalLibrary.TypeFolder);
+            while (folders.Any())
+            {
+                var folder = folders.Pop();
+                types.AddRange(folder.Types);
+                foreach (var subFolder in folder.Folders)
+                {
+                    folders.Push(subFolder);
+                }
+            }
+            return types;
+        }
+
+        /// <see cref="Siemens.TiaPortal.OpennessContracts.Interfaces.IGlobalLibrary.UpdateLibrary"/>
+        public void UpdateLibrary(string typeName, string libraryName, OpennessContracts.Enums.UpdateMode updateMode,
+            OpennessContracts.Enums.DeleteMode deleteMode, OpennessContracts.Enums.ConflictMode conflictMode)
+        {
+            try
+            {
+                // The target is the open global library of that name; the modes have the host's values.
+                var target = _portal.GlobalLibraries.Find(libraryName)
+                    ?? throw new OpennessAccessException($"The global library {libraryName} is not open.");
+                _globalLibrary.UpdateLibrary(SelectTypes(typeName), target, (LibraryUpdateMode)updateMode,
+                    (LibraryDeleteMode)deleteMode, (LibraryConflictMode)conflictMode);
+                _log.Info($"Library {libraryName} updated from {_globalLibrary.Name}");
+            }
+            catch (Exception ex) when (ex is EngineeringException || ex is NonRecoverableException)
+            {
+                var openEx = new OpennessAccessException(ex.Message?.Trim());
+                _log.Error(String.Empty, openEx);
+                throw openEx;
+            }
+        }
+
+        /// <see cref="Siemens.TiaPortal.OpennessContracts.Interfaces.IGlobalLibrary.UpdateProject"/>
+        public void UpdateProject(OpennessContracts.Enums.UpdateMode updateMode, OpennessContracts.Enums.DeleteMode deleteMode,
+            OpennessContracts.Enums.ConflictMode conflictMode)
+        {
+            try
+            {
+                // The first PLC of the local session's project is the scope; every PLC is compiled afterwards.
+                GetFirstPlcSoftwareTarget();
+                _globalLibrary.UpdateProject(SelectTypes(null), _updateProjectScopes ?? new List<IUpdateProjectScope>(),
+                    (LibraryUpdateMode)updateMode, (LibraryDeleteMode)deleteMode, (LibraryConflictMode)conflictMode);
+                foreach (var compilerService in GetCompilerServices())
+                {
+                    foreach (var message in GetCompilerMessages(compilerService.Compile(), "All"))
+                    {
+                        _log.Info(message);
+                    }
+                }
+                _log.Info($"Project updated from {_globalLibrary.Name}");
+            }
+            catch (Exception ex) when (ex is EngineeringException || ex is NonRecoverableException)
+            {
+                var openEx = new OpennessAccessException(ex.Message?.Trim());
+                _log.Error(String.Empty, openEx);
+                throw openEx;
+            }
+        }
+
         /// <see cref="Siemens.TiaPortal.OpennessContracts.Interfaces.IGlobalLibrary.Save"/>
         /// <exception cref="OpennessAccessException"></exception>
         public void Save()

@@ -930,8 +930,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
             }
             catch (Exception e)
             {
-                // An exception while compiling returns false, which is the same value as a compile
-                // that did not fail.
+                // An exception while compiling returns false, as a failed compile does.
                 _log.Error($"ERROR: Compile failed with the following message: {e}");
                 return false;
             }
@@ -960,10 +959,8 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
                 }
             }
 
-            // Returns whether the compile failed, not whether it succeeded. The result depends on
-            // the helper having already extracted the messages; if there are none, nothing is
-            // extracted.
-            return compilerHelper.IsCompileFailed();
+            // True when the messages the helper extracted hold no error.
+            return !compilerHelper.IsCompileFailed();
         }
 
         /// <summary>
@@ -1023,11 +1020,11 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
                     }
                 }
 
-                // As with the hardware compile, true means the compile failed.
-                return compilerHelper.IsCompileFailed();
+                // As with the hardware compile, true means compiled without errors.
+                return !compilerHelper.IsCompileFailed();
             }
 
-            // A CPU without PlcSoftware reports "not failed".
+            // A CPU without PlcSoftware has nothing compiled.
             return false;
         }
 
@@ -1209,17 +1206,17 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
             {
                 switch (relationship.RelationType)
                 {
-                    case OpennessContracts.Enums.UnitRelationType.Order:
-                        plcUnit.Relations.Create(relationship.RelatedObject, Engineering.SW.Units.UnitRelationType.Order);
+                    case OpennessContracts.Enums.UnitRelationType.SoftwareUnit:
+                        plcUnit.Relations.Create(relationship.RelatedObject, Engineering.SW.Units.UnitRelationType.SoftwareUnit);
                         break;
-                    case OpennessContracts.Enums.UnitRelationType.Reference:
+                    case OpennessContracts.Enums.UnitRelationType.NonUnitDB:
                         plcUnit.Relations.Create(relationship.RelatedObject,
-                            Engineering.SW.Units.UnitRelationType.Reference);
+                            Engineering.SW.Units.UnitRelationType.NonUnitDB);
                         break;
-                    case OpennessContracts.Enums.UnitRelationType.Package:
-                        plcUnit.Relations.Create(relationship.RelatedObject, Engineering.SW.Units.UnitRelationType.Package);
+                    case OpennessContracts.Enums.UnitRelationType.TODB:
+                        plcUnit.Relations.Create(relationship.RelatedObject, Engineering.SW.Units.UnitRelationType.TODB);
                         break;
-                    // Any relation type outside Order, Reference and Package throws, and relations
+                    // Any relation type outside SoftwareUnit, NonUnitDB and TODB throws, and relations
                     // created before that point are kept.
                     default:
                         throw new ArgumentOutOfRangeException(nameof(relationship.RelationType), relationship.RelationType, null);

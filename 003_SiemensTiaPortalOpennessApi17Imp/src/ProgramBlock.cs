@@ -19,7 +19,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
     /// Wraps a PLC program block. Only STL, SCL and DB blocks can become external source files, and
     /// know-how protected blocks are skipped when compiling or generating source.
     /// </summary>
-    public sealed class ProgramBlock : PlcDataBase, IProgramBlock
+    public sealed class ProgramBlock : PlcDataBase, IProgramBlock, OpennessContracts.Interfaces.Base.IShowableEditor, OpennessContracts.Interfaces.Base.IGuidGetter
     {
         private readonly PlcBlock _plcProgramBlock;
         ILog _log = LogManager.GetLogger(typeof(ProgramBlock));

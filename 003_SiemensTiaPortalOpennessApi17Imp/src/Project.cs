@@ -72,7 +72,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
 
 		protected override void InnerDelete()
 		{
-			throw new NotImplementedException();
+			Delete();
 		}
 
 		public IPortal GetPortal()
@@ -587,7 +587,25 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
 
 		public IReadOnlyList<ISystemTest> GetSystemTests()
 		{
-			throw new NotSupportedException("The method is not supported in this API version.");
+			List<SystemTest> list = new List<SystemTest>();
+			try
+			{
+				Siemens.Engineering.TestSuite.TestSuiteService service = _tiaProject.GetService<Siemens.Engineering.TestSuite.TestSuiteService>();
+				// Without the test suite service the result is an empty list, as for application tests.
+				if (service != null)
+				{
+					foreach (Siemens.Engineering.TestSuite.SystemTest.SystemTestCase testCase in service.SystemTestGroup.TestCases)
+					{
+						list.Add(new SystemTest(testCase));
+					}
+				}
+			}
+			catch (Exception ex)
+			{
+				_log.Error("Error while getting system tests :" + ex.Message);
+				throw new OpennessAccessException(ex.Message?.Trim());
+			}
+			return list;
 		}
 
 		public IReadOnlyList<IRuleSet> GetRuleSets()
@@ -693,7 +711,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
 
 		public ReturnCode ImportUmacUmcConfig(string importFilePath, string secret = null, string secretEnvValueName = null)
 		{
-			ReturnCode returnCode = ReturnCode.ErrorGeneric;
+			ReturnCode returnCode = ReturnCode.Error;
 			try
 			{
 				string item = null;
@@ -729,21 +747,21 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
 				UmacConfigurator service = _tiaProject.GetService<UmacConfigurator>();
 				UmcServerConfigurator serverConfigurator = _tiaProject.GetService<UmcServerConfigurator>();
 				// If either service is missing, nothing is imported and the result stays
-				// ErrorGeneric.
+				// Error.
 				if (service != null && serverConfigurator != null)
 				{
 					UmcUmacHelper umcUmacHelper = new UmcUmacHelper(service, serverConfigurator, _tiaProject);
 					umcUmacHelper.Import(importFilePath, item);
-					returnCode = ReturnCode.NoError;
+					returnCode = ReturnCode.Success;
 				}
 			}
 			catch (Exception ex)
 			{
 				// Every exception, including the argument and file checks below, is turned into
-				// ReturnCode.ErrorGeneric. This method never throws.
+				// ReturnCode.Error. This method never throws.
 				OpennessAccessException accessException = new OpennessAccessException(ex.Message?.Trim());
 				_log.Error("", accessException);
-				returnCode = ReturnCode.ErrorGeneric;
+				returnCode = ReturnCode.Error;
 			}
 			return returnCode;
 		}

@@ -15,7 +15,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
     /// Wraps a system block. It can be exported, compiled, deleted and opened, but cannot generate
     /// external source.
     /// </summary>
-    public sealed class SystemBlock : PlcDataBase, ISystemBlock
+    public sealed class SystemBlock : PlcDataBase, ISystemBlock, OpennessContracts.Interfaces.Base.IShowableEditor
     {
         private readonly PlcBlock _plcSystemBlock;
         ILog _log = LogManager.GetLogger(typeof(SystemBlock));

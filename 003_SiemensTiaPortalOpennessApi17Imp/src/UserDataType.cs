@@ -19,7 +19,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
     /// Wraps a PLC user data type. Source files always use the "udt" extension, and protected types
     /// are skipped for export and source generation.
     /// </summary>
-    public sealed class UserDataType : PlcDataBase, IUserDataType
+    public sealed class UserDataType : PlcDataBase, IUserDataType, IGuidGetter
     {
         private readonly PlcType _userDataType;
         ILog _log = LogManager.GetLogger(typeof(UserDataType));

@@ -13,7 +13,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
     /// Wraps a PLC watch table. It supports export, delete, consistency checks and opening in the
     /// editor, but not external source generation.
     /// </summary>
-    public sealed class WatchTable : PlcDataBase, IWatchTable
+    public sealed class WatchTable : PlcDataBase, IWatchTable, OpennessContracts.Interfaces.Base.IShowableEditor
     {
         private readonly PlcWatchTable _plcWatchTable;
         ILog _log = LogManager.GetLogger(typeof(WatchTable));

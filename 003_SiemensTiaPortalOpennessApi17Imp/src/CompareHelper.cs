@@ -5,7 +5,7 @@ using Siemens.TiaPortal.OpennessContracts;
 using System.Collections.Generic;
 using System.Diagnostics;
 
-namespace Siemens.TiaPortal.OpennessApi16.Implementations
+namespace Siemens.TiaPortal.OpennessApi17.Implementations
 {
     public class CompareHelper
     {

@@ -11,7 +11,7 @@ using System.Diagnostics;
 using log4net;
 using OpennessAccessException = Siemens.TiaPortal.OpennessContracts.OpennessAccessException;
 
-namespace Siemens.TiaPortal.OpennessApi19.Implementations
+namespace Siemens.TiaPortal.OpennessApi17.Implementations
 {
     public sealed class ApplicationTest : BaseScripting, IApplicationTest
     {
@@ -76,7 +76,7 @@ namespace Siemens.TiaPortal.OpennessApi19.Implementations
         {
             try
             {
-                Project project = BasicHelper.GetParentProject(_applicationTestCase);
+                ProjectBase project = BasicHelper.GetParentProject(_applicationTestCase);
                 PlcSoftware plcSoftware = null;
 
                 foreach (Device device in project.Devices)
@@ -98,11 +98,11 @@ namespace Siemens.TiaPortal.OpennessApi19.Implementations
 
                 switch (executionMode)
                 {
-                    case TestExecutionMode.Online:
-                        executionModeLib = ExecutionMode.Online;
+                    case TestExecutionMode.SystemManagedPLCSIMInstance:
+                        executionModeLib = ExecutionMode.SystemManagedPLCSIMInstance;
                         break;
-                    case TestExecutionMode.Offline:
-                        executionModeLib = ExecutionMode.Offline;
+                    case TestExecutionMode.ExternallyManagedPLCSIMInstance:
+                        executionModeLib = ExecutionMode.ExternallyManagedPLCSIMInstance;
                         break;
                     default:
                         throw new ArgumentOutOfRangeException(nameof(executionMode),

@@ -14,7 +14,7 @@ using DLogManager = log4net.LogManager;
 using SerializationModel = Siemens.TiaPortal.OpennessContracts.Models.Serialization;
 using SEnginering = Siemens.Engineering.Safety;
 
-namespace Siemens.TiaPortal.OpennessApi19.Implementations
+namespace Siemens.TiaPortal.OpennessApi17.Implementations
 {
     /// <summary>
     /// This class encloses all functionality regarding the management of safety administration properties.
@@ -163,12 +163,12 @@ namespace Siemens.TiaPortal.OpennessApi19.Implementations
                 {
                     case Siemens.Engineering.Safety.BlockNumbersManagementMode.Manually:
                         {
-                            saConf.Settings.AssignmentOfBlockNumbers.ManagementMode = BlockNumbersManagementMode.Manually;
+                            saConf.Settings.AssignmentOfBlockNumbers.ManagementMode = BlockNumbersManagementMode.FixedRange;
                         }
                         break;
                     case Siemens.Engineering.Safety.BlockNumbersManagementMode.System:
                         {
-                            saConf.Settings.AssignmentOfBlockNumbers.ManagementMode = BlockNumbersManagementMode.System;
+                            saConf.Settings.AssignmentOfBlockNumbers.ManagementMode = BlockNumbersManagementMode.FSystemManaged;
                         }
                         break;
                     default:
@@ -283,12 +283,12 @@ namespace Siemens.TiaPortal.OpennessApi19.Implementations
                     // after the settings above were already written.
                     switch (saConf.Settings.AssignmentOfBlockNumbers.ManagementMode)
                     {
-                        case BlockNumbersManagementMode.Manually:
+                        case BlockNumbersManagementMode.FixedRange:
                             {
                                 _safetyAdministration.Settings.AssignmentOfBlockNumbers.ManagementMode = Siemens.Engineering.Safety.BlockNumbersManagementMode.Manually;
                                 break;
                             }
-                        case BlockNumbersManagementMode.System:
+                        case BlockNumbersManagementMode.FSystemManaged:
                             {
                                 _safetyAdministration.Settings.AssignmentOfBlockNumbers.ManagementMode = Siemens.Engineering.Safety.BlockNumbersManagementMode.System;
                                 break;

@@ -5,7 +5,7 @@ using Siemens.TiaPortal.OpennessContracts.Interfaces;
 using System;
 using System.Diagnostics;
 
-namespace Siemens.TiaPortal.OpennessApi16.Implementations
+namespace Siemens.TiaPortal.OpennessApi17.Implementations
 {
     /// <summary>
     /// Wraps one version of a library type and maps library access errors to

@@ -8,7 +8,7 @@ using System;
 using System.IO;
 using System.Reflection;
 
-namespace Siemens.TiaPortal.OpennessApi16.Implementations
+namespace Siemens.TiaPortal.OpennessApi17.Implementations
 {
   /// <summary>
   /// Static log4net setup shared by the whole process. It has a rolling file log beside the

@@ -7,7 +7,7 @@ using Siemens.TiaPortal.OpennessContracts.Enums;
 using Siemens.TiaPortal.OpennessContracts.Interfaces;
 using Siemens.TiaPortal.OpennessContracts.Interfaces.Base;
 
-namespace Siemens.TiaPortal.OpennessApi16.Implementations
+namespace Siemens.TiaPortal.OpennessApi17.Implementations
 {
     /// <inheritdoc />
     public abstract class PlcDataBase : BaseScripting, IPlcDataBase
@@ -78,10 +78,10 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
         public void Export(ExportFormats format, string targetDirectoryPath,
             ExportOptions exportOptions, bool keepFolderStructure = default)
         {
-            // The Source format never reaches the file logic below. Every subclass here throws
+            // The ExternalSource format never reaches the file logic below. Every subclass here throws
             // NotSupportedException for it, and that exception escapes unwrapped because it is
             // raised outside the try block.
-            if (format == ExportFormats.Source)
+            if (format == ExportFormats.ExternalSource)
             {
                 InnerGenerateExternalSource(targetDirectoryPath, keepFolderStructure);
                 return;
@@ -153,7 +153,7 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
     }
 
     /// <inheritdoc cref="IPlcTagTable"/>
-    public sealed class PlcTagTable : PlcDataBase, IPlcTagTable
+    public sealed class PlcTagTable : PlcDataBase, IPlcTagTable, IShowableEditor
     {
         /// <summary>
         /// Hidden from the debugger view so that inspecting the wrapper does not expand the

@@ -20,7 +20,7 @@ using ExportOptions = Siemens.TiaPortal.OpennessContracts.Enums.ExportOptions;
 using CrossReferenceFilter = Siemens.TiaPortal.OpennessContracts.Enums.CrossReferenceFilter;
 
 
-namespace Siemens.TiaPortal.OpennessApi19.Implementations
+namespace Siemens.TiaPortal.OpennessApi17.Implementations
 {
     public sealed class TechnologyObject : PlcDataBase, ITechnologyObject
     {
@@ -137,16 +137,16 @@ namespace Siemens.TiaPortal.OpennessApi19.Implementations
                 {
                     switch (filter)
                     {
-                        case CrossReferenceFilter.None:
+                        case CrossReferenceFilter.AllObjects:
                             xRefFilter = Siemens.Engineering.CrossReference.CrossReferenceFilter.AllObjects;
                             break;
-                        case CrossReferenceFilter.All:
+                        case CrossReferenceFilter.ObjectsWithReferences:
                             xRefFilter = Siemens.Engineering.CrossReference.CrossReferenceFilter.ObjectsWithReferences;
                             break;
-                        case CrossReferenceFilter.References:
+                        case CrossReferenceFilter.ObjectsWithoutReferences:
                             xRefFilter = Siemens.Engineering.CrossReference.CrossReferenceFilter.ObjectsWithoutReferences;
                             break;
-                        case CrossReferenceFilter.Dependencies:
+                        case CrossReferenceFilter.UnusedObjects:
                             xRefFilter = Siemens.Engineering.CrossReference.CrossReferenceFilter.UnusedObjects;
                             break;
                         default:

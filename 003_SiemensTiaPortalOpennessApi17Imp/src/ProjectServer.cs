@@ -7,7 +7,7 @@ using System;
 using DLog = log4net.ILog;
 using DLogManager = log4net.LogManager;
 
-namespace Siemens.TiaPortal.OpennessApi19.Implementations
+namespace Siemens.TiaPortal.OpennessApi17.Implementations
 {
     /// <summary>
     /// This class encloses all functionality regarding the managaement of the ProjectServer.

@@ -7,7 +7,7 @@ using System.IO;
 using System;
 using System.Text.RegularExpressions;
 
-namespace Siemens.TiaPortal.OpennessApi19.Implementations
+namespace Siemens.TiaPortal.OpennessApi17.Implementations
 {
     /// <summary>
     /// This class encloses all functionality regarding the manageing of named value types.

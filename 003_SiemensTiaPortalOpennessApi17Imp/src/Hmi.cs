@@ -11,7 +11,7 @@ using Siemens.TiaPortal.OpennessContracts;
 using Siemens.TiaPortal.OpennessContracts.Interfaces.Base;
 using Siemens.TiaPortal.OpennessContracts.Interfaces;
 
-namespace Siemens.TiaPortal.OpennessApi16.Implementations
+namespace Siemens.TiaPortal.OpennessApi17.Implementations
 {
 
     /// <summary>
@@ -152,9 +152,8 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
                _log.Info( message != null ? Convert.ToString(message) : "");
             }
 
-            // The result comes from the helper's state after reading the messages; when no
-            // messages exist, the helper is never queried and reports its initial state.
-            return compilerHelper.IsCompileFailed();
+            // True when the messages the helper read hold no error.
+            return !compilerHelper.IsCompileFailed();
         }
 
         /// <summary>
@@ -308,7 +307,7 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
                    _log.Info(message != null ? Convert.ToString(message) : "");
                 }
 
-                return compilerHelper.IsCompileFailed();
+                return !compilerHelper.IsCompileFailed();
             }
             return false;
         }

@@ -9,7 +9,7 @@ using System.Diagnostics;
 using log4net;
 using OpennessAccessException = Siemens.TiaPortal.OpennessContracts.OpennessAccessException;
 
-namespace Siemens.TiaPortal.OpennessApi19.Implementations
+namespace Siemens.TiaPortal.OpennessApi17.Implementations
 {
     public sealed class SystemTest : BaseScripting, ISystemTest
     {
@@ -82,11 +82,11 @@ namespace Siemens.TiaPortal.OpennessApi19.Implementations
                 ServerInterfaces serverInterfaceLib;
                 switch (opcuaServerInterfaceType)
                 {
-                    case OpcuaServerInterfaces.Symbolic:
-                        serverInterfaceLib = ServerInterfaces.Symbolic;
+                    case OpcuaServerInterfaces.StandardSIMATIC:
+                        serverInterfaceLib = ServerInterfaces.StandardSIMATIC;
                         break;
-                    case OpcuaServerInterfaces.Numeric:
-                        serverInterfaceLib = ServerInterfaces.Numeric;
+                    case OpcuaServerInterfaces.UserDefined:
+                        serverInterfaceLib = ServerInterfaces.UserDefined;
                         break;
                     default:
                         throw new ArgumentOutOfRangeException(nameof(opcuaServerInterfaceType),
