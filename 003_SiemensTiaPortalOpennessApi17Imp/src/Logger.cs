@@ -33,7 +33,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
       // each write, so other processes can also write to the same log.
       _rollingFileAppender = new RollingFileAppender
       {
-        File = assemblyDirectory + "\\Logs\\TiaScriptingPython.log",
+        File = Path.Combine(assemblyDirectory, "Logs", "TiaScriptingPython.log"),
         ImmediateFlush = true,
         AppendToFile = true,
         RollingStyle = RollingFileAppender.RollingMode.Date,
@@ -81,7 +81,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
 
         var appender = new RollingFileAppender
         {
-            File = assemblyDirectory + "\\Upgrader_" + projectName + "_" + timestamp + ".log",
+            File = Path.Combine(assemblyDirectory, "Upgrader_" + projectName + "_" + timestamp + ".log"),
             ImmediateFlush = true,
             AppendToFile = true,
             RollingStyle = RollingFileAppender.RollingMode.Date,

@@ -108,7 +108,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
                     // The folders below the first one named "TYPES" become the nested target
                     // folders; when no such folder exists the index is -1 and every folder of the
                     // path is kept.
-                    string[] folderStructure = Path.GetDirectoryName(_fileFullPath).Split('\\');
+                    string[] folderStructure = Path.GetDirectoryName(_fileFullPath).Split('\\', '/');
                     int index = Array.IndexOf(folderStructure, "TYPES");
 
                     var availableNestedGroups = new System.Collections.Generic.List<string>();

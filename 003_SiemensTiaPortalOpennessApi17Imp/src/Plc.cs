@@ -1425,10 +1425,10 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
                 foreach (var file in tempFilePaths)
                 {
                     var fileName = Path.GetFileNameWithoutExtension(file);
-                    // The path is split on backslashes only, and the parts after the "PLC data
+                    // The path is split on its separators, and the parts after the "PLC data
                     // types" folder are rebuilt under the target. When that folder name is not in
                     // the path, IndexOf returns -1 and the whole path is used.
-                    string[] directoriesStructure = Path.GetDirectoryName(file).Split('\\');
+                    string[] directoriesStructure = Path.GetDirectoryName(file).Split('\\', '/');
                     var subDirectories = new List<string>();
                     int index = Array.IndexOf(directoriesStructure, "PLC data types");
                     var joinPath = string.Empty;
