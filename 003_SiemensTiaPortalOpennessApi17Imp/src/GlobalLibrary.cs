@@ -537,12 +537,18 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
         {
             try
             {
-                // The target is the open global library of that name; the modes have the host's values.
-                var target = _portal.GlobalLibraries.Find(libraryName)
-                    ?? throw new OpennessAccessException($"The global library {libraryName} is not open.");
-                _globalLibrary.UpdateLibrary(SelectTypes(typeName), target, (LibraryUpdateMode)updateMode,
-                    (LibraryDeleteMode)deleteMode, (LibraryConflictMode)conflictMode);
-                _log.Info($"Library {libraryName} updated from {_globalLibrary.Name}");
+                // The target is the open global library of that name, or every other writable open
+                // one when no name is given; the modes have the host's values.
+                var targets = string.IsNullOrEmpty(libraryName)
+                    ? _portal.GlobalLibraries.Where(l => l != _globalLibrary && !l.IsReadOnly).ToList()
+                    : new List<Siemens.Engineering.Library.GlobalLibrary> { _portal.GlobalLibraries.Find(libraryName)
+                        ?? throw new OpennessAccessException($"The global library {libraryName} is not open.") };
+                foreach (var target in targets)
+                {
+                    _globalLibrary.UpdateLibrary(SelectTypes(typeName), target, (LibraryUpdateMode)updateMode,
+                        (LibraryDeleteMode)deleteMode, (LibraryConflictMode)conflictMode);
+                    _log.Info($"Library {target.Name} updated from {_globalLibrary.Name}");
+                }
             }
             catch (Exception ex) when (ex is EngineeringException || ex is NonRecoverableException)
             {

@@ -1313,11 +1313,17 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
                     // The source is created, turned into blocks in this group, and then deleted,
                     // so no external source is left behind.
                     plcExternalSourceGroup.ExternalSources.CreateFromFile(Path.GetFileName(file), file);
-                    // First() takes the first source in the collection, not the one just created.
-                    // This only matches the new file when the group has no other sources. The cast
-                    // to PlcBlockUserGroup throws when the target is the root block group.
-                    plcExternalSourceGroup.ExternalSources.First().GenerateBlocksFromSource((PlcBlockUserGroup)plcBlockGroup,
-                        GenerateBlockOption.KeepOnError);
+                    // The root block group has no user group target, so blocks are generated at the
+                    // default location there, as for data types.
+                    PlcExternalSource source = plcExternalSourceGroup.ExternalSources.Find(Path.GetFileName(file));
+                    if (plcBlockGroup is PlcBlockUserGroup plcBlockUserGroup)
+                    {
+                        source.GenerateBlocksFromSource(plcBlockUserGroup, GenerateBlockOption.KeepOnError);
+                    }
+                    else
+                    {
+                        source.GenerateBlocksFromSource(GenerateBlockOption.KeepOnError);
+                    }
                     plcExternalSourceGroup.ExternalSources.Find(Path.GetFileName(file)).Delete();
                 }
             }
@@ -1487,9 +1493,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
                 if (file.EndsWith(".udt"))
                 {
                     plcExternalSourceGroup.ExternalSources.CreateFromFile(Path.GetFileName(file), file);
-                    // First() takes the first source in the collection, not necessarily the one
-                    // just created from this file.
-                    PlcExternalSource source = plcExternalSourceGroup.ExternalSources.First();
+                    PlcExternalSource source = plcExternalSourceGroup.ExternalSources.Find(Path.GetFileName(file));
                     // The root system group has no user group target, so blocks are generated at
                     // the default location there; every other group is cast to a user group.
                     if (plcTypeGroup is PlcTypeSystemGroup)

@@ -220,6 +220,10 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
         {
             return Call(() =>
             {
+                if (_session == null)
+                {
+                    throw new OpennessAccessException("No local session is open.");
+                }
                 int warnings = _session.CommitChanges(comment);
                 _session.Close();
                 _session = null;
