@@ -352,9 +352,10 @@ public class ProjectJobsTests
         string file = WriteUserConfiguration(workspace);
         WithVariable("UMAC_TEST_SECRET", "s3cret", () =>
         {
-            project.EncryptUmacUmcConfig(file, null, "UMAC_TEST_SECRET");
+            string hash = project.EncryptUmacUmcConfig(file, null, "UMAC_TEST_SECRET");
             var encrypted = JsonSerializer.Deserialize<UmcUmacConfiguration>(File.ReadAllText(file));
-            Assert.False(string.IsNullOrEmpty(encrypted.CryptoInfo.HashedSecret));
+            Assert.Equal(32, Convert.FromBase64String(hash).Length);
+            Assert.Equal(hash, encrypted.CryptoInfo.HashedSecret);
             Assert.NotEqual("pw1", encrypted.ImportConfig.ProjectUsers["alice"].Password);
 
             Assert.Equal(ReturnCode.Error, project.ImportUmacUmcConfig(file, "other", null));

@@ -17,7 +17,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
         private const int Iterations = 100000;
 
         /// <summary>
-        /// Encrypts the configuration file in place and returns its path.
+        /// Encrypts the configuration file in place and returns the SHA256 value it keeps of the key.
         /// </summary>
         internal static string EncryptConfig(string path, string secret)
         {
@@ -41,7 +41,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
                 Transform(configuration, text => Convert.ToBase64String(aes.EncryptCbc(Encoding.UTF8.GetBytes(text), iv)));
             }
             UmcUmacHelper.Write(path, configuration);
-            return path;
+            return configuration.CryptoInfo.HashedSecret;
         }
 
         /// <summary>
