@@ -74,7 +74,9 @@ namespace Siemens.Engineering
             if (readOnly) _readOnly.Add(name);
         }
 
-        internal T Get<T>(string name) => _attributes.TryGetValue(name, out var v) && v != null ? (T)v : default;
+        internal T Get<T>(string name) => _attributes.TryGetValue(name, out var v) && v is T value ? value : default;
+
+        internal bool Has(string name) => _attributes.ContainsKey(name);
 
         internal void Set(string name, object value)
         {

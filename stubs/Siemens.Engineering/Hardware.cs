@@ -113,8 +113,7 @@ namespace Siemens.Engineering.HW
 
         internal ConnectionConfiguration Configuration => _configuration ??= new ConnectionConfiguration(this);
 
-        internal string Address => Descendants().Prepend(this).Select(d => d.GetAttributeInfos().Any(a => a.Name == "IpAddress") ? d.GetAttribute("IpAddress") as string : null)
-            .FirstOrDefault(a => a != null);
+        internal string Address => Descendants().Prepend(this).Select(d => d.Get<string>("IpAddress")).FirstOrDefault(a => a != null);
 
         internal override IEnumerable<object> Services()
         {
@@ -235,7 +234,7 @@ namespace Siemens.Engineering.Compiler
         public CompilerResult Compile()
         {
             var result = new CompilerResult();
-            var objects = _target.Descendants().Where(d => _hardware ? d is DeviceItem : d.GetAttributeInfos().Any(a => a.Name == "IsConsistent")).Prepend(_target);
+            var objects = _target.Descendants().Where(d => _hardware ? d is DeviceItem : d.Has("IsConsistent")).Prepend(_target);
             foreach (var obj in objects)
             {
                 var message = new CompilerResultMessage(obj.Name, "", CompilerResultState.Success);
@@ -245,7 +244,7 @@ namespace Siemens.Engineering.Compiler
                 message.State = message.Messages.Max(m => m.State);
                 result.ErrorCount += message.Messages.Count(m => m.State == CompilerResultState.Error);
                 result.WarningCount += message.Messages.Count(m => m.State == CompilerResultState.Warning);
-                if (obj.GetAttributeInfos().Any(a => a.Name == "IsConsistent"))
+                if (obj.Has("IsConsistent"))
                     obj.Mark("IsConsistent", message.State != CompilerResultState.Error);
                 result.Messages.Add(message);
             }
@@ -256,7 +255,7 @@ namespace Siemens.Engineering.Compiler
 
         private static IEnumerable<CompilerResultMessage> CheckSoftware(EngineeringObject obj)
         {
-            var reference = obj.GetAttributeInfos().Any(a => a.Name == "InstanceOfName") ? obj.GetAttribute("InstanceOfName") as string : null;
+            var reference = obj.Get<string>("InstanceOfName");
             var software = obj.Root<PlcSoftware>();
             if (!string.IsNullOrEmpty(reference) && software != null && software.Descendants().All(d => d.Name != reference || d == obj))
                 yield return new CompilerResultMessage("", $"The object '{reference}' used by '{obj.Name}' does not exist.", CompilerResultState.Error);
@@ -264,11 +263,11 @@ namespace Siemens.Engineering.Compiler
 
         private static IEnumerable<CompilerResultMessage> CheckHardware(EngineeringObject obj)
         {
-            var address = obj.GetAttributeInfos().Any(a => a.Name == "IpAddress") ? obj.GetAttribute("IpAddress") as string : null;
+            var address = obj.Get<string>("IpAddress");
             if (address == null) yield break;
             if (!IPAddress.TryParse(address, out _))
                 yield return new CompilerResultMessage("", $"The address '{address}' of '{obj.Name}' is not valid.", CompilerResultState.Error);
-            else if (obj.Root<ProjectBase>()?.Descendants().Count(d => d != obj && d.GetAttributeInfos().Any(a => a.Name == "IpAddress") && Equals(d.GetAttribute("IpAddress"), address)) > 0)
+            else if (obj.Root<ProjectBase>()?.Descendants().Count(d => d != obj && d.Get<string>("IpAddress") == address) > 0)
                 yield return new CompilerResultMessage("", $"The address '{address}' of '{obj.Name}' is used more than once.", CompilerResultState.Error);
         }
     }

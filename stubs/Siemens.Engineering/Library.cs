@@ -112,8 +112,7 @@ namespace Siemens.Engineering.Library
             {
                 var newest = type.Versions.OrderBy(v => v.VersionNumber).Last();
                 var guids = type.Versions.Select(v => v.Guid.ToString()).ToList();
-                foreach (var instance in scopeList.SelectMany(s => s.Descendants()).Where(d => d.GetAttributeInfos().Any(a => a.Name == "LibraryTypeVersionGuid")
-                             && guids.Contains(d.GetAttribute("LibraryTypeVersionGuid") as string)).ToList())
+                foreach (var instance in scopeList.SelectMany(s => s.Descendants()).Where(d => guids.Contains(d.Get<string>("LibraryTypeVersionGuid"))).ToList())
                 {
                     if (newest.Content != null)
                         foreach (var attribute in newest.Content.GetAttributeInfos().Where(a => !a.IsReadOnly && a.Name != "Name"))

@@ -84,7 +84,7 @@ namespace Siemens.Engineering.Multiuser
             Project.Save();
             Project.Path.CopyTo(ServerProject.FullName, true);
             File.AppendAllText(Path.Combine(ServerProject.DirectoryName, "history.txt"), $"{DateTime.Now:o} {Name}: {comment}{Environment.NewLine}");
-            return Project.Descendants().Count(d => d.GetAttributeInfos().Any(a => a.Name == "IsConsistent") && !(bool)d.GetAttribute("IsConsistent"));
+            return Project.Descendants().Count(d => d.Has("IsConsistent") && !d.Get<bool>("IsConsistent"));
         }
 
         public override void Delete()

@@ -116,7 +116,7 @@ namespace Siemens.Engineering.CrossReference
         {
             var result = new CrossReferenceResult();
             var everything = (_object.Root<PlcSoftware>() ?? _object).Descendants().ToList();
-            foreach (var source in _object.Descendants().Prepend(_object).Where(o => o.GetAttributeInfos().Any(a => a.Name == "IsConsistent")))
+            foreach (var source in _object.Descendants().Prepend(_object).Where(o => o.Has("IsConsistent")))
             {
                 var item = new SourceObject { Name = source.Name, Path = PathOf(source), TypeName = source.GetType().Name };
                 foreach (var user in everything.Where(o => o != source))

@@ -47,7 +47,7 @@ namespace Siemens.Engineering.SW
         /// <summary>Checks that what an imported object names exists in the PLC software.</summary>
         internal static void CheckReferences(EngineeringObject item, EngineeringObject owner, SWImportOptions options)
         {
-            var reference = item.GetAttributeInfos().Any(a => a.Name == "InstanceOfName") ? item.GetAttribute("InstanceOfName") as string : null;
+            var reference = item.Get<string>("InstanceOfName");
             var software = owner.Root<PlcSoftware>();
             if (!options.HasFlag(SWImportOptions.IgnoreMissingReferencedObjects) && !string.IsNullOrEmpty(reference)
                 && software != null && software.Descendants().All(d => d.Name != reference))
@@ -420,7 +420,7 @@ namespace Siemens.Engineering.SW.ExternalSources
             @"^\s*(?<kind>ORGANIZATION_BLOCK|FUNCTION_BLOCK|FUNCTION|DATA_BLOCK|TYPE)\s+""?(?<name>[^""\s:]+)""?(?<body>.*?)^\s*END_\k<kind>\b",
             RegexOptions.Singleline | RegexOptions.Multiline);
 
-        private static readonly Dictionary<string, string> BlockTypes = new Dictionary<string, string>
+        internal static readonly Dictionary<string, string> BlockTypes = new Dictionary<string, string>
         {
             ["ORGANIZATION_BLOCK"] = "OB", ["FUNCTION_BLOCK"] = "FB", ["FUNCTION"] = "FC", ["DATA_BLOCK"] = "DB"
         };
@@ -502,7 +502,7 @@ namespace Siemens.Engineering.SW.ExternalSources
         public void GenerateSource(IEnumerable<IGenerateSource> objects, FileInfo path)
         {
             if (path.Exists) throw new EngineeringException($"The file '{path.FullName}' already exists.");
-            var keywords = BlockTypes.ToDictionary(k => k.Value, k => k.Key);
+            var keywords = PlcExternalSource.BlockTypes.ToDictionary(k => k.Value, k => k.Key);
             File.WriteAllText(path.FullName, string.Join(Environment.NewLine + Environment.NewLine, objects.Cast<EngineeringObject>().Select(o =>
             {
                 var source = o.Get<string>("Source");
@@ -511,11 +511,6 @@ namespace Siemens.Engineering.SW.ExternalSources
                 return $"{keyword} \"{o.Name}\"{Environment.NewLine}END_{keyword}";
             })) + Environment.NewLine);
         }
-
-        private static Dictionary<string, string> BlockTypes => new Dictionary<string, string>
-        {
-            ["ORGANIZATION_BLOCK"] = "OB", ["FUNCTION_BLOCK"] = "FB", ["FUNCTION"] = "FC", ["DATA_BLOCK"] = "DB"
-        };
     }
 
     public sealed class PlcExternalSourceUserGroup : PlcExternalSourceGroup { }
