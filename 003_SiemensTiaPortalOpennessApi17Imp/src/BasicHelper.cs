@@ -132,12 +132,17 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
                 return;
             }
             log.Info("Login to the safety offline program of " + deviceItem.Name);
-            var password = new SecureString();
-            foreach (char c in Environment.GetEnvironmentVariable(SafetyPasswordVariable) ?? string.Empty)
+            safety.LoginToSafetyOfflineProgram(ToSecureString(Environment.GetEnvironmentVariable(SafetyPasswordVariable)));
+        }
+
+        internal static SecureString ToSecureString(string text)
+        {
+            var secure = new SecureString();
+            foreach (char c in text ?? string.Empty)
             {
-                password.AppendChar(c);
+                secure.AppendChar(c);
             }
-            safety.LoginToSafetyOfflineProgram(password);
+            return secure;
         }
 
         internal static T ReadXml<T>(string filePath)

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Security;
 using log4net;
 using Siemens.Engineering;
 using Siemens.TiaPortal.OpennessContracts.Enums;
@@ -83,11 +82,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
 
         public void SetUmacCredentials(string userName, string userPassword, UmacUserMode userType)
         {
-            var password = new SecureString();
-            foreach (char c in userPassword ?? string.Empty)
-            {
-                password.AppendChar(c);
-            }
+            var password = BasicHelper.ToSecureString(userPassword);
             password.MakeReadOnly();
             UmacCredentials = new Credentials { UserName = userName, Password = password, UserMode = userType };
         }

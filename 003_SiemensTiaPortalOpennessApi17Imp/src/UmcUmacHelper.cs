@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Security;
 using System.Text.Json;
 using log4net;
 using Siemens.Engineering;
@@ -75,7 +74,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
             {
                 if (!Keep(_service.ProjectUsers.Find(user.Key), settings.OverwriteConfiguration))
                 {
-                    _service.ProjectUsers.Create(user.Key, ToSecureString(user.Value.Password)).Rights = user.Value.Roles;
+                    _service.ProjectUsers.Create(user.Key, BasicHelper.ToSecureString(user.Value.Password)).Rights = user.Value.Roles;
                 }
             }
             foreach (var group in import.UmcUserGroups)
@@ -163,16 +162,6 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
         private static IEnumerable<string> DeviceRights(string kind, Dictionary<string, UmacDeviceFunctionRights> devices)
         {
             return devices.SelectMany(d => d.Value.AssignedDeviceFunctionRights.Select(r => kind + "/" + d.Key + "/" + r));
-        }
-
-        private static SecureString ToSecureString(string text)
-        {
-            var secure = new SecureString();
-            foreach (char c in text ?? string.Empty)
-            {
-                secure.AppendChar(c);
-            }
-            return secure;
         }
     }
 }
