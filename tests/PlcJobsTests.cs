@@ -136,12 +136,15 @@ namespace Siemens.TiaPortal.OpennessApi17.Tests
                 Assert.False(WithSafetyPassword("wrong", plc.CompileSoftware));
                 Assert.True(WithSafetyPassword("safe", plc.CompileSoftware));
                 Assert.All(plc.GetProgramBlocks(null), b => Assert.True(b.IsConsistent()));
+                Assert.True(plc.GetPlcWatchTables(null)[0].IsConsistent());
             }
             using (var workspace = new Workspace())
             {
-                var plc = workspace.Plc(workspace.Open(Workspace.ProjectXml.Replace("InstanceOfName=\"FB_Motor\"", "InstanceOfName=\"FB_Missing\"")));
+                var plc = workspace.Plc(workspace.Open(Workspace.ProjectXml.Replace("InstanceOfName=\"FB_Motor\"", "InstanceOfName=\"FB_Missing\"")
+                    .Replace("<PlcWatchTable Name=\"Watch_1\" />", "<PlcWatchTable Name=\"Watch_1\" Entries=\"Start;No_Such_Tag\" />")));
                 Assert.False(WithSafetyPassword("safe", plc.CompileSoftware));
                 Assert.False(Block(plc, "DB_Motor").IsConsistent());
+                Assert.False(plc.GetPlcWatchTables(null)[0].IsConsistent());
             }
         }
 
@@ -327,10 +330,12 @@ namespace Siemens.TiaPortal.OpennessApi17.Tests
                 Block(plc, "FB_Motor").Export(ExportFormats.ExternalSource, target, ExportOptions.WithDefaults, keep);
                 plc.GetUserDataTypes("Drives")[0].Export(ExportFormats.ExternalSource, target, ExportOptions.WithDefaults, keep);
                 Block(plc, "Main").Export(ExportFormats.ExternalSource, target, ExportOptions.WithDefaults, keep);
+                Block(plc, "DB_Motor").Export(ExportFormats.ExternalSource, target, ExportOptions.WithDefaults, keep);
             }
             Assert.Equal("FUNCTION_BLOCK \"FB_Motor\"\n  Axis_1.Enable := TRUE;\nEND_FUNCTION_BLOCK", File.ReadAllText(Path.Combine(flat, "FB_Motor.scl")).Trim());
             Assert.Equal("TYPE \"UDT_Drive\"" + Environment.NewLine + "END_TYPE", File.ReadAllText(Path.Combine(flat, "UDT_Drive.udt")).Trim());
-            Assert.Equal(new[] { "FB_Motor.scl", "UDT_Drive.udt" }, Directory.GetFiles(flat).Select(Path.GetFileName).OrderBy(f => f));
+            Assert.Equal(string.Join(Environment.NewLine, "DATA_BLOCK \"DB_Motor\"", "\"FB_Motor\"", "END_DATA_BLOCK"), File.ReadAllText(Path.Combine(flat, "DB_Motor.db")).Trim());
+            Assert.Equal(new[] { "DB_Motor.db", "FB_Motor.scl", "UDT_Drive.udt" }, Directory.GetFiles(flat).Select(Path.GetFileName).OrderBy(f => f));
             Assert.True(File.Exists(Path.Combine(kept, "Motors", "FB_Motor.scl")));
             Assert.True(File.Exists(Path.Combine(kept, "Drives", "UDT_Drive.udt")));
         }
@@ -456,11 +461,11 @@ namespace Siemens.TiaPortal.OpennessApi17.Tests
         [Fact]
         public void GuidGetter_GivesTheLibraryTypeAndVersionOfALinkedBlockElseNull()
         {
-            const string typeGuid = "0f1e2d3c-4b5a-6978-8796-a5b4c3d2e1f0", versionGuid = "11111111-2222-3333-4444-555555555555";
+            const string typeGuid = "0f1e2d3c-4b5a-6978-8796-a5b4c3d2e1f0", versionGuid = "aaaaaaaa-2222-3333-4444-555555555555";
             string library = $"<ProjectLibrary Name=\"Project library\"><LibraryTypeSystemFolder Name=\"Types\"><Types><LibraryType Name=\"FB_Lib\" Guid=\"{typeGuid}\">"
                 + $"<Versions><LibraryTypeVersion Name=\"1.0.0\" Guid=\"{versionGuid}\" /></Versions></LibraryType></Types></LibraryTypeSystemFolder></ProjectLibrary>";
             string xml = Workspace.ProjectXml.Replace("<TestSuiteService>", library + "<TestSuiteService>")
-                .Replace("<PlcBlock Name=\"F_Main\" BlockType=\"FB\" />", $"<PlcBlock Name=\"F_Main\" BlockType=\"FB\" LibraryTypeVersionGuid=\"{versionGuid}\" />");
+                .Replace("<PlcBlock Name=\"F_Main\" BlockType=\"FB\" />", $"<PlcBlock Name=\"F_Main\" BlockType=\"FB\" LibraryTypeVersionGuid=\"{versionGuid.ToUpperInvariant()}\" />");
             using var workspace = new Workspace();
             var plc = workspace.Plc(workspace.Open(xml));
             var linked = (IGuidGetter)Block(plc, "F_Main");

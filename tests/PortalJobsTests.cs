@@ -71,13 +71,14 @@ namespace Siemens.TiaPortal.OpennessApi17.Tests
         private static string[] VersionNumbers(ILibraryTypeFolder folder, string typeName) =>
             folder.FindLibraryType(typeName).GetVersions().Select(v => v.GetVersionNumber().ToString()).ToArray();
 
-        /// <summary>Runs the test with the project servers Main (localhost:8735, project Line) and Other (no projects).</summary>
+        /// <summary>Runs the test with the project servers Main (localhost:8735, project Line) and Other (no projects), beside a plain folder.</summary>
         private static void WithServers(Action<Workspace, IPortal> test)
         {
             using var workspace = new Workspace();
             workspace.Write("Servers/Main/server.xml", @"<ProjectServer ServerName=""Main"" Host=""localhost"" Port=""8735""/>");
             workspace.Write("Servers/Main/Line/Line.ap17", LineXml);
             workspace.Write("Servers/Other/server.xml", @"<ProjectServer ServerName=""Other"" Host=""build.example.com"" Port=""9000""/>");
+            Directory.CreateDirectory(Path.Combine(workspace.Dir, "Servers", "Plain"));
             Environment.SetEnvironmentVariable("PROJECT_SERVER_ROOT", Path.Combine(workspace.Dir, "Servers"));
             Environment.SetEnvironmentVariable("LOCAL_SESSION_ROOT", Path.Combine(workspace.Dir, "Sessions"));
             try

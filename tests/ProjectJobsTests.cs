@@ -501,7 +501,7 @@ public class ProjectJobsTests
         string file = Path.Combine(directory, "AppTest_1.TAT");
         Assert.Equal("PLC_1", Attribute(file, "ScopePlc"));
         Assert.Equal("F_Main_DB", Attribute(file, "ScopeInstance"));
-        Assert.Equal("ExternallyManagedPLCSIMInstance", Attribute(file, "ExecutionMode"));
+        Assert.Equal("Offline", Attribute(file, "ExecutionMode"));
     }
 
     [Fact]
@@ -515,7 +515,7 @@ public class ProjectJobsTests
         test.SetScope("opc.tcp://10.0.0.2:4840", OpcuaServerInterfaces.UserDefined, folder);
         Assert.True(test.Export(directory));
         Assert.Equal("opc.tcp://10.0.0.2:4840", Attribute(file, "ServerAddress"));
-        Assert.Equal("UserDefined", Attribute(file, "ServerInterface"));
+        Assert.Equal("Numeric", Attribute(file, "ServerInterface"));
         Assert.Equal(folder, Attribute(file, "InterfaceFolder"));
     }
 

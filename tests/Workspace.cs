@@ -93,7 +93,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Tests
                   <PlcTypeSystemGroup Name=""PLC data types"">
                     <Types><PlcType Name=""UnitType"" /></Types>
                   </PlcTypeSystemGroup>
-                  <Relations><PlcUnitRelation Name=""Axis_1"" RelationType=""TODB"" /></Relations>
+                  <Relations><PlcUnitRelation Name=""Axis_1"" RelationType=""Package"" /></Relations>
                 </PlcUnit>
               </Units>
             </PlcUnitSystemGroup>

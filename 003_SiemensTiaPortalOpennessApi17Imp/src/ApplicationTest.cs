@@ -99,10 +99,10 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
                 switch (executionMode)
                 {
                     case TestExecutionMode.SystemManagedPLCSIMInstance:
-                        executionModeLib = ExecutionMode.SystemManagedPLCSIMInstance;
+                        executionModeLib = ExecutionMode.Online;
                         break;
                     case TestExecutionMode.ExternallyManagedPLCSIMInstance:
-                        executionModeLib = ExecutionMode.ExternallyManagedPLCSIMInstance;
+                        executionModeLib = ExecutionMode.Offline;
                         break;
                     default:
                         throw new ArgumentOutOfRangeException(nameof(executionMode),

@@ -1207,14 +1207,14 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
                 switch (relationship.RelationType)
                 {
                     case OpennessContracts.Enums.UnitRelationType.SoftwareUnit:
-                        plcUnit.Relations.Create(relationship.RelatedObject, Engineering.SW.Units.UnitRelationType.SoftwareUnit);
+                        plcUnit.Relations.Create(relationship.RelatedObject, Engineering.SW.Units.UnitRelationType.Order);
                         break;
                     case OpennessContracts.Enums.UnitRelationType.NonUnitDB:
                         plcUnit.Relations.Create(relationship.RelatedObject,
-                            Engineering.SW.Units.UnitRelationType.NonUnitDB);
+                            Engineering.SW.Units.UnitRelationType.Reference);
                         break;
                     case OpennessContracts.Enums.UnitRelationType.TODB:
-                        plcUnit.Relations.Create(relationship.RelatedObject, Engineering.SW.Units.UnitRelationType.TODB);
+                        plcUnit.Relations.Create(relationship.RelatedObject, Engineering.SW.Units.UnitRelationType.Package);
                         break;
                     // Any relation type outside SoftwareUnit, NonUnitDB and TODB throws, and relations
                     // created before that point are kept.

@@ -83,10 +83,10 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
                 switch (opcuaServerInterfaceType)
                 {
                     case OpcuaServerInterfaces.StandardSIMATIC:
-                        serverInterfaceLib = ServerInterfaces.StandardSIMATIC;
+                        serverInterfaceLib = ServerInterfaces.Symbolic;
                         break;
                     case OpcuaServerInterfaces.UserDefined:
-                        serverInterfaceLib = ServerInterfaces.UserDefined;
+                        serverInterfaceLib = ServerInterfaces.Numeric;
                         break;
                     default:
                         throw new ArgumentOutOfRangeException(nameof(opcuaServerInterfaceType),

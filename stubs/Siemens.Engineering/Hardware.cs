@@ -217,7 +217,8 @@ namespace Siemens.Engineering.Compiler
 
     /// <summary>
     /// Compiles an object and what it holds. Hardware: every address must be valid and unique in the
-    /// project. Software: every object named by InstanceOfName must exist in the same PLC software.
+    /// project. Software: every object named by InstanceOfName and every tag named in Entries must exist
+    /// in the same PLC software.
     /// An object without errors becomes consistent.
     /// </summary>
     internal sealed class Compilation : ICompilable
@@ -259,6 +260,9 @@ namespace Siemens.Engineering.Compiler
             var software = obj.Root<PlcSoftware>();
             if (!string.IsNullOrEmpty(reference) && software != null && software.Descendants().All(d => d.Name != reference || d == obj))
                 yield return new CompilerResultMessage("", $"The object '{reference}' used by '{obj.Name}' does not exist.", CompilerResultState.Error);
+            foreach (var tag in (obj.Get<string>("Entries") ?? "").Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+                if (software?.Descendants().Any(d => d is SW.Tags.PlcTag && d.Name == tag) == false)
+                    yield return new CompilerResultMessage("", $"The tag '{tag}' used by '{obj.Name}' does not exist.", CompilerResultState.Error);
         }
 
         private static IEnumerable<CompilerResultMessage> CheckHardware(EngineeringObject obj)

@@ -111,8 +111,9 @@ namespace Siemens.Engineering.Library
             foreach (var type in Updater.Copy(types, project.ProjectLibrary, updateMode, deleteMode, conflictMode))
             {
                 var newest = type.Versions.OrderBy(v => v.VersionNumber).Last();
-                var guids = type.Versions.Select(v => v.Guid.ToString()).ToList();
-                foreach (var instance in scopeList.SelectMany(s => s.Descendants()).Where(d => guids.Contains(d.Get<string>("LibraryTypeVersionGuid"))).ToList())
+                var guids = type.Versions.Select(v => v.Guid).ToList();
+                foreach (var instance in scopeList.SelectMany(s => s.Descendants())
+                    .Where(d => Guid.TryParse(d.Get<string>("LibraryTypeVersionGuid"), out var guid) && guids.Contains(guid)).ToList())
                 {
                     if (newest.Content != null)
                         foreach (var attribute in newest.Content.GetAttributeInfos().Where(a => !a.IsReadOnly && a.Name != "Name"))
@@ -314,9 +315,8 @@ namespace Siemens.Engineering.Library.Types
 
         internal static IEnumerable<object> For(EngineeringObject instance)
         {
-            var guid = instance.Get<string>("LibraryTypeVersionGuid");
-            var version = string.IsNullOrEmpty(guid) ? null : instance.Root<ProjectBase>()?.ProjectLibrary.Descendants()
-                .OfType<LibraryTypeVersion>().FirstOrDefault(v => v.Guid.ToString() == guid);
+            var version = !Guid.TryParse(instance.Get<string>("LibraryTypeVersionGuid"), out var guid) ? null
+                : instance.Root<ProjectBase>()?.ProjectLibrary.Descendants().OfType<LibraryTypeVersion>().FirstOrDefault(v => v.Guid == guid);
             return version == null ? Enumerable.Empty<object>() : new object[] { new LibraryTypeInstanceInfo(version) };
         }
     }

@@ -28,8 +28,7 @@ namespace Siemens.Engineering.Multiuser
         internal static ProjectServer Load(TiaPortal portal, string folder)
         {
             var server = new ProjectServer { Owner = portal, _folder = folder };
-            var file = Path.Combine(folder, "server.xml");
-            if (File.Exists(file)) Store.Read(server, XElement.Load(file));
+            Store.Read(server, XElement.Load(Path.Combine(folder, "server.xml")));
             return server;
         }
 

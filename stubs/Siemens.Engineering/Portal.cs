@@ -88,10 +88,11 @@ namespace Siemens.Engineering
 
         public LocalSessionComposition LocalSessions { get; }
 
-        /// <summary>The project servers: one folder each below the folder named by PROJECT_SERVER_ROOT.</summary>
+        /// <summary>The project servers: the folders holding a server.xml below the folder named by PROJECT_SERVER_ROOT.</summary>
         public IReadOnlyList<ProjectServer> ProjectServers =>
             Environment.GetEnvironmentVariable("PROJECT_SERVER_ROOT") is string root && Directory.Exists(root)
-                ? Directory.GetDirectories(root).OrderBy(d => d).Select(d => ProjectServer.Load(this, d)).ToList()
+                ? Directory.GetDirectories(root).Where(d => File.Exists(Path.Combine(d, "server.xml"))).OrderBy(d => d)
+                    .Select(d => ProjectServer.Load(this, d)).ToList()
                 : new List<ProjectServer>();
 
         public ExclusiveAccess ExclusiveAccess(string text)

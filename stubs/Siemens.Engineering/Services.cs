@@ -519,7 +519,7 @@ namespace Siemens.Engineering.TestSuite
 
 namespace Siemens.Engineering.TestSuite.ApplicationTest
 {
-    public enum ExecutionMode { SystemManagedPLCSIMInstance = 0, ExternallyManagedPLCSIMInstance = 1 }
+    public enum ExecutionMode { Online = 0, Offline = 1 }
 
     public sealed class ApplicationTestGroup : EngineeringObject
     {
@@ -539,7 +539,7 @@ namespace Siemens.Engineering.TestSuite.ApplicationTest
         {
             Define("ScopePlc", "");
             Define("ScopeInstance", "");
-            Define("ExecutionMode", ExecutionMode.SystemManagedPLCSIMInstance);
+            Define("ExecutionMode", ExecutionMode.Online);
         }
 
         public void SetScope(PlcSoftware plc) =>
@@ -559,7 +559,7 @@ namespace Siemens.Engineering.TestSuite.ApplicationTest
 
 namespace Siemens.Engineering.TestSuite.SystemTest
 {
-    public enum ServerInterfaces { StandardSIMATIC = 0, UserDefined = 1 }
+    public enum ServerInterfaces { Symbolic = 0, Numeric = 1 }
 
     public sealed class SystemTestGroup : EngineeringObject
     {
@@ -578,7 +578,7 @@ namespace Siemens.Engineering.TestSuite.SystemTest
         public SystemTestCase()
         {
             Define("ServerAddress", "");
-            Define("ServerInterface", ServerInterfaces.StandardSIMATIC);
+            Define("ServerInterface", ServerInterfaces.Symbolic);
             Define("InterfaceFolder", "");
         }
 

@@ -314,7 +314,7 @@ namespace Siemens.Engineering.SW.WatchAndForceTables
         public PlcWatchTable()
         {
             Define("Entries", "");
-            Define("IsConsistent", true, true);
+            Define("IsConsistent", false, true);
         }
 
         public bool IsConsistent => Get<bool>("IsConsistent");
@@ -325,7 +325,7 @@ namespace Siemens.Engineering.SW.WatchAndForceTables
         public PlcForceTable()
         {
             Define("Entries", "");
-            Define("IsConsistent", true, true);
+            Define("IsConsistent", false, true);
         }
 
         public bool IsConsistent => Get<bool>("IsConsistent");
@@ -508,7 +508,9 @@ namespace Siemens.Engineering.SW.ExternalSources
                 var source = o.Get<string>("Source");
                 if (!string.IsNullOrEmpty(source)) return source;
                 var keyword = o is PlcBlock ? keywords.GetValueOrDefault(o.Get<string>("BlockType"), "FUNCTION") : "TYPE";
-                return $"{keyword} \"{o.Name}\"{Environment.NewLine}END_{keyword}";
+                var instanceOf = o.Get<string>("InstanceOfName");
+                var header = string.IsNullOrEmpty(instanceOf) ? "" : $"\"{instanceOf}\"{Environment.NewLine}";
+                return $"{keyword} \"{o.Name}\"{Environment.NewLine}{header}END_{keyword}";
             })) + Environment.NewLine);
         }
     }
@@ -523,7 +525,7 @@ namespace Siemens.Engineering.SW.ExternalSources
 
 namespace Siemens.Engineering.SW.Units
 {
-    public enum UnitRelationType { SoftwareUnit = 0, NonUnitDB = 1, TODB = 2 }
+    public enum UnitRelationType { Order = 0, Reference = 1, Package = 2 }
 
     public sealed class PlcUnitProvider : IEngineeringService
     {
@@ -567,7 +569,7 @@ namespace Siemens.Engineering.SW.Units
 
     public sealed class PlcUnitRelation : EngineeringObject
     {
-        public PlcUnitRelation() => Define("RelationType", UnitRelationType.SoftwareUnit);
+        public PlcUnitRelation() => Define("RelationType", UnitRelationType.Order);
 
         public string RelatedObject => Name;
 
@@ -578,17 +580,17 @@ namespace Siemens.Engineering.SW.Units
     {
         internal PlcUnitRelationComposition(EngineeringObject owner) : base(owner) { }
 
-        /// <summary>Relates the unit to another unit, or to an existing data block outside units or technology object.</summary>
+        /// <summary>Relates the unit to an existing other unit, data block outside units or technology object.</summary>
         public PlcUnitRelation Create(string relatedObject, UnitRelationType relationType)
         {
             var software = Owner.Root<PlcSoftware>();
             var found = relationType switch
             {
-                UnitRelationType.SoftwareUnit => true,
-                UnitRelationType.TODB => software?.TechnologicalObjectGroup.TechnologicalObjects.Find(relatedObject) != null,
+                UnitRelationType.Order => software?.UnitGroup.Units.Find(relatedObject) != null,
+                UnitRelationType.Package => software?.TechnologicalObjectGroup.TechnologicalObjects.Find(relatedObject) != null,
                 _ => software?.BlockGroup.Descendants().Any(d => d is PlcBlock && d.Name == relatedObject) == true
             };
-            if (!found) throw new EngineeringException($"The {relationType} '{relatedObject}' does not exist.");
+            if (!found) throw new EngineeringException($"The object '{relatedObject}' of the {relationType} relation does not exist.");
             var relation = CreateNamed<PlcUnitRelation>(relatedObject);
             relation.Set("RelationType", relationType);
             return relation;
