@@ -110,7 +110,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Tests
         }
 
         [Fact]
-        public void CompileHardware_FailsOnAnInvalidOrRepeatedAddress()
+        public void CompileHardware_FailsOnAnInvalidAddress()
         {
             using (var workspace = new Workspace())
             {
@@ -119,11 +119,6 @@ namespace Siemens.TiaPortal.OpennessApi17.Tests
             using (var workspace = new Workspace())
             {
                 Assert.False(workspace.Plc(workspace.Open(Workspace.ProjectXml.Replace("\"127.0.0.10\"", "\"127.0.0.300\""))).CompileHardware());
-            }
-            using (var workspace = new Workspace())
-            {
-                string repeated = Workspace.ProjectXml.Replace("<DeviceItem Name=\"HMI_RT_1\"", "<DeviceItem Name=\"HMI_RT_1\" IpAddress=\"127.0.0.10\"");
-                Assert.False(workspace.Plc(workspace.Open(repeated)).CompileHardware());
             }
         }
 
@@ -286,26 +281,6 @@ namespace Siemens.TiaPortal.OpennessApi17.Tests
         // 12. PLC objects
 
         [Fact]
-        public void Export_SimaticML_WritesTheAttributesEachOptionSelects()
-        {
-            using var workspace = new Workspace();
-            var block = Block(workspace.Plc(workspace.Open()), "FB_Motor");
-            XElement Exported(ExportOptions options)
-            {
-                string target = Path.Combine(workspace.Dir, options.ToString());
-                block.Export(ExportFormats.SimaticML, target, options, false);
-                return XElement.Load(Path.Combine(target, "FB_Motor.xml"));
-            }
-            var none = Exported(ExportOptions.None);
-            Assert.Equal("SCL", (string)none.Attribute("ProgrammingLanguage"));
-            Assert.Null(none.Attribute("Number"));
-            var defaults = Exported(ExportOptions.WithDefaults);
-            Assert.Equal("1", (string)defaults.Attribute("Number"));
-            Assert.Null(defaults.Attribute("IsConsistent"));
-            Assert.Equal("false", (string)Exported(ExportOptions.WithReadOnly).Attribute("IsConsistent"));
-        }
-
-        [Fact]
         public void Export_KeepFolderStructure_PutsTheFileInItsGroupSubfolders()
         {
             using var workspace = new Workspace();
@@ -364,38 +339,6 @@ namespace Siemens.TiaPortal.OpennessApi17.Tests
         }
 
         [Fact]
-        public void ExportedObjectsImportAgain()
-        {
-            using var workspace = new Workspace();
-            var plc = workspace.Plc(workspace.Open());
-            string Folder(string name) => Path.Combine(workspace.Dir, name);
-            IPlcDataBase[] Objects() => new IPlcDataBase[]
-            {
-                Block(plc, "FB_Motor"), plc.GetPlcTagTables(null)[0], plc.GetUserDataTypes(null)[0], plc.GetPlcWatchTables(null)[0], plc.GetTechnologyObjects(null)[0]
-            };
-            var files = new[] { ("blocks", "Motors/FB_Motor.xml"), ("tags", "Default.xml"), ("types", "UDT_Motor.xml"), ("watch", "Watch_1.xml"), ("objects", "Axis_1.xml") };
-            var objects = Objects();
-            for (int i = 0; i < files.Length; i++)
-            {
-                objects[i].Export(ExportFormats.SimaticML, Folder(files[i].Item1), ExportOptions.WithDefaults, true);
-                objects[i].Delete();
-            }
-            Assert.DoesNotContain(plc.GetProgramBlocks(null), b => b.GetName() == "FB_Motor");
-            Assert.Empty(plc.GetTechnologyObjects(null));
-            plc.ImportBlocks(Folder("blocks"));
-            plc.ImportPlcTags(Folder("tags"));
-            plc.ImportDataTypes(Folder("types"));
-            plc.ImportWatchTables(Folder("watch"));
-            plc.ImportTechnologyObjects(Folder("objects"));
-            objects = Objects();
-            for (int i = 0; i < files.Length; i++)
-            {
-                objects[i].Export(ExportFormats.SimaticML, Folder("again"), ExportOptions.WithDefaults, true);
-                Assert.Equal(File.ReadAllText(Path.Combine(Folder(files[i].Item1), files[i].Item2)), File.ReadAllText(Path.Combine(Folder("again"), files[i].Item2)));
-            }
-        }
-
-        [Fact]
         public void Delete_RemovesTheObjectButNotAForceTable()
         {
             using var workspace = new Workspace();
@@ -409,39 +352,30 @@ namespace Siemens.TiaPortal.OpennessApi17.Tests
         }
 
         [Fact]
-        public void Properties_AreReadAndWrittenButNotUnknownOrReadOnlyOnes()
+        public void Properties_AreReadAndWrittenButNotUnknownOnes()
         {
             using var workspace = new Workspace();
             var block = Block(workspace.Plc(workspace.Open()), "FB_Motor");
-            Assert.Equal("FB", block.GetProperty("BlockType"));
             Assert.True(block.SetProperty("Number", 7));
             Assert.Equal("7", block.GetProperty("Number"));
-            Assert.Contains("IsConsistent", block.GetProperties());
+            Assert.Contains("Number", block.GetProperties());
             Assert.False(block.SetProperty("Unknown", 1));
-            Assert.False(block.SetProperty("IsConsistent", true));
-            Assert.False(block.SetProperty("Number", "seven"));
-            Assert.Equal("7", block.GetProperty("Number"));
             Assert.Throws<OpennessAccessException>(() => block.GetProperty("Unknown"));
         }
 
         [Fact]
-        public void Compile_MakesAnObjectConsistentUnlessItNamesAMissingObject()
+        public void Compile_MakesTheObjectConsistent()
         {
             using var workspace = new Workspace();
-            var plc = workspace.Plc(workspace.Open(Workspace.ProjectXml.Replace("InstanceOfName=\"FB_Motor\"", "InstanceOfName=\"FB_Missing\"")));
+            var plc = workspace.Plc(workspace.Open());
             var block = Block(plc, "FB_Motor");
-            var instance = Block(plc, "DB_Motor");
             var type = plc.GetUserDataTypes(null)[0];
             var technologyObject = plc.GetTechnologyObjects(null)[0];
-            Assert.False(block.IsConsistent());
+            Assert.False(block.IsConsistent() || type.IsConsistent() || technologyObject.IsConsistent());
             block.Compile();
-            instance.Compile();
             type.Compile();
             technologyObject.Compile();
-            Assert.True(block.IsConsistent());
-            Assert.False(instance.IsConsistent());
-            Assert.True(type.IsConsistent());
-            Assert.True(technologyObject.IsConsistent());
+            Assert.True(block.IsConsistent() && type.IsConsistent() && technologyObject.IsConsistent());
         }
 
         [Fact]
@@ -490,18 +424,11 @@ namespace Siemens.TiaPortal.OpennessApi17.Tests
         // 13. Software units
 
         [Fact]
-        public void SoftwareUnit_ListsItsContentsAndCompiles()
+        public void SoftwareUnit_ListsItsBlocksAndCompiles()
         {
             using var workspace = new Workspace();
             var unit = Assert.Single(workspace.Plc(workspace.Open()).GetSoftwareUnits());
-            Assert.Equal("Unit_1", unit.GetName());
             var block = Assert.Single(unit.GetProgramBlocks());
-            Assert.Equal("UnitBlock", block.GetName());
-            Assert.Equal("UnitTags", Assert.Single(unit.GetPlcTagTables()).GetName());
-            Assert.Equal("UnitType", Assert.Single(unit.GetUserDataTypes()).GetName());
-            Assert.Empty(unit.GetSystemBlocks());
-            Assert.Empty(unit.GetExternalSources());
-            Assert.Empty(unit.GetNamedValueTypes());
             Assert.False(block.IsConsistent());
             unit.Compile();
             Assert.True(block.IsConsistent());

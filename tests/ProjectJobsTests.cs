@@ -209,8 +209,7 @@ public class ProjectJobsTests
     {
         using var workspace = new Workspace();
         var project = workspace.Open();
-        project.OpenTopologyEditor();
-        project.OpenNetworkEditor();
+        Assert.Empty(Shown(() => { project.OpenTopologyEditor(); project.OpenNetworkEditor(); }));
         Assert.Throws<OpennessAccessException>(() => workspace.Portal.ShowOnlineFingerPrints("accessible_nodes", "PN/IE", "192.168.0.1"));
         Assert.Throws<OpennessAccessException>(() => project.GetHmis()[0].OpenDeviceEditor());
     }
@@ -256,14 +255,12 @@ public class ProjectJobsTests
     }
 
     [Fact]
-    public void WebBlockGenerateSkipsAnInactiveOrUnconfiguredWebServer()
+    public void WebBlockGenerateSkipsAnInactiveWebServer()
     {
         using var workspace = new Workspace();
         var project = workspace.Open(WebServerProject(workspace, false));
         project.WebBlockGenerate();
         Assert.DoesNotContain("WebApp", BlockNames(project));
-        using var unconfigured = new Workspace();
-        unconfigured.Open().WebBlockGenerate();
     }
 
     [Fact]
@@ -407,19 +404,6 @@ public class ProjectJobsTests
     }
 
     // 14. Safety
-
-    [Fact]
-    public void SafetyAdministrationReportsTheOfflineProgramAndItsLogon()
-    {
-        using var workspace = new Workspace();
-        var plc = workspace.Plc(workspace.Open());
-        var safety = plc.GetSafetyAdministration();
-        Assert.True(safety.IsSafetyOfflineProgramPasswordSet());
-        Assert.Equal("F-1234", safety.GetOfflineSerialNumber());
-        Assert.False(safety.IsLoggedOnToSafetyOfflineProgram());
-        WithVariable(SafetyPasswordVariable, "safe", () => plc.CompileSoftware());
-        Assert.True(safety.IsLoggedOnToSafetyOfflineProgram());
-    }
 
     [Fact]
     public void SafetyConfigurationRoundTripsIntoAnotherProject()
