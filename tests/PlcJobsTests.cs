@@ -197,6 +197,18 @@ namespace Siemens.TiaPortal.OpennessApi17.Tests
         }
 
         [Fact]
+        public void ImportBlocks_GeneratesSclAndDbSourcesIntoTheGroupOfTheirFolderAnInstanceAfterItsBlock()
+        {
+            using var workspace = new Workspace();
+            var plc = workspace.Plc(workspace.Open());
+            workspace.Write("blocks/Line/A_Tank.db", "DATA_BLOCK \"A_Tank\"\n\"FB_SclMotor\"\nBEGIN\nEND_DATA_BLOCK\n");
+            workspace.Write("blocks/Line/Motor.scl", "FUNCTION_BLOCK \"FB_SclMotor\"\nEND_FUNCTION_BLOCK\n");
+            plc.ImportBlocks(Path.Combine(workspace.Dir, "blocks"));
+            Assert.Equal(new[] { "FB_SclMotor", "A_Tank" }, plc.GetProgramBlocks("Line").Select(b => b.GetName()));
+            Assert.Equal(new[] { "Extra.scl" }, plc.GetExternalSources(null).Select(s => s.GetName()));
+        }
+
+        [Fact]
         public void ImportPlcTagsAndWatchTables_ImportEveryFileOfTheFolderTreeIntoGroups()
         {
             using var workspace = new Workspace();
@@ -253,6 +265,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Tests
             Assert.True(original.SetProperty("Name", "Unit_Old"));
             workspace.Write("units/Unit_1/Program blocks/Unit_FC.scl", "FUNCTION \"Unit_FC\"\nEND_FUNCTION\n");
             workspace.Write("units/Unit_1/Program blocks/Motion/Unit_FB.xml", "<PlcBlock Name='Unit_FB' BlockType='FB' />");
+            workspace.Write("units/Unit_1/Program blocks/Motion/Data/Unit_DB.db", "DATA_BLOCK \"Unit_DB\"\nEND_DATA_BLOCK\n");
             workspace.Write("units/Unit_1/PLC tags/Unit_Table.xml", "<PlcTagTable Name='Unit_Table' />");
             workspace.Write("units/Unit_1/PLC data types/Unit_UDT.xml", "<PlcType Name='Unit_UDT' />");
             workspace.Write("units/Unit_1/PLC data types/Speed.nvt", "NAMESPACE Drives\nTYPE Speed : INT (Slow := 1);");
@@ -260,7 +273,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Tests
             plc.ImportSoftwareUnits(units);
             var unit = plc.GetSoftwareUnits().Single(u => u.GetName() == "Unit_1");
             Assert.Equal("Tester", unit.GetProperty("Author"));
-            Assert.Equal(new[] { "Unit_FC", "Unit_FB" }, unit.GetProgramBlocks().Select(b => b.GetName()));
+            Assert.Equal(new[] { "Unit_FC", "Unit_FB", "Unit_DB" }, unit.GetProgramBlocks().Select(b => b.GetName()));
             Assert.Empty(unit.GetExternalSources());
             Assert.Equal(new[] { "Unit_Table" }, unit.GetPlcTagTables().Select(t => t.GetName()));
             Assert.Equal(new[] { "Unit_UDT" }, unit.GetUserDataTypes().Select(t => t.GetName()));
@@ -269,6 +282,22 @@ namespace Siemens.TiaPortal.OpennessApi17.Tests
             unit.ExportConfiguration(Path.Combine(workspace.Dir, "again"));
             var again = ReadContract<SoftwareUnitConfiguration>(Path.Combine(workspace.Dir, "again", "Unit_1", "SoftwareUnitConfiguration.xml"));
             Assert.Equal(("Tester", "Axis_1", UnitRelationType.TODB), (again.Author, again.Relations.Single().RelatedObject, again.Relations.Single().RelationType));
+        }
+
+        [Fact]
+        public void ImportSoftwareUnits_UnitRenamedByItsConfiguration_ImportsAgainIntoTheReopenedProject()
+        {
+            using var workspace = new Workspace();
+            var project = workspace.Open();
+            string units = Path.Combine(workspace.Dir, "units");
+            workspace.Write("units/Stacker/SoftwareUnitConfiguration.xml", "<SoftwareUnitConfiguration xmlns='TestNamespace1'><Name>Stacker_2</Name><Relations /></SoftwareUnitConfiguration>");
+            workspace.Write("units/Stacker/PLC data types/Motion/Euro.nvt", "TYPE Euro : INT (Cent := 1);");
+            workspace.Plc(project).ImportSoftwareUnits(units);
+            project.Close();
+            var plc = workspace.Plc(workspace.Portal.OpenProject(Path.Combine(workspace.Dir, "P", "P.ap17")));
+            plc.ImportSoftwareUnits(units);
+            var unit = plc.GetSoftwareUnits().Single(u => u.GetName() == "Stacker_2");
+            Assert.Equal("Euro", Assert.Single(unit.GetNamedValueTypes()).GetName());
         }
 
         [Fact]

@@ -1047,7 +1047,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
             // NullReferenceException.
             PlcSoftware sw = CheckPlcSoftware(_plcHardware);
             var resolver = new DependencyResolver(_plcHardware);
-            resolver.ParseAndImport(sw.BlockGroup, importRootDirectory);
+            resolver.ParseAndImport(sw.BlockGroup, sw.ExternalSourceGroup, importRootDirectory);
         }
 
         /// <summary>
@@ -1101,8 +1101,8 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
                     PlcUnit plcUnit = puis.Create(puiName);
                     foreach (string file in Directory.GetFiles(dir, "SoftwareUnitConfiguration.xml"))
                     {
-                        // The relations file may rename the unit, and the Find calls below still
-                        // look it up under the folder name.
+                        // The relations file may rename the unit, so the unit Create returned is
+                        // used below rather than a lookup under the folder name.
                         ImportRelations(file, plcUnit);
                     }
 
@@ -1113,17 +1113,16 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
                         switch (Path.GetFileName(directory))
                         {
                             case "Program blocks":
-                                CreateBlockGroupsAndImportFiles(puis.Find(Path.GetFileName(dir))
-                                    .BlockGroup, puis.Find(Path.GetFileName(dir)).ExternalSourceGroup, directory);
+                                CreateBlockGroupsAndImportFiles(plcUnit.BlockGroup, plcUnit.ExternalSourceGroup, directory);
                                 break;
                             case "PLC tags":
-                                CreateTagGroupAndImportFiles(puis.Find(Path.GetFileName(dir)).TagTableGroup, directory);
+                                CreateTagGroupAndImportFiles(plcUnit.TagTableGroup, directory);
                                 break;
                             case "PLC data types":
-                                CreateTypeGroupsAndImportFiles(puis.Find(Path.GetFileName(dir)).TypeGroup, puis.Find(Path.GetFileName(dir)).ExternalSourceGroup, directory);
+                                CreateTypeGroupsAndImportFiles(plcUnit.TypeGroup, plcUnit.ExternalSourceGroup, directory);
                                 // Named value types are copied as files after the type import,
                                 // rather than imported through the API.
-                                ImportNamedValueTypes(puiName, directory);
+                                ImportNamedValueTypes(plcUnit.Name, directory);
                                 break;
                         }
                     }
@@ -1297,8 +1296,8 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
         {
             foreach (string file in Directory.GetFiles(directory))
             {
-                // Only files ending in .xml and .scl are imported. The check is case-sensitive, so
-                // ".XML" is skipped.
+                // Only files ending in .xml, .scl and .db are imported. The check is case-sensitive,
+                // so ".XML" is skipped.
                 if (file.EndsWith(".xml"))
                 {
                     // The ignore options let a block import even when the objects it references
@@ -1308,25 +1307,31 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
                         SWImportOptions.IgnoreUnitAttributes);
                 }
 
-                if (file.EndsWith(".scl"))
+                if (file.EndsWith(".scl") || file.EndsWith(".db"))
                 {
-                    // The source is created, turned into blocks in this group, and then deleted,
-                    // so no external source is left behind.
-                    plcExternalSourceGroup.ExternalSources.CreateFromFile(Path.GetFileName(file), file);
-                    // The root block group has no user group target, so blocks are generated at the
-                    // default location there, as for data types.
-                    PlcExternalSource source = plcExternalSourceGroup.ExternalSources.Find(Path.GetFileName(file));
-                    if (plcBlockGroup is PlcBlockUserGroup plcBlockUserGroup)
-                    {
-                        source.GenerateBlocksFromSource(plcBlockUserGroup, GenerateBlockOption.KeepOnError);
-                    }
-                    else
-                    {
-                        source.GenerateBlocksFromSource(GenerateBlockOption.KeepOnError);
-                    }
-                    plcExternalSourceGroup.ExternalSources.Find(Path.GetFileName(file)).Delete();
+                    ImportSource(plcBlockGroup, plcExternalSourceGroup, file);
                 }
             }
+        }
+
+        internal static void ImportSource(PlcBlockGroup plcBlockGroup,
+            PlcExternalSourceGroup plcExternalSourceGroup, string file)
+        {
+            // The source is created, turned into blocks in this group, and then deleted,
+            // so no external source is left behind.
+            plcExternalSourceGroup.ExternalSources.CreateFromFile(Path.GetFileName(file), file);
+            // The root block group has no user group target, so blocks are generated at the
+            // default location there, as for data types.
+            PlcExternalSource source = plcExternalSourceGroup.ExternalSources.Find(Path.GetFileName(file));
+            if (plcBlockGroup is PlcBlockUserGroup plcBlockUserGroup)
+            {
+                source.GenerateBlocksFromSource(plcBlockUserGroup, GenerateBlockOption.KeepOnError);
+            }
+            else
+            {
+                source.GenerateBlocksFromSource(GenerateBlockOption.KeepOnError);
+            }
+            plcExternalSourceGroup.ExternalSources.Find(Path.GetFileName(file)).Delete();
         }
 
         internal void CreateTagGroupAndImportFiles(PlcTagTableGroup plcTagTableGroup, string directory)
@@ -1449,9 +1454,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
                         Directory.CreateDirectory(Path.GetDirectoryName(joinPath) ?? string.Empty);
                     }
 
-                    // Unlike the top-level copy, this one does not overwrite, so an existing file
-                    // throws an IOException when the same folders are imported again.
-                    File.Copy(file, joinPath);
+                    File.Copy(file, joinPath, true);
                 }
             }
         }
