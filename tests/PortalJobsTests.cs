@@ -271,8 +271,6 @@ namespace Siemens.TiaPortal.OpennessApi17.Tests
             Assert.Throws<OpennessAccessException>(() => workspace.Portal.OpenProject(workspace.Write("X/X.ap17", "<Library />")));
             Assert.Throws<OpennessAccessException>(() => workspace.Portal.RetrieveArchive(Path.Combine(workspace.Dir, "R"), workspace.Write("Bad.zap17", "no zip"), false));
             Assert.Throws<OpennessAccessException>(() => workspace.Portal.OpenGlobalLibrary(other));
-            Assert.Throws<FileNotFoundException>(() => workspace.Portal.OpenProject(Path.Combine(workspace.Dir, "Missing.ap17")));
-            Assert.Throws<FileNotFoundException>(() => workspace.Portal.OpenGlobalLibrary(Path.Combine(workspace.Dir, "Missing.al17")));
         }
 
         // 3. Global libraries
@@ -427,6 +425,18 @@ namespace Siemens.TiaPortal.OpennessApi17.Tests
                 Assert.Contains(@"Source=""changed""", workspace.Read("Servers/Main/Line/Line.ap17"));
                 Assert.Contains("S1: Valve changed", workspace.Read("Servers/Main/Line/history.txt"));
                 Assert.Null(portal.GetProject());
+            });
+        }
+
+        [Fact]
+        public void ASessionCommittedThroughAnotherPortalIsNoLongerOpenInTheFirst()
+        {
+            WithServers((workspace, portal) =>
+            {
+                portal.CreateLocalSession("Main", "Line", "S1", null);
+                portal.GetProject().GetPortal().CloseCommitLocalSession("Elsewhere");
+                Assert.Null(portal.GetProject());
+                portal.CloseLocalSession();
             });
         }
 

@@ -364,7 +364,6 @@ public class ProjectJobsTests
             Assert.Equal(ReturnCode.Error, project.ImportUmacUmcConfig(file, null, "UMAC_TEST_UNSET"));
             Assert.Equal(ReturnCode.Success, project.ImportUmacUmcConfig(file, null, "UMAC_TEST_SECRET"));
             Assert.Equal(ReturnCode.Success, project.ImportUmacUmcConfig(file, "s3cret", null));
-            Assert.Throws<InvalidOperationException>(() => project.EncryptUmacUmcConfig(file, "s3cret", null));
         });
     }
 

@@ -22,10 +22,6 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
         internal static string EncryptConfig(string path, string secret)
         {
             UmcUmacConfiguration configuration = UmcUmacHelper.Read(path);
-            if (!string.IsNullOrEmpty(configuration.CryptoInfo?.HashedSecret))
-            {
-                throw new InvalidOperationException("The configuration " + path + " is already encrypted.");
-            }
             byte[] salt = RandomNumberGenerator.GetBytes(16);
             byte[] iv = RandomNumberGenerator.GetBytes(16);
             byte[] key = DeriveKey(secret, salt);
@@ -60,7 +56,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
                 throw new OpennessAccessException("The configuration is encrypted and no secret was given.");
             }
             byte[] key = DeriveKey(secret, Convert.FromBase64String(info.Salt));
-            if (!CryptographicOperations.FixedTimeEquals(SHA256.HashData(key), Convert.FromBase64String(info.HashedSecret)))
+            if (Convert.ToBase64String(SHA256.HashData(key)) != info.HashedSecret)
             {
                 throw new OpennessAccessException("The secret does not fit the configuration.");
             }

@@ -11,16 +11,15 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
 {
     /// <summary>
     /// The library's entry: sets up logging and the resolution of the engineering assemblies, and
-    /// opens or attaches to a TIA Portal.
+    /// opens or attaches to the engineering host.
     /// </summary>
     public sealed class Global : MarshalByRefObject, IGlobal
     {
-        private static readonly ILog Log;
+        private ILog _log = LogManager.GetLogger(typeof(Global));
 
         static Global()
         {
             Logger.Setup();
-            Log = LogManager.GetLogger(typeof(Global));
         }
 
         public Global()
@@ -45,7 +44,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
             }
             catch (Exception ex) when (ex is EngineeringException || ex is NonRecoverableException)
             {
-                Log.Error("The portal could not be opened: " + ex.Message);
+                _log.Error("The portal could not be opened: " + ex.Message);
                 return null;
             }
         }
@@ -60,7 +59,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
             }
             catch (Exception ex) when (ex is EngineeringException || ex is NonRecoverableException)
             {
-                Log.Error("The portal could not be attached: " + ex.Message);
+                _log.Error("The portal could not be attached: " + ex.Message);
                 return null;
             }
         }

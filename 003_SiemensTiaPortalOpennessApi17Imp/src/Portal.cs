@@ -13,7 +13,7 @@ using Siemens.TiaPortal.OpennessContracts.Interfaces;
 namespace Siemens.TiaPortal.OpennessApi17.Implementations
 {
     /// <summary>
-    /// Wraps a TIA Portal process: its projects, global libraries and multiuser sessions. Engineering
+    /// Wraps a portal process: its projects, global libraries and multiuser sessions. Engineering
     /// errors are rethrown as OpennessAccessException carrying the trimmed message.
     /// </summary>
     public sealed class Portal : MarshalByRefObject, IPortal
@@ -38,27 +38,22 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
             return null;
         }
 
+        /// <see cref="Siemens.TiaPortal.OpennessContracts.Interfaces.IPortal.GetProcessId"/>
         public int GetProcessId()
         {
             return _process.Id;
         }
 
-        private T Call<T>(Func<T> call)
-        {
-            if (_portal == null)
-            {
-                throw new OpennessAccessException("The portal is detached.");
-            }
-            try
-            {
-                return call();
-            }
-            catch (Exception ex) when (ex is EngineeringException || ex is NonRecoverableException)
-            {
-                _log.Error(ex.Message?.Trim() ?? string.Empty);
-                throw new OpennessAccessException(ex.Message?.Trim());
-            }
-        }
+        /// <summary>
+        /// The engineering host; a detached or closed portal has none.
+        /// </summary>
+        private Siemens.Engineering.TiaPortal Host => _portal ?? throw new OpennessAccessException("The portal is detached.");
+
+        /// <summary>
+        /// The local session while the engineering host still lists it: it may have been closed
+        /// through another portal or through its project.
+        /// </summary>
+        private LocalSession Session => Host.LocalSessions.Contains(_session) ? _session : null;
 
         private IProject Wrap(Siemens.Engineering.Project project)
         {
@@ -113,14 +108,24 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
             return Path.Combine(target.FullName, source.Name);
         }
 
+        /// <see cref="Siemens.TiaPortal.OpennessContracts.Interfaces.IPortal.GetServerProjectNames"/>
         public IReadOnlyList<string> GetServerProjectNames(string serverAlias)
         {
-            return Call(() => FindServer(serverAlias).GetServerProjects());
+            try
+            {
+                return FindServer(serverAlias).GetServerProjects();
+            }
+            catch (Exception ex) when (ex is EngineeringException || ex is NonRecoverableException)
+            {
+                var openEx = new OpennessAccessException(ex.Message?.Trim());
+                _log.Error(String.Empty, openEx);
+                throw openEx;
+            }
         }
 
         private Siemens.Engineering.Multiuser.ProjectServer FindServer(string identifier)
         {
-            return _portal.ProjectServers.FirstOrDefault(s => s.ServerName == identifier || Matches(s, identifier))
+            return Host.ProjectServers.FirstOrDefault(s => s.ServerName == identifier || Matches(s, identifier))
                 ?? throw new OpennessAccessException("The project server " + identifier + " is not known.");
         }
 
@@ -130,97 +135,186 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
                 && string.Equals(uri.Host, server.Host, StringComparison.OrdinalIgnoreCase) && uri.Port == server.Port;
         }
 
+        /// <see cref="Siemens.TiaPortal.OpennessContracts.Interfaces.IPortal.CreateLocalSession"/>
         public string CreateLocalSession(string serverIdentifier, string projectName, string sessionName, string sessionDirectory, bool exclusive = true)
         {
-            return Call(() =>
+            try
             {
                 _session = FindServer(serverIdentifier).CreateLocalSession(projectName, sessionName, sessionDirectory);
                 _log.Info("Local session created: " + _session.Project.Path.FullName);
                 return _session.Project.Path.FullName;
-            });
+            }
+            catch (Exception ex) when (ex is EngineeringException || ex is NonRecoverableException)
+            {
+                var openEx = new OpennessAccessException(ex.Message?.Trim());
+                _log.Error(String.Empty, openEx);
+                throw openEx;
+            }
         }
 
+        /// <see cref="Siemens.TiaPortal.OpennessContracts.Interfaces.IPortal.OpenProject"/>
         public IProject OpenProject(string projectFilePath, bool serverProjectView = false)
         {
-            if (!File.Exists(projectFilePath))
+            try
             {
-                throw new FileNotFoundException(null, projectFilePath);
+                return Wrap(Host.Projects.Open(new FileInfo(projectFilePath), GiveCredentials));
             }
-            return Call(() => Wrap(_portal.Projects.Open(new FileInfo(projectFilePath), GiveCredentials)));
+            catch (Exception ex) when (ex is EngineeringException || ex is NonRecoverableException)
+            {
+                var openEx = new OpennessAccessException(ex.Message?.Trim());
+                _log.Error(String.Empty, openEx);
+                throw openEx;
+            }
         }
 
+        /// <see cref="Siemens.TiaPortal.OpennessContracts.Interfaces.IPortal.OpenProjectWithCopy"/>
         public IProject OpenProjectWithCopy(string projectFilePath, string targetDirectoryPath, bool deleteExistingProject)
         {
             return OpenProject(CopyInto(projectFilePath, targetDirectoryPath, deleteExistingProject));
         }
 
+        /// <see cref="Siemens.TiaPortal.OpennessContracts.Interfaces.IPortal.RetrieveArchive"/>
         public IProject RetrieveArchive(string targetDirectoryPath, string archiveFilePath, bool deleteExistingProject)
         {
             var target = PrepareTarget(targetDirectoryPath, deleteExistingProject);
-            return Call(() => Wrap(_portal.Projects.Retrieve(new FileInfo(archiveFilePath), target, GiveCredentials)));
+            try
+            {
+                return Wrap(Host.Projects.Retrieve(new FileInfo(archiveFilePath), target, GiveCredentials));
+            }
+            catch (Exception ex) when (ex is EngineeringException || ex is NonRecoverableException)
+            {
+                var openEx = new OpennessAccessException(ex.Message?.Trim());
+                _log.Error(String.Empty, openEx);
+                throw openEx;
+            }
         }
 
+        /// <see cref="Siemens.TiaPortal.OpennessContracts.Interfaces.IPortal.CreateProject"/>
         public IProject CreateProject(string targetDirectoryPath, string projectName, bool deleteExistingProject)
         {
             var target = PrepareTarget(Path.Combine(targetDirectoryPath, projectName), deleteExistingProject);
-            return Call(() => Wrap(_portal.Projects.Create(target, projectName)));
+            try
+            {
+                return Wrap(Host.Projects.Create(target, projectName));
+            }
+            catch (Exception ex) when (ex is EngineeringException || ex is NonRecoverableException)
+            {
+                var openEx = new OpennessAccessException(ex.Message?.Trim());
+                _log.Error(String.Empty, openEx);
+                throw openEx;
+            }
         }
 
+        /// <see cref="Siemens.TiaPortal.OpennessContracts.Interfaces.IPortal.GetProject"/>
         /// <summary>
         /// The project of the local session, else the open project, else null.
         /// </summary>
         public IProject GetProject()
         {
-            return Call(() => _session != null
-                ? new Project(_process.Mode, _session, _session.Project)
-                : _portal.Projects.Select(Wrap).FirstOrDefault());
+            try
+            {
+                var session = Session;
+                return session != null
+                    ? new Project(_process.Mode, session, session.Project)
+                    : Host.Projects.Select(Wrap).FirstOrDefault();
+            }
+            catch (Exception ex) when (ex is EngineeringException || ex is NonRecoverableException)
+            {
+                var openEx = new OpennessAccessException(ex.Message?.Trim());
+                _log.Error(String.Empty, openEx);
+                throw openEx;
+            }
         }
 
+        /// <see cref="Siemens.TiaPortal.OpennessContracts.Interfaces.IPortal.GetGlobalLibraryInfos"/>
         public IReadOnlyList<IGlobalLibraryInfo> GetGlobalLibraryInfos()
         {
-            return Call(() => _portal.GlobalLibraries.GetGlobalLibraryInfos().Select(i => new GlobalLibraryInfo(i)).ToList());
+            try
+            {
+                return Host.GlobalLibraries.GetGlobalLibraryInfos().Select(i => new GlobalLibraryInfo(i)).ToList();
+            }
+            catch (Exception ex) when (ex is EngineeringException || ex is NonRecoverableException)
+            {
+                var openEx = new OpennessAccessException(ex.Message?.Trim());
+                _log.Error(String.Empty, openEx);
+                throw openEx;
+            }
         }
 
+        /// <see cref="Siemens.TiaPortal.OpennessContracts.Interfaces.IPortal.GetGlobalLibrary"/>
         public IGlobalLibrary GetGlobalLibrary(string name)
         {
-            return Call(() => _portal.GlobalLibraries.Where(l => l.Name == name).Select(l => new GlobalLibrary(l, _portal)).FirstOrDefault());
+            try
+            {
+                return Host.GlobalLibraries.Where(l => l.Name == name).Select(l => new GlobalLibrary(l, _portal)).FirstOrDefault();
+            }
+            catch (Exception ex) when (ex is EngineeringException || ex is NonRecoverableException)
+            {
+                var openEx = new OpennessAccessException(ex.Message?.Trim());
+                _log.Error(String.Empty, openEx);
+                throw openEx;
+            }
         }
 
+        /// <see cref="Siemens.TiaPortal.OpennessContracts.Interfaces.IPortal.OpenGlobalLibrary"/>
         public IGlobalLibrary OpenGlobalLibrary(string path)
         {
-            if (!File.Exists(path))
+            try
             {
-                throw new FileNotFoundException(null, path);
+                return new GlobalLibrary(Host.GlobalLibraries.Open(new FileInfo(path), OpenMode.ReadWrite), _portal);
             }
-            return Call(() => new GlobalLibrary(_portal.GlobalLibraries.Open(new FileInfo(path), OpenMode.ReadWrite), _portal));
+            catch (Exception ex) when (ex is EngineeringException || ex is NonRecoverableException)
+            {
+                var openEx = new OpennessAccessException(ex.Message?.Trim());
+                _log.Error(String.Empty, openEx);
+                throw openEx;
+            }
         }
 
+        /// <see cref="Siemens.TiaPortal.OpennessContracts.Interfaces.IPortal.OpenGlobalLibraryWithCopy"/>
         public IGlobalLibrary OpenGlobalLibraryWithCopy(string libraryFilePath, string targetDirectoryPath, bool deleteExistingProject)
         {
             return OpenGlobalLibrary(CopyInto(libraryFilePath, targetDirectoryPath, deleteExistingProject));
         }
 
+        /// <see cref="Siemens.TiaPortal.OpennessContracts.Interfaces.IPortal.RetrieveArchiveLibrary"/>
         public IGlobalLibrary RetrieveArchiveLibrary(string targetDirectoryPath, string archiveFilePath, bool deleteExistingProject)
         {
             var target = PrepareTarget(targetDirectoryPath, deleteExistingProject);
-            return Call(() => new GlobalLibrary(_portal.GlobalLibraries.Retrieve(new FileInfo(archiveFilePath), target, OpenMode.ReadWrite), _portal));
+            try
+            {
+                return new GlobalLibrary(Host.GlobalLibraries.Retrieve(new FileInfo(archiveFilePath), target, OpenMode.ReadWrite), _portal);
+            }
+            catch (Exception ex) when (ex is EngineeringException || ex is NonRecoverableException)
+            {
+                var openEx = new OpennessAccessException(ex.Message?.Trim());
+                _log.Error(String.Empty, openEx);
+                throw openEx;
+            }
         }
 
+        /// <see cref="Siemens.TiaPortal.OpennessContracts.Interfaces.IPortal.CloseLocalSession"/>
         public void CloseLocalSession()
         {
-            Call(() =>
+            try
             {
-                _session?.Close();
+                Session?.Close();
                 _session = null;
-                return 0;
-            });
+            }
+            catch (Exception ex) when (ex is EngineeringException || ex is NonRecoverableException)
+            {
+                var openEx = new OpennessAccessException(ex.Message?.Trim());
+                _log.Error(String.Empty, openEx);
+                throw openEx;
+            }
         }
 
+        /// <see cref="Siemens.TiaPortal.OpennessContracts.Interfaces.IPortal.CloseCommitLocalSession"/>
         public int CloseCommitLocalSession(string comment)
         {
-            return Call(() =>
+            try
             {
-                if (_session == null)
+                if (Session == null)
                 {
                     throw new OpennessAccessException("No local session is open.");
                 }
@@ -228,66 +322,118 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
                 _session.Close();
                 _session = null;
                 return warnings;
-            });
+            }
+            catch (Exception ex) when (ex is EngineeringException || ex is NonRecoverableException)
+            {
+                var openEx = new OpennessAccessException(ex.Message?.Trim());
+                _log.Error(String.Empty, openEx);
+                throw openEx;
+            }
         }
 
+        /// <see cref="Siemens.TiaPortal.OpennessContracts.Interfaces.IPortal.DeleteLocalSession"/>
         public void DeleteLocalSession()
         {
-            Call(() =>
+            try
             {
-                _session?.Delete();
+                Session?.Delete();
                 _session = null;
-                return 0;
-            });
+            }
+            catch (Exception ex) when (ex is EngineeringException || ex is NonRecoverableException)
+            {
+                var openEx = new OpennessAccessException(ex.Message?.Trim());
+                _log.Error(String.Empty, openEx);
+                throw openEx;
+            }
         }
 
+        /// <see cref="Siemens.TiaPortal.OpennessContracts.Interfaces.IPortal.ClosePortal"/>
         public void ClosePortal()
         {
-            Call(() =>
+            try
             {
-                _portal.Dispose();
+                Host.Dispose();
                 _portal = null;
-                return 0;
-            });
+            }
+            catch (Exception ex) when (ex is EngineeringException || ex is NonRecoverableException)
+            {
+                var openEx = new OpennessAccessException(ex.Message?.Trim());
+                _log.Error(String.Empty, openEx);
+                throw openEx;
+            }
         }
 
+        /// <see cref="Siemens.TiaPortal.OpennessContracts.Interfaces.IPortal.CloseGlobalLibrary"/>
         public void CloseGlobalLibrary(string globalLibraryName)
         {
-            Call(() =>
+            try
             {
-                var library = _portal.GlobalLibraries.Find(globalLibraryName) as UserGlobalLibrary
+                var library = Host.GlobalLibraries.Find(globalLibraryName) as UserGlobalLibrary
                     ?? throw new OpennessAccessException("The global library " + globalLibraryName + " is not open.");
                 library.Close();
-                return 0;
-            });
+            }
+            catch (Exception ex) when (ex is EngineeringException || ex is NonRecoverableException)
+            {
+                var openEx = new OpennessAccessException(ex.Message?.Trim());
+                _log.Error(String.Empty, openEx);
+                throw openEx;
+            }
         }
 
+        /// <see cref="Siemens.TiaPortal.OpennessContracts.Interfaces.IPortal.ShowOnlineFingerPrints"/>
         public void ShowOnlineFingerPrints(string mode, string pcInterface, string ipAddress)
         {
-            Call(() =>
+            try
             {
-                _portal.ShowOnlineFingerprints(mode, pcInterface, ipAddress);
-                return 0;
-            });
+                Host.ShowOnlineFingerprints(mode, pcInterface, ipAddress);
+            }
+            catch (Exception ex) when (ex is EngineeringException || ex is NonRecoverableException)
+            {
+                var openEx = new OpennessAccessException(ex.Message?.Trim());
+                _log.Error(String.Empty, openEx);
+                throw openEx;
+            }
         }
 
+        /// <see cref="Siemens.TiaPortal.OpennessContracts.Interfaces.IPortal.GetProjectServers"/>
         public IReadOnlyList<IProjectServer> GetProjectServers(string hostFilter)
         {
-            return Call(() => _portal.ProjectServers
-                .Where(s => string.IsNullOrEmpty(hostFilter) || s.Host.Contains(hostFilter, StringComparison.OrdinalIgnoreCase))
-                .Select(s => new ProjectServer(s)).ToList());
+            try
+            {
+                return Host.ProjectServers
+                    .Where(s => string.IsNullOrEmpty(hostFilter) || s.Host.Contains(hostFilter, StringComparison.OrdinalIgnoreCase))
+                    .Select(s => new ProjectServer(s)).ToList();
+            }
+            catch (Exception ex) when (ex is EngineeringException || ex is NonRecoverableException)
+            {
+                var openEx = new OpennessAccessException(ex.Message?.Trim());
+                _log.Error(String.Empty, openEx);
+                throw openEx;
+            }
         }
 
+        /// <see cref="Siemens.TiaPortal.OpennessContracts.Interfaces.IPortal.GetProjectServer"/>
         public IProjectServer GetProjectServer(string url)
         {
-            return Call(() => _portal.ProjectServers.Where(s => Matches(s, url)).Select(s => new ProjectServer(s)).FirstOrDefault());
+            try
+            {
+                return Host.ProjectServers.Where(s => Matches(s, url)).Select(s => new ProjectServer(s)).FirstOrDefault();
+            }
+            catch (Exception ex) when (ex is EngineeringException || ex is NonRecoverableException)
+            {
+                var openEx = new OpennessAccessException(ex.Message?.Trim());
+                _log.Error(String.Empty, openEx);
+                throw openEx;
+            }
         }
 
+        /// <see cref="Siemens.TiaPortal.OpennessContracts.Interfaces.IPortal.SetUpgraderLog"/>
         public void SetUpgraderLog(string projectName)
         {
             Logger.AddProjectAppender(projectName);
         }
 
+        /// <see cref="Siemens.TiaPortal.OpennessContracts.Interfaces.IPortal.Detach"/>
         /// <summary>
         /// Leaves the portal running; it can be attached again.
         /// </summary>
@@ -297,6 +443,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
             _session = null;
         }
 
+        /// <see cref="System.IDisposable.Dispose"/>
         public void Dispose()
         {
             if (_portal != null)

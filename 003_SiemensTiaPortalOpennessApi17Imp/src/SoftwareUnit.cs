@@ -35,20 +35,6 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
             return null;
         }
 
-        private T Call<T>(Func<T> call)
-        {
-            try
-            {
-                return call();
-            }
-            catch (Exception ex) when (ex is EngineeringException || ex is NonRecoverableException)
-            {
-                var exception = new OpennessAccessException(ex.Message?.Trim());
-                _log.Error(string.Empty, exception);
-                throw exception;
-            }
-        }
-
         /// <summary>
         /// The items of a group and of all groups below it.
         /// </summary>
@@ -57,54 +43,125 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
             return items(group).Concat(groups(group).SelectMany(g => All(g, items, groups)));
         }
 
+        /// <see cref="Siemens.TiaPortal.OpennessContracts.Interfaces.ISoftwareUnit.GetName"/>
         public string GetName()
         {
-            return Call(() => _plcUnit.Name);
-        }
-
-        public void Compile()
-        {
-            _log.Info("Compile the software unit " + _plcUnit.Name + ". Result: ");
-            CompilerResult result = Call(() => _plcUnit.GetService<ICompilable>().Compile());
-            var compilerHelper = new CompilerHelper();
-            foreach (string message in compilerHelper.GetCompilerMessages(result, "All"))
+            try
             {
-                _log.Info(message);
+                return _plcUnit.Name;
+            }
+            catch (Exception ex) when (ex is EngineeringException || ex is NonRecoverableException)
+            {
+                var openEx = new OpennessAccessException(ex.Message?.Trim());
+                _log.Error(String.Empty, openEx);
+                throw openEx;
             }
         }
 
+        /// <see cref="Siemens.TiaPortal.OpennessContracts.Interfaces.ISoftwareUnit.Compile"/>
+        public void Compile()
+        {
+            try
+            {
+                _log.Info("Compile the software unit " + _plcUnit.Name + ". Result: ");
+                CompilerResult result = _plcUnit.GetService<ICompilable>().Compile();
+                var compilerHelper = new CompilerHelper();
+                foreach (string message in compilerHelper.GetCompilerMessages(result, "All"))
+                {
+                    _log.Info(message);
+                }
+            }
+            catch (Exception ex) when (ex is EngineeringException || ex is NonRecoverableException)
+            {
+                var openEx = new OpennessAccessException(ex.Message?.Trim());
+                _log.Error(String.Empty, openEx);
+                throw openEx;
+            }
+        }
+
+        /// <see cref="Siemens.TiaPortal.OpennessContracts.Interfaces.ISoftwareUnit.GetPlcTagTables"/>
         public IReadOnlyList<IPlcTagTable> GetPlcTagTables()
         {
-            return Call(() => All<Engineering.SW.Tags.PlcTagTableGroup, Engineering.SW.Tags.PlcTagTable>(_plcUnit.TagTableGroup, g => g.TagTables, g => g.Groups)
-                .Select(t => new PlcTagTable(t)).ToList());
+            try
+            {
+                return All<Engineering.SW.Tags.PlcTagTableGroup, Engineering.SW.Tags.PlcTagTable>(_plcUnit.TagTableGroup, g => g.TagTables, g => g.Groups)
+                    .Select(t => new PlcTagTable(t)).ToList();
+            }
+            catch (Exception ex) when (ex is EngineeringException || ex is NonRecoverableException)
+            {
+                var openEx = new OpennessAccessException(ex.Message?.Trim());
+                _log.Error(String.Empty, openEx);
+                throw openEx;
+            }
         }
 
+        /// <see cref="Siemens.TiaPortal.OpennessContracts.Interfaces.ISoftwareUnit.GetProgramBlocks"/>
         public IReadOnlyList<IProgramBlock> GetProgramBlocks()
         {
-            return Call(() => All<PlcBlockGroup, PlcBlock>(_plcUnit.BlockGroup, g => g.Blocks, g => g.Groups)
-                .Select(b => new ProgramBlock(b)).ToList());
+            try
+            {
+                return All<PlcBlockGroup, PlcBlock>(_plcUnit.BlockGroup, g => g.Blocks, g => g.Groups)
+                    .Select(b => new ProgramBlock(b)).ToList();
+            }
+            catch (Exception ex) when (ex is EngineeringException || ex is NonRecoverableException)
+            {
+                var openEx = new OpennessAccessException(ex.Message?.Trim());
+                _log.Error(String.Empty, openEx);
+                throw openEx;
+            }
         }
 
+        /// <see cref="Siemens.TiaPortal.OpennessContracts.Interfaces.ISoftwareUnit.GetSystemBlocks"/>
         public IReadOnlyList<ISystemBlock> GetSystemBlocks()
         {
-            return Call(() => _plcUnit.BlockGroup.SystemBlockGroups
-                .SelectMany(s => All<PlcSystemBlockGroup, PlcBlock>(s, g => g.Blocks, g => g.Groups))
-                .Select(b => new SystemBlock(b)).ToList());
+            try
+            {
+                return _plcUnit.BlockGroup.SystemBlockGroups
+                    .SelectMany(s => All<PlcSystemBlockGroup, PlcBlock>(s, g => g.Blocks, g => g.Groups))
+                    .Select(b => new SystemBlock(b)).ToList();
+            }
+            catch (Exception ex) when (ex is EngineeringException || ex is NonRecoverableException)
+            {
+                var openEx = new OpennessAccessException(ex.Message?.Trim());
+                _log.Error(String.Empty, openEx);
+                throw openEx;
+            }
         }
 
+        /// <see cref="Siemens.TiaPortal.OpennessContracts.Interfaces.ISoftwareUnit.GetUserDataTypes"/>
         public IReadOnlyList<IUserDataType> GetUserDataTypes()
         {
-            return Call(() => All<Engineering.SW.Types.PlcTypeGroup, Engineering.SW.Types.PlcType>(_plcUnit.TypeGroup, g => g.Types, g => g.Groups)
-                .Select(t => new UserDataType(t)).ToList());
+            try
+            {
+                return All<Engineering.SW.Types.PlcTypeGroup, Engineering.SW.Types.PlcType>(_plcUnit.TypeGroup, g => g.Types, g => g.Groups)
+                    .Select(t => new UserDataType(t)).ToList();
+            }
+            catch (Exception ex) when (ex is EngineeringException || ex is NonRecoverableException)
+            {
+                var openEx = new OpennessAccessException(ex.Message?.Trim());
+                _log.Error(String.Empty, openEx);
+                throw openEx;
+            }
         }
 
+        /// <see cref="Siemens.TiaPortal.OpennessContracts.Interfaces.ISoftwareUnit.GetExternalSources"/>
         public IReadOnlyList<IExternalSource> GetExternalSources()
         {
-            return Call(() => All<Engineering.SW.ExternalSources.PlcExternalSourceGroup, Engineering.SW.ExternalSources.PlcExternalSource>(
-                    _plcUnit.ExternalSourceGroup, g => g.ExternalSources, g => g.Groups)
-                .Select(s => new ExternalSource(s)).ToList());
+            try
+            {
+                return All<Engineering.SW.ExternalSources.PlcExternalSourceGroup, Engineering.SW.ExternalSources.PlcExternalSource>(
+                        _plcUnit.ExternalSourceGroup, g => g.ExternalSources, g => g.Groups)
+                    .Select(s => new ExternalSource(s)).ToList();
+            }
+            catch (Exception ex) when (ex is EngineeringException || ex is NonRecoverableException)
+            {
+                var openEx = new OpennessAccessException(ex.Message?.Trim());
+                _log.Error(String.Empty, openEx);
+                throw openEx;
+            }
         }
 
+        /// <see cref="Siemens.TiaPortal.OpennessContracts.Interfaces.ISoftwareUnit.GetNamedValueTypes"/>
         /// <summary>
         /// The named value type files that ImportSoftwareUnits placed below the project folder in
         /// src, the CPU name, UNITS, the unit name and TYPES.
@@ -123,33 +180,53 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
                 : new List<NamedValueType>();
         }
 
+        /// <see cref="Siemens.TiaPortal.OpennessContracts.Interfaces.ISoftwareUnit.ExportConfiguration"/>
         /// <summary>
         /// Writes the unit's SoftwareUnitConfiguration.xml into a folder of its name, as
         /// Plc.ImportSoftwareUnits reads it.
         /// </summary>
         public void ExportConfiguration(string targetDirectoryPath)
         {
-            var configuration = Call(() => new SoftwareUnitConfiguration
+            try
             {
-                Name = _plcUnit.Name,
-                NamespacePreset = _plcUnit.GetAttribute("Namespace") as string,
-                Author = _plcUnit.Author,
-                Comment = _plcUnit.GetAttribute("Comment") as string,
-                Relations = _plcUnit.Relations.Select(r => new Relation
+                var configuration = new SoftwareUnitConfiguration
                 {
-                    RelatedObject = r.RelatedObject,
-                    RelationType = (OpennessContracts.Enums.UnitRelationType)r.RelationType
-                }).ToList()
-            });
-            BasicHelper.WriteXml(BasicHelper.BuildPath(targetDirectoryPath, new[] { _plcUnit.Name }, "SoftwareUnitConfiguration", "xml"), configuration);
-            _log.Info("Software unit configuration: " + _plcUnit.Name + " exported successfully");
+                    Name = _plcUnit.Name,
+                    NamespacePreset = _plcUnit.GetAttribute("Namespace") as string,
+                    Author = _plcUnit.Author,
+                    Comment = _plcUnit.GetAttribute("Comment") as string,
+                    Relations = _plcUnit.Relations.Select(r => new Relation
+                    {
+                        RelatedObject = r.RelatedObject,
+                        RelationType = (OpennessContracts.Enums.UnitRelationType)r.RelationType
+                    }).ToList()
+                };
+                BasicHelper.WriteXml(BasicHelper.BuildPath(targetDirectoryPath, new[] { _plcUnit.Name }, "SoftwareUnitConfiguration", "xml"), configuration);
+                _log.Info("Software unit configuration: " + _plcUnit.Name + " exported successfully");
+            }
+            catch (Exception ex) when (ex is EngineeringException || ex is NonRecoverableException)
+            {
+                var openEx = new OpennessAccessException(ex.Message?.Trim());
+                _log.Error(String.Empty, openEx);
+                throw openEx;
+            }
         }
 
+        /// <see cref="Siemens.TiaPortal.OpennessContracts.Interfaces.ISoftwareUnit.ExportCrossReferences"/>
         public void ExportCrossReferences(string targetDirectoryPath, CrossReferenceFilter filter)
         {
-            var crossReferences = Call(() => BasicHelper.GetCrossReferences(_plcUnit.GetService<CrossReferenceService>()
-                .GetCrossReferences((Engineering.CrossReference.CrossReferenceFilter)filter)));
-            BasicHelper.WriteXml(BasicHelper.BuildPath(targetDirectoryPath, null, _plcUnit.Name + "_XRef", "xml"), crossReferences);
+            try
+            {
+                var crossReferences = BasicHelper.GetCrossReferences(_plcUnit.GetService<CrossReferenceService>()
+                    .GetCrossReferences((Engineering.CrossReference.CrossReferenceFilter)filter));
+                BasicHelper.WriteXml(BasicHelper.BuildPath(targetDirectoryPath, null, _plcUnit.Name + "_XRef", "xml"), crossReferences);
+            }
+            catch (Exception ex) when (ex is EngineeringException || ex is NonRecoverableException)
+            {
+                var openEx = new OpennessAccessException(ex.Message?.Trim());
+                _log.Error(String.Empty, openEx);
+                throw openEx;
+            }
         }
     }
 }
