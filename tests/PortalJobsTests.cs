@@ -384,6 +384,18 @@ namespace Siemens.TiaPortal.OpennessApi17.Tests
         }
 
         [Fact]
+        public void ASessionCommittedThroughAnotherPortalIsNoLongerOpenInTheFirst()
+        {
+            WithServers((workspace, portal) =>
+            {
+                portal.CreateLocalSession("Main", "Line", "S1", null);
+                portal.GetProject().GetPortal().CloseCommitLocalSession("Elsewhere");
+                Assert.Null(portal.GetProject());
+                Assert.Null(Record.Exception(portal.CloseLocalSession));
+            });
+        }
+
+        [Fact]
         public void CloseLocalSessionDiscardsAndDeleteLocalSessionRemovesTheMirror()
         {
             WithServers((workspace, portal) =>
