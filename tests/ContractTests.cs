@@ -44,6 +44,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Tests
 
             global.PortalInfo = new PortalInfo { LibraryFilePath = engineering };
             Assert.Same(typeof(Siemens.Engineering.TiaPortal).Assembly, global.AssemblyResolveEventHandler(this, request));
+            Assert.Same(typeof(Siemens.Engineering.TiaPortal).Assembly, global.AssemblyResolveEventHandler(this, new ResolveEventArgs("Siemens.Engineering")));
             var otherCulture = new ResolveEventArgs("Siemens.Engineering, Version=1.0.0.0, Culture=de-DE, PublicKeyToken=null");
             Assert.Throws<FileLoadException>(() => global.AssemblyResolveEventHandler(this, otherCulture));
         }

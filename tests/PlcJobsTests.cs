@@ -76,7 +76,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Tests
             using var workspace = new Workspace();
             var plc = workspace.Plc(workspace.Open());
             Assert.Equal("Offline", plc.GetOnlineState());
-            Assert.StartsWith("Success", plc.Download(Mode, PcInterface, CpuAddress));
+            Assert.Matches("^Success.*modules started", plc.Download(Mode, PcInterface, CpuAddress));
             Assert.Equal("Online", plc.GoOnline(Mode, PcInterface, CpuAddress));
             Assert.Equal("Online", plc.GetOnlineState());
             Assert.False(plc.CompareToOnline());
@@ -250,6 +250,23 @@ namespace Siemens.TiaPortal.OpennessApi17.Tests
             plc.ImportTechnologyObjects(Path.Combine(workspace.Dir, "objects"));
             Assert.Equal(new[] { "Axis_1", "Axis_2" }, plc.GetTechnologyObjects(null).Select(t => t.GetName()));
             Assert.Equal("TO_PositioningAxis", plc.GetTechnologyObjects(null)[1].GetProperty("TypeIdentifier"));
+        }
+
+        [Fact]
+        public void Imports_AFileOfAnotherKindInASubfolder_ThrowOpennessAccessException()
+        {
+            using var workspace = new Workspace();
+            var plc = workspace.Plc(workspace.Open());
+            string Folder(string path) => Path.Combine(workspace.Dir, path);
+            workspace.Write("type/Line/UDT_X.xml", "<PlcType Name='UDT_X' />");
+            workspace.Write("table/Line/Table.xml", "<PlcTagTable Name='Table' />");
+            workspace.Write("units/Unit_2/Program blocks/Line/UDT_X.xml", "<PlcType Name='UDT_X' />");
+            Assert.Throws<OpennessAccessException>(() => plc.ImportBlocks(Folder("type")));
+            Assert.Throws<OpennessAccessException>(() => plc.ImportPlcTags(Folder("type")));
+            Assert.Throws<OpennessAccessException>(() => plc.ImportWatchTables(Folder("type")));
+            Assert.Throws<OpennessAccessException>(() => plc.ImportTechnologyObjects(Folder("type/Line")));
+            Assert.Throws<OpennessAccessException>(() => plc.ImportDataTypes(Folder("table")));
+            Assert.Throws<OpennessAccessException>(() => plc.ImportSoftwareUnits(Folder("units")));
         }
 
         [Fact]

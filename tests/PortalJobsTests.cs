@@ -32,8 +32,8 @@ namespace Siemens.TiaPortal.OpennessApi17.Tests
   <Folders><LibraryTypeUserFolder Name=""Valves""><Types><LibraryType Name=""FB_Valve"" Author=""Bob"" Guid=""{ValveGuid}""><Versions>{valveVersions}</Versions></LibraryType></Types></LibraryTypeUserFolder></Folders>
 </LibraryTypeSystemFolder></UserGlobalLibrary>";
 
-        /// <summary>A project whose block Valve_1 is an instance of FB_Valve 1.0.0 of its project library.</summary>
-        private static readonly string LineXml = $@"<Project Name=""Line""><Devices><Device Name=""Station_1""><DeviceItems><DeviceItem Name=""PLC_1"" Classification=""CPU""><PlcSoftware Name=""PLC_1"">
+        /// <summary>A project whose block Valve_1, on the PLC of its second device, is an instance of FB_Valve 1.0.0 of its project library.</summary>
+        private static readonly string LineXml = $@"<Project Name=""Line""><Devices><Device Name=""HMI_1""><DeviceItems><DeviceItem Name=""HMI_RT_1"" /></DeviceItems></Device><Device Name=""Station_1""><DeviceItems><DeviceItem Name=""PLC_1"" Classification=""CPU""><PlcSoftware Name=""PLC_1"">
 <PlcBlockSystemGroup Name=""Program blocks""><Blocks><PlcBlock Name=""Valve_1"" BlockType=""FB"" Source=""1.0.0"" LibraryTypeVersionGuid=""{ValveV1}"" /></Blocks></PlcBlockSystemGroup>
 </PlcSoftware></DeviceItem></DeviceItems></Device></Devices><ProjectLibrary><LibraryTypeSystemFolder><Folders><LibraryTypeUserFolder Name=""Valves""><Types><LibraryType Name=""FB_Valve"" Guid=""{ValveGuid}""><Versions>{Version("1.0.0", ValveV1)}</Versions></LibraryType>
 </Types></LibraryTypeUserFolder></Folders></LibraryTypeSystemFolder></ProjectLibrary></Project>";

@@ -229,7 +229,7 @@ public class ProjectJobsTests
         Assert.Contains("Topology view of project 'P'", shown);
         Assert.Contains("Network view of project 'P'", shown);
         Assert.Contains("online fingerprints (conflicting_nodes) of 192.168.0.1 over PN/IE", shown);
-        Assert.Contains("of device 'HMI_1'", shown);
+        Assert.Contains("Device view of device 'HMI_1'", shown);
     }
 
     private static string WebServerProject(Workspace workspace, bool active)
@@ -282,7 +282,7 @@ public class ProjectJobsTests
         var project = workspace.Open();
         string PlcType() => project.GetPlcs()[0].GetProperty("TypeIdentifier");
         string HmiType() => project.GetHmis()[0].GetProperty("TypeIdentifier");
-        WithVariable(SafetyPasswordVariable, "wrong", () => project.UpgradeHardware(true));
+        Assert.Throws<OpennessAccessException>(() => WithVariable(SafetyPasswordVariable, "wrong", () => project.UpgradeHardware(true)));
         Assert.Equal("OrderNumber:6ES7 516-3FN02-0AB0/V2.9", PlcType());
         Assert.Equal("OrderNumber:6AV2 124-0GC01-0AX0/V16.0", HmiType());
         WithVariable(SafetyPasswordVariable, "safe", () =>

@@ -22,7 +22,7 @@ public sealed class ProjectLibrary : MarshalByRefObject, IProjectLibrary
     }
 
     /// <summary>
-    /// This path sets only _iProjectLibrary, leaving _projectLibrary null.
+    /// This path sets only _iProjectLibrary, leaving _projectLibrary null; GetTypeFolder reads it then.
     /// </summary>
     internal ProjectLibrary(IProjectLibrary projectLibrary)
     {
@@ -41,7 +41,7 @@ public sealed class ProjectLibrary : MarshalByRefObject, IProjectLibrary
     {
         try
         {
-            return new LibraryTypeFolder(_projectLibrary.TypeFolder);
+            return new LibraryTypeFolder((_projectLibrary ?? _iProjectLibrary).TypeFolder);
         }
         catch (Exception ex) when (ex is EngineeringException || ex is NonRecoverableException)
         {

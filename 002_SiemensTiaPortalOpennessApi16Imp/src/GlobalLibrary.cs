@@ -218,14 +218,15 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
             throw new NotSupportedException("The method is not supported in this API version.");
         }
         /// <summary>
-        /// Saving relies on the wrapped library being a UserGlobalLibrary; the other library kinds
-        /// give a null from the cast.
+        /// Saving needs the wrapped library to be a UserGlobalLibrary; the other library kinds
+        /// are refused.
         /// </summary>
         public void Save()
         {
             try
             {
-                (_globalLibrary as Siemens.Engineering.Library.UserGlobalLibrary).Save();
+                (_globalLibrary as Siemens.Engineering.Library.UserGlobalLibrary
+                    ?? throw new OpennessContracts.OpennessAccessException("The library " + _globalLibrary.Name + " cannot be saved.")).Save();
                 _log.Info("Library saved!");
             }
             catch (Exception e) when ((e is EngineeringException) || (e is NonRecoverableException))

@@ -187,9 +187,11 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
                     cfgAddress = cfgPcInterface.Addresses.Create(ipAddress);
                 }
 
-                // The pre and post delegates are empty, so no download configuration items are
-                // answered; both hardware and software are sent in one call.
-                var result = downloadProvider.Download(cfgAddress, pre => { }, post => { },
+                // The modules are stopped before and started after the download; both hardware
+                // and software are sent in one call.
+                var result = downloadProvider.Download(cfgAddress,
+                    pre => { if (pre is StopModules stop) stop.CurrentSelection = StopModulesSelections.StopAll; },
+                    post => { if (post is StartModules start) start.CurrentSelection = StartModulesSelections.StartModule; },
                     DownloadOptions.Hardware | DownloadOptions.Software);
                 return result.ToString();
             }
@@ -876,9 +878,9 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
                     _log.Info(message ?? "");
                 }
             }
-            // The helper decides the result, so it reflects what the helper read from the compiler
-            // messages.
-            return helper.IsCompileFailed();
+            // True when the compiler messages the helper read hold no error, as the exception path
+            // above gives false.
+            return !helper.IsCompileFailed();
         }
 
         /// <summary>
@@ -932,8 +934,8 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
                         _log.Info(message ?? "");
                     }
                 }
-                // As for hardware, the helper's verdict is returned.
-                return helper.IsCompileFailed();
+                // As for hardware, true means compiled without errors.
+                return !helper.IsCompileFailed();
             }
             return false;
         }

@@ -92,6 +92,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
                 if (plcSoftware == null)
                 {
                     _log.Error("PLC with the name: " + plcName + " could not be found");
+                    throw new OpennessAccessException("PLC with the name: " + plcName + " could not be found");
                 }
                 
                 Engineering.TestSuite.ApplicationTest.ExecutionMode executionModeLib;
@@ -113,8 +114,10 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
                 {
                     _applicationTestCase.SetScope(plcSoftware, instanceName, executionModeLib);
                 }
-
-                _applicationTestCase.SetScope(plcSoftware);
+                else
+                {
+                    _applicationTestCase.SetScope(plcSoftware);
+                }
                 _log.Info("Scope successfully set to PLC: " + plcName);
             }
             catch (Exception ex) when (ex is Engineering.EngineeringException ||

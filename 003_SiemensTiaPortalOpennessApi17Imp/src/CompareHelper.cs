@@ -26,12 +26,12 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
         }
 
         /// <summary>
-        /// Each call starts a new message list, but the content-different flag is never reset, so
-        /// once set it stays true across later calls.
+        /// Each call starts a new message list and a new content-different flag.
         /// </summary>
         public List<string> GetCompareMessages(CompareResult compareResult)
         {
             _compareResults = new List<string>();
+            _contentIsDifferent = false;
             var rootPath = string.Empty;
             try
             {

@@ -10,6 +10,7 @@ using Siemens.Engineering.HW;
 using Siemens.Engineering.SW;
 using Siemens.Engineering.SW.Blocks;
 using Siemens.Engineering.SW.ExternalSources;
+using Siemens.TiaPortal.OpennessContracts;
 
 namespace Siemens.TiaPortal.OpennessApi17.Implementations
 {
@@ -69,6 +70,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
             catch (EngineeringException ex)
             {
                 _log.Error("ERROR: Import of " + file.Path + " failed: " + ex.Message);
+                throw new OpennessAccessException(ex.Message?.Trim());
             }
         }
 

@@ -292,11 +292,15 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
                 _devices.AddRange(tmpGroup.Devices);
             }
 
-            // Stops at the first device; First throws if that device has no CPU item, and the cast
-            // throws if its software is not PlcSoftware.
+            // Stops at the first device that has a CPU item; devices without one are skipped, and
+            // the cast throws if its software is not PlcSoftware.
             foreach (var device in _devices)
             {
-                _deviceItem = device.DeviceItems.First(e => e.Classification == DeviceItemClassifications.CPU);
+                _deviceItem = device.DeviceItems.FirstOrDefault(e => e.Classification == DeviceItemClassifications.CPU);
+                if (_deviceItem == null)
+                {
+                    continue;
+                }
                 _plc = (PlcSoftware)_deviceItem.GetService<SoftwareContainer>().Software;
                 // The found PLC becomes the only scope for later project updates.
                 _updateProjectScopes = new List<Siemens.Engineering.Library.Types.IUpdateProjectScope> { _plc };
@@ -591,7 +595,8 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
         {
             try
             {
-                (_globalLibrary as Siemens.Engineering.Library.UserGlobalLibrary).Save();
+                (_globalLibrary as Siemens.Engineering.Library.UserGlobalLibrary
+                    ?? throw new OpennessAccessException($"The library {_globalLibrary.Name} cannot be saved.")).Save();
                 _log.Info("Library saved!");
             }
             catch (Exception ex) when (ex is EngineeringException || ex is NonRecoverableException)

@@ -94,7 +94,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
                     parent = ((IEngineeringInstance)parent).Parent;
                 }
                 var device = parent as Device;
-                device.ShowInEditor(View.Topology); 
+                device.ShowInEditor(View.Device);
             }
             catch (Exception ex) when (ex is EngineeringException || ex is NonRecoverableException)
             {

@@ -67,8 +67,8 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
     }
     /// <summary>
     /// The directory comes from the main log file, so Setup must run first or _rollingFileAppender
-    /// is null. The second-level timestamp makes a new file for each run, but each call adds
-    /// another root appender that is never removed.
+    /// is null. The second-level timestamp makes a new file for each run, and each call replaces
+    /// the project appender of the call before.
     /// </summary>
     public static void AddProjectAppender(string projectName)
     {
@@ -91,6 +91,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
             Layout = patternLayout
         };
         appender.ActivateOptions();
+        hierarchy.Root.RemoveAppender(appender.Name)?.Close();
         hierarchy.Root.AddAppender(appender);
     }
 

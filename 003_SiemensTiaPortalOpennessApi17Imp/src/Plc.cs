@@ -239,16 +239,22 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
                 {
                     addressConfig = pcInterfaceConfig.Addresses.Create(ipAddress);
                 }
-                // The pre- and post-condition delegates are empty, so no entry in the download
-                // configuration is changed. Any condition that must be set before the download can
-                // go ahead stays at its default value.
+                // The modules are stopped before the download and started again after it.
                 DownloadResult result = downloadProvider.Download(
                     addressConfig,
                     delegate (DownloadConfiguration pPreCondition)
                     {
+                        if (pPreCondition is StopModules stopModules)
+                        {
+                            stopModules.CurrentSelection = StopModulesSelections.StopAll;
+                        }
                     },
                     delegate (DownloadConfiguration pPostCondition)
                     {
+                        if (pPostCondition is StartModules startModules)
+                        {
+                            startModules.CurrentSelection = StartModulesSelections.StartModule;
+                        }
                     },
                     DownloadOptions.Hardware | DownloadOptions.Software);
 
@@ -1234,8 +1240,8 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
             try
             {
                 // Every file in the folder is imported, whatever its extension; subfolders are not
-                // read. The first failing file stops the loop, and the error is only logged at
-                // Info level.
+                // read. The first failing file stops the loop, and the error is logged and handed
+                // to the caller.
                 foreach (string file in Directory.GetFiles(importRootDirectory))
                 {
                     sw.TechnologicalObjectGroup.TechnologicalObjects.Import(new FileInfo(file), ImportOptions.Override);
@@ -1243,7 +1249,8 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
             }
             catch (Exception e)
             {
-                _log.Info(e.Message ?? string.Empty);
+                _log.Error(e.Message ?? string.Empty);
+                throw new OpennessAccessException(e.Message?.Trim());
             }
         }
         #region Private methods
@@ -1259,11 +1266,12 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
                 ImportToPlc(plcBlockGroup, plcExternalSourceGroup, directory);
                 CreateGroupInTiaPortal(plcBlockGroup, plcExternalSourceGroup, directory);
             }
-            catch (Exception e)
+            catch (Exception e) when (!(e is OpennessAccessException))
             {
-                // Any failure is only logged at Info level, and it skips the rest of this folder
-                // and all of its subfolders.
-                _log.Info(e.Message ?? string.Empty);
+                // Any failure is logged and handed to the caller, and it skips the rest of this
+                // folder and its subfolders.
+                _log.Error(e.Message ?? string.Empty);
+                throw new OpennessAccessException(e.Message?.Trim());
             }
         }
 
@@ -1349,11 +1357,12 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
                 // are imported.
                 CreatesPlcTagTableGroupsInTiaPortal(plcTagTableGroup, directory);
             }
-            catch (Exception e)
+            catch (Exception e) when (!(e is OpennessAccessException))
             {
-                // Any failure is only logged at Info level and skips the rest of this folder and
-                // its subfolders.
-                _log.Info(e.Message ?? string.Empty);
+                // Any failure is logged and handed to the caller, and it skips the rest of this
+                // folder and its subfolders.
+                _log.Error(e.Message ?? string.Empty);
+                throw new OpennessAccessException(e.Message?.Trim());
             }
         }
 
@@ -1383,9 +1392,12 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
 
                 CreatesGroupInTiaPortal(plcTypeGroup, plcExternalSourceGroup, directory);
             }
-            catch (Exception e)
+            catch (Exception e) when (!(e is OpennessAccessException))
             {
-                _log.Info(e.Message ?? string.Empty);
+                // Any failure is logged and handed to the caller, and it skips the rest of this
+                // folder and its subfolders.
+                _log.Error(e.Message ?? string.Empty);
+                throw new OpennessAccessException(e.Message?.Trim());
             }
         }
 
@@ -1529,11 +1541,12 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
 
                 CreatesPlcWatchAndForceTableGroupsInTiaPortal(plcWatchAndForceTableGroup, directory);
             }
-            catch (Exception e)
+            catch (Exception e) when (!(e is OpennessAccessException))
             {
-                // Any failure is only logged at Info level and skips the rest of this folder and
-                // its subfolders.
-                _log.Info(e.Message ?? string.Empty);
+                // Any failure is logged and handed to the caller, and it skips the rest of this
+                // folder and its subfolders.
+                _log.Error(e.Message ?? string.Empty);
+                throw new OpennessAccessException(e.Message?.Trim());
             }
         }
 

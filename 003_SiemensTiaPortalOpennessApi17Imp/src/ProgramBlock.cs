@@ -118,8 +118,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
         }
 
         /// <summary>
-        /// Compile failures are logged and swallowed, not rethrown, so the caller cannot tell a
-        /// failed compile from a clean one.
+        /// Compile failures are logged and handed to the caller as OpennessAccessException.
         /// </summary>
         public void Compile()
         {
@@ -143,7 +142,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
             catch (Exception ex)
             {
                 _log.Error("ERROR: Compile failed with the following message: " + ex.ToString());
-                return;
+                throw new OpennessAccessException(ex.Message?.Trim());
             }
 
             // Messages are read before the null check below, so a null Messages collection would

@@ -429,8 +429,8 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
 				foreach (DeviceItem deviceItem in item.DeviceItems)
 				{
 					// The safety offline program is logged into for each item before it is
-					// upgraded. A failure ends the whole run, and items upgraded earlier stay
-					// upgraded.
+					// upgraded. A failure ends the whole run with an error, and items upgraded
+					// earlier stay upgraded.
 					try
 					{
 						BasicHelper.LoginToSafetyOfflineProgram(_log, deviceItem);
@@ -438,7 +438,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
 					catch (Exception ex)
 					{
 						_log.Error("ERROR: Upgrading the hardware was not possible" + ex.ToString());
-						return;
+						throw new OpennessAccessException(ex.Message?.Trim());
 					}
 					// true upgrades firmware and device version; false upgrades firmware only.
 					if (full)
@@ -1002,6 +1002,9 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
 			}
 			catch (Exception ex) when (ex is EngineeringException || ex is NonRecoverableException)
 			{
+				// Exclusive access taken for a transaction that could not be created is released.
+				_exclusiveAccess?.Dispose();
+				_exclusiveAccess = null;
 				OpennessAccessException accessException = new OpennessAccessException(ex.Message?.Trim());
 				_log.Error("", accessException);
 				throw accessException;
@@ -1022,12 +1025,18 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
 						// works.
 						_transaction.CommitOnDispose();
 					}
-					// The transaction is disposed before the exclusive access that created it.
-					// Both fields are cleared only after both disposals succeed.
-					_transaction.Dispose();
-					_exclusiveAccess.Dispose();
-					_transaction = null;
-					_exclusiveAccess = null;
+					// The transaction is disposed before the exclusive access that created it;
+					// the access is released and both fields are cleared even if that fails.
+					try
+					{
+						_transaction.Dispose();
+					}
+					finally
+					{
+						_exclusiveAccess.Dispose();
+						_transaction = null;
+						_exclusiveAccess = null;
+					}
 				}
 				catch (Exception ex) when (ex is EngineeringException || ex is NonRecoverableException)
 				{

@@ -38,9 +38,8 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
         {
             try
             {
-                // Uses only the field set by the first constructor; an instance built from
-                // IProjectLibrary has no _projectLibrary here.
-                return new LibraryTypeFolder(_projectLibrary.TypeFolder);
+                // An instance built from IProjectLibrary reads the folder of that library.
+                return new LibraryTypeFolder((_projectLibrary ?? _iProjectLibrary).TypeFolder);
             }
             catch (global::Siemens.Engineering.EngineeringException engEx)
             {

@@ -322,7 +322,8 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
 
                     // Every existing runtime group is deleted before the imported ones are
                     // created, so a group whose blocks cannot be found is lost rather than kept.
-                    foreach (Siemens.Engineering.Safety.RuntimeGroup item in _safetyAdministration.RuntimeGroups)
+                    // The groups are listed first, as deleting changes the composition.
+                    foreach (Siemens.Engineering.Safety.RuntimeGroup item in _safetyAdministration.RuntimeGroups.ToList())
                     {
                         item.Delete();
                     }

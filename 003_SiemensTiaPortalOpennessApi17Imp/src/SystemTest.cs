@@ -99,8 +99,10 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
                             serverInterfaceLib,
                             new DirectoryInfo(opcuaServerInterfaceFolderPath));
                     }
-
-                _systemTestCase.SetScope(opcuaServerAddress, serverInterfaceLib);
+                else
+                {
+                    _systemTestCase.SetScope(opcuaServerAddress, serverInterfaceLib);
+                }
                 _log.Info("scope successfully set to the OPC UA address: " + opcuaServerAddress);
             }
             catch (Exception ex) when (ex is Engineering.EngineeringException ||

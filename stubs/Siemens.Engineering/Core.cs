@@ -185,7 +185,7 @@ namespace Siemens.Engineering
 
         public T Find(string name) => List.FirstOrDefault(i => i.Name == name);
 
-        public IEnumerator<T> GetEnumerator() => List.ToList().GetEnumerator();
+        public IEnumerator<T> GetEnumerator() => List.GetEnumerator();
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 

@@ -380,11 +380,31 @@ namespace Siemens.Engineering.Online
 
 namespace Siemens.Engineering.Download.Configurations
 {
-    public sealed class DownloadConfiguration
+    public class DownloadConfiguration
     {
         internal DownloadConfiguration(string message) => Message = message;
 
         public string Message { get; }
+    }
+
+    public enum StopModulesSelections { NoAction = 0, StopAll = 1 }
+
+    /// <summary>Asked before a download: the modules must be stopped for it to go ahead.</summary>
+    public sealed class StopModules : DownloadConfiguration
+    {
+        internal StopModules() : base("Stop the modules") { }
+
+        public StopModulesSelections CurrentSelection { get; set; }
+    }
+
+    public enum StartModulesSelections { NoAction = 0, StartModule = 1 }
+
+    /// <summary>Asked after a download: whether the stopped modules start again.</summary>
+    public sealed class StartModules : DownloadConfiguration
+    {
+        internal StartModules() : base("Start the modules") { }
+
+        public StartModulesSelections CurrentSelection { get; set; }
     }
 }
 
@@ -433,10 +453,15 @@ namespace Siemens.Engineering.Download
                 if (compiled.ErrorCount > 0)
                     return new DownloadResult(DownloadResultState.Error, $"The software of '{_item.Name}' has {compiled.ErrorCount} compile errors.");
             }
-            preDownloadDelegate?.Invoke(new DownloadConfiguration("Stop the modules"));
+            var stop = new StopModules();
+            preDownloadDelegate?.Invoke(stop);
+            if (stop.CurrentSelection != StopModulesSelections.StopAll)
+                return new DownloadResult(DownloadResultState.Error, $"The modules of '{_item.Name}' were not stopped for the download.");
             if (options.HasFlag(DownloadOptions.Software) && software != null) _item.OnlineSoftware = Store.ToXml(software);
-            postDownloadDelegate?.Invoke(new DownloadConfiguration("Start the modules"));
-            return new DownloadResult(DownloadResultState.Success, $"{options} downloaded to '{_item.Name}' at {address.Name}.");
+            var start = new StartModules();
+            postDownloadDelegate?.Invoke(start);
+            string state = start.CurrentSelection == StartModulesSelections.StartModule ? "started" : "left stopped";
+            return new DownloadResult(DownloadResultState.Success, $"{options} downloaded to '{_item.Name}' at {address.Name}; modules {state}.");
         }
     }
 }

@@ -199,7 +199,7 @@ namespace Siemens.Engineering.Library
                     existing.Versions.Add(copy);
                 }
                 if (deleteMode == LibraryDeleteMode.AutomaticallyDelete)
-                    foreach (var stale in existing.Versions.Where(v => type.Versions.Find(v.VersionNumber) == null)) stale.Delete();
+                    foreach (var stale in existing.Versions.Where(v => type.Versions.Find(v.VersionNumber) == null).ToList()) stale.Delete();
                 var newest = copied.Select(v => v.VersionNumber).DefaultIfEmpty().Max();
                 var current = existing.DefaultVersion;
                 if (newest != null && (updateMode == LibraryUpdateMode.ForceSetAnyUpdatedVersionAsDefault || current == null

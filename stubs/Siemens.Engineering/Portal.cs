@@ -119,9 +119,9 @@ namespace Siemens.Engineering
         public void Dispose()
         {
             lock (Running) Running.Remove(_process);
-            foreach (var project in Projects) project.Close();
-            foreach (var session in LocalSessions) session.Close();
-            foreach (var library in GlobalLibraries.OfType<UserGlobalLibrary>()) library.Close();
+            foreach (var project in Projects.ToList()) project.Close();
+            foreach (var session in LocalSessions.ToList()) session.Close();
+            foreach (var library in GlobalLibraries.OfType<UserGlobalLibrary>().ToList()) library.Close();
         }
     }
 

@@ -542,8 +542,13 @@ namespace Siemens.Engineering.TestSuite.ApplicationTest
             Define("ExecutionMode", ExecutionMode.Online);
         }
 
-        public void SetScope(PlcSoftware plc) =>
+        /// <summary>Scopes the test to the whole PLC, replacing an instance scoped before.</summary>
+        public void SetScope(PlcSoftware plc)
+        {
             Set("ScopePlc", plc?.Name ?? throw new EngineeringException("A PLC is required for the scope."));
+            Set("ScopeInstance", "");
+            Set("ExecutionMode", ExecutionMode.Online);
+        }
 
         /// <summary>Scopes the test to an instance, which must be a block of the PLC.</summary>
         public void SetScope(PlcSoftware plc, string instanceName, ExecutionMode mode)
@@ -588,6 +593,7 @@ namespace Siemens.Engineering.TestSuite.SystemTest
                 throw new EngineeringException($"'{serverAddress}' is not an OPC UA server address.");
             Set("ServerAddress", serverAddress);
             Set("ServerInterface", serverInterface);
+            Set("InterfaceFolder", "");
         }
 
         public void SetScope(string serverAddress, ServerInterfaces serverInterface, DirectoryInfo interfaceFolder)

@@ -50,7 +50,8 @@ namespace Siemens.TiaPortal.OpennessContracts.Interfaces
             string       portalInfoText  = portalInfoKey == null ? string.Empty : BitConverter.ToString(portalInfoKey);
 
             // Make sure the Siemens.Engineering assemblies are loaded from the same directory where the used PortalCommander implementation is.
-            if (argsName.Name.Equals(portalCommander.Name, StringComparison.OrdinalIgnoreCase) && argsName.CultureInfo.Equals(portalCommander.CultureInfo) && argsKeyText.Equals(portalInfoText, StringComparison.OrdinalIgnoreCase))
+            // A request that names no culture accepts the culture of the file.
+            if (argsName.Name.Equals(portalCommander.Name, StringComparison.OrdinalIgnoreCase) && (argsName.CultureInfo == null || argsName.CultureInfo.Equals(portalCommander.CultureInfo)) && argsKeyText.Equals(portalInfoText, StringComparison.OrdinalIgnoreCase))
             {
                 return Assembly.Load(portalCommander);
             }
