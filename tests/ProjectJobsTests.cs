@@ -339,6 +339,13 @@ public class ProjectJobsTests
         Assert.Null(exported.ProjectUsers["alice"].Password);
         Assert.Equal(new[] { "Operator" }, exported.UmcUserGroups["Team"].Roles);
         Assert.Equal(new[] { "Operator" }, exported.UmcUsers["bob"].Roles);
+
+        var replace = new UmcUmacConfiguration();
+        replace.GeneralSettings.DeleteProjectUsersBeforeImporting = true;
+        replace.ImportConfig.ProjectUsers["dave"] = new ImportConfigDefinition.ProjectUserDefinition { Password = "Dave#1", Roles = { "Operator" } };
+        Assert.Equal(ReturnCode.Success, project.ImportUmacUmcConfig(workspace.Write("replace.json", JsonSerializer.Serialize(replace)), null, null));
+        project.ExportUmacUmcConfig(export);
+        Assert.Equal(new[] { "dave" }, JsonSerializer.Deserialize<UmcUmacConfiguration>(File.ReadAllText(export)).ImportConfig.ProjectUsers.Keys);
     }
 
     [Fact]

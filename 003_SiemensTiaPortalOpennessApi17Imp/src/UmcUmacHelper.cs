@@ -140,7 +140,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
 
         private static void Clear<T>(IEnumerable<T> entries, bool delete) where T : UmacEntry
         {
-            foreach (T entry in delete ? entries : Enumerable.Empty<T>())
+            foreach (T entry in (delete ? entries : Enumerable.Empty<T>()).ToList())
             {
                 entry.Delete();
             }
