@@ -52,34 +52,34 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
         {
             var types = new List<Siemens.Engineering.Library.Types.LibraryType>();
             var folders = new List<Siemens.Engineering.Library.Types.LibraryTypeFolder>();
-            // Copies the composition into a list so that it can be walked with foreach.
+            // Copies the composition into a list so the loop walks a fixed snapshot.
             folders.AddRange(userFolderComposition);
 
             foreach (var folder in folders)
             {
-                Siemens.Engineering.Library.Types.LibraryType libType = null;
-                var compostionTypes = new List<Siemens.Engineering.Library.Types.LibraryType>();
+                Siemens.Engineering.Library.Types.LibraryType foundType = null;
+                var libraryTypes = new List<Siemens.Engineering.Library.Types.LibraryType>();
 
                 var composition = folder.Types;
                 if (composition.Count > 0)
                 {
-                    compostionTypes.AddRange(composition);
+                    libraryTypes.AddRange(composition);
                     // Name comparison is ordinal and case sensitive; only the first match in the
                     // folder is taken.
-                    libType = compostionTypes.Find((Siemens.Engineering.Library.Types.LibraryType libType) => libType.Name == typeName);
-                    if (libType is not null)
+                    foundType = libraryTypes.Find((Siemens.Engineering.Library.Types.LibraryType libType) => libType.Name == typeName);
+                    if (foundType is not null)
                     {
-                        types.Add(libType);
+                        types.Add(foundType);
                     }
                 }
 
                 // Subfolders are searched only when this folder gave no match.
-                if (libType is null)
+                if (foundType is null)
                 {
-                    var userFolderComposition2 = folder.Folders;
-                    if (userFolderComposition2.Count > 0)
+                    var subFolders = folder.Folders;
+                    if (subFolders.Count > 0)
                     {
-                        types.AddRange(TraverseUserFolders(userFolderComposition2, typeName));
+                        types.AddRange(TraverseUserFolders(subFolders, typeName));
                     }
                 }
             }
@@ -254,8 +254,8 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
             }
 
             var directory = new DirectoryInfo(targetDirectoryPath);
-            // Checked against the plain name, not the final file name, which is one character
-            // longer.
+            // Checked against the plain name, not the final file name, which also carries ".z" and
+            // the library extension.
             if (Path.Combine(directory.FullName, archiveName).Length > MaxTiaPortalArchivePathLength)
             {
                 throw new ArgumentOutOfRangeException(nameof(targetDirectoryPath), "The archive path is too long.");

@@ -9,7 +9,7 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
 {
     /// <summary>
     /// Wraps one library type folder. It derives from MarshalByRefObject directly rather than
-    /// BaseScripting, so the scripting side holds a proxy to it.
+    /// BaseScripting.
     /// </summary>
     public sealed class LibraryTypeFolder : MarshalByRefObject, ILibraryTypeFolder
     {

@@ -274,7 +274,7 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
         public IReadOnlyList<IPlcTagTable> GetPlcTagTables([Optional]string folderPath)
         {
             var plcSoftware = CheckPlcSoftware(_plcHardware);
-            var jobs = new List<PlcTagTable>();
+            var tables = new List<PlcTagTable>();
             if (plcSoftware != null)
             {
                 var tagTableList = new List<PlcTagTableComposition>(16);
@@ -282,8 +282,8 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
                 // An empty folder path means the whole tree, root tables included; otherwise only
                 // the named folder and everything below it is listed, and the root tables are left
                 // out.
-                var structureStack = BasicHelper.GetFolderStructure(folderPath);
-                if (structureStack.Count <= 0)
+                var folders = BasicHelper.GetFolderStructure(folderPath);
+                if (folders.Count <= 0)
                 {
                     tagTableList.Add(plcSoftware.TagTableGroup.TagTables);
                     foreach (PlcTagTableUserGroup group in plcSoftware.TagTableGroup.Groups)
@@ -296,13 +296,13 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
                     // The path segments are resolved one level at a time; for "A/B" the root group
                     // A is found first, then its child B.
                     int i = 0;
-                    var structureName = structureStack[i++];
-                    PlcTagTableUserGroup subFolder = plcSoftware.TagTableGroup.Groups.Find(structureName);
+                    var folderName = folders[i++];
+                    PlcTagTableUserGroup subFolder = plcSoftware.TagTableGroup.Groups.Find(folderName);
                     // The loop stops as soon as one segment is not found, leaving subFolder null.
-                    while (subFolder != null && i < structureStack.Count)
+                    while (subFolder != null && i < folders.Count)
                     {
-                        structureName = structureStack[i++];
-                        subFolder = subFolder.Groups.Find(structureName);
+                        folderName = folders[i++];
+                        subFolder = subFolder.Groups.Find(folderName);
 
                     }
                     // A path that does not resolve adds nothing, so the result is empty rather
@@ -330,11 +330,11 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
                 {
                     foreach (Engineering.SW.Tags.PlcTagTable tagTable in tagTables)
                     {
-                        jobs.Add(new PlcTagTable(tagTable));
+                        tables.Add(new PlcTagTable(tagTable));
                     }
                 }
             }
-            return jobs;
+            return tables;
         }
         #endregion
 
@@ -345,15 +345,15 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
         public IReadOnlyList<IProgramBlock> GetProgramBlocks([Optional]string folderPath)
         {
             var plcSoftware = CheckPlcSoftware(_plcHardware);
-            var jobs = new List<ProgramBlock>();
+            var programBlocks = new List<ProgramBlock>();
             if (plcSoftware != null)
             {
                 var blockList = new List<PlcBlockComposition>(16);
                 var folderStack = new Stack<PlcBlockUserGroup>(16);
-                var structureStack = BasicHelper.GetFolderStructure(folderPath);
+                var folders = BasicHelper.GetFolderStructure(folderPath);
                 // Same path rule as for tag tables: empty lists every block from the root down,
                 // otherwise only the resolved folder and its subfolders.
-                if (structureStack.Count <= 0)
+                if (folders.Count <= 0)
                 {
                     blockList.Add(plcSoftware.BlockGroup.Blocks);
                     foreach (PlcBlockUserGroup group in plcSoftware.BlockGroup.Groups)
@@ -364,14 +364,14 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
                 else
                 {
                     int i = 0;
-                    var structureName = structureStack[i++];
-                    PlcBlockUserGroup subFolder = plcSoftware.BlockGroup.Groups.Find(structureName);
+                    var folderName = folders[i++];
+                    PlcBlockUserGroup subFolder = plcSoftware.BlockGroup.Groups.Find(folderName);
                     // Each step descends one segment; a missing segment ends the walk with
                     // subFolder null.
-                    while (subFolder != null && i < structureStack.Count)
+                    while (subFolder != null && i < folders.Count)
                     {
-                        structureName = structureStack[i++];
-                        subFolder = subFolder.Groups.Find(structureName);
+                        folderName = folders[i++];
+                        subFolder = subFolder.Groups.Find(folderName);
 
                     }
                     if (subFolder != null)
@@ -395,11 +395,11 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
                 {
                     foreach (PlcBlock block in blocks)
                     {
-                        jobs.Add(new ProgramBlock(block));
+                        programBlocks.Add(new ProgramBlock(block));
                     }
                 }
             }
-            return jobs;
+            return programBlocks;
         }
         #endregion
 
@@ -410,7 +410,7 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
         public IReadOnlyList<ISystemBlock> GetSystemBlocks()
         {
             var plcSoftware = CheckPlcSoftware(_plcHardware);
-            var jobs = new List<SystemBlock>();
+            var systemBlocks = new List<SystemBlock>();
             if (plcSoftware != null)
             {
                 var blockList = new List<PlcBlockComposition>(16);
@@ -418,8 +418,8 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
                 // Without any system block group the result stays empty.
                 if (plcSoftware.BlockGroup.SystemBlockGroups != null && plcSoftware.BlockGroup.SystemBlockGroups.Count > 0)
                 {
-                    var structureStack = BasicHelper.GetFolderStructure(null);
-                    if (structureStack.Count <= 0)
+                    var folders = BasicHelper.GetFolderStructure(null);
+                    if (folders.Count <= 0)
                     {
                         // The walk starts from the groups beneath the first system block group;
                         // blocks held directly in that first group are not collected.
@@ -431,12 +431,12 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
                     else
                     {
                         int i = 0;
-                        var structureName = structureStack[i++];
-                        var subFolder = plcSoftware.BlockGroup.SystemBlockGroups[0].Groups.Find(structureName);
-                        while (subFolder != null && i < structureStack.Count)
+                        var folderName = folders[i++];
+                        var subFolder = plcSoftware.BlockGroup.SystemBlockGroups[0].Groups.Find(folderName);
+                        while (subFolder != null && i < folders.Count)
                         {
-                            structureName = structureStack[i++];
-                            subFolder = subFolder.Groups.Find(structureName);
+                            folderName = folders[i++];
+                            subFolder = subFolder.Groups.Find(folderName);
 
                         }
                         folderStack.Push(subFolder);
@@ -458,12 +458,12 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
                     {
                         foreach (var block in blocks)
                         {
-                            jobs.Add(new SystemBlock(block));
+                            systemBlocks.Add(new SystemBlock(block));
                         }
                     }
                 }
             }
-            return jobs;
+            return systemBlocks;
         }
         #endregion
 
@@ -474,14 +474,14 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
         public IReadOnlyList<IUserDataType> GetUserDataTypes([Optional]string folderPath)
         {
             var plcSoftware = CheckPlcSoftware(_plcHardware);
-            var jobs = new List<UserDataType>();
+            var dataTypes = new List<UserDataType>();
             if (plcSoftware != null)
             {
                 var typeList = new List<PlcTypeComposition>(16);
                 var folderStack = new Stack<PlcTypeUserGroup>(16);
-                var structureStack = BasicHelper.GetFolderStructure(folderPath);
+                var folders = BasicHelper.GetFolderStructure(folderPath);
                 // With no folder path the root types and all user groups are listed.
-                if (structureStack.Count <= 0)
+                if (folders.Count <= 0)
                 {
                     typeList.Add(plcSoftware.TypeGroup.Types);
                     foreach (PlcTypeUserGroup group in plcSoftware.TypeGroup.Groups)
@@ -492,12 +492,12 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
                 else
                 {
                     int i = 0;
-                    var structureName = structureStack[i++];
-                    PlcTypeUserGroup subFolder = plcSoftware.TypeGroup.Groups.Find(structureName);
-                    while (subFolder != null && i < structureStack.Count)
+                    var folderName = folders[i++];
+                    PlcTypeUserGroup subFolder = plcSoftware.TypeGroup.Groups.Find(folderName);
+                    while (subFolder != null && i < folders.Count)
                     {
-                        structureName = structureStack[i++];
-                        subFolder = subFolder.Groups.Find(structureName);
+                        folderName = folders[i++];
+                        subFolder = subFolder.Groups.Find(folderName);
 
                     }
                     if (subFolder != null)
@@ -516,7 +516,7 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
                 }
                 // System types from the first system type group are added only when no folder path
                 // was given, so a folder query returns user types alone.
-                if (plcSoftware.TypeGroup.SystemTypeGroups != null && plcSoftware.TypeGroup.SystemTypeGroups.Count > 0 && structureStack.Count <= 0)
+                if (plcSoftware.TypeGroup.SystemTypeGroups != null && plcSoftware.TypeGroup.SystemTypeGroups.Count > 0 && folders.Count <= 0)
                 {
                     typeList.Add(plcSoftware.TypeGroup.SystemTypeGroups[0].Types);
                 }
@@ -526,11 +526,11 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
                 {
                     foreach (PlcType type in types)
                     {
-                        jobs.Add(new UserDataType(type));
+                        dataTypes.Add(new UserDataType(type));
                     }
                 }
             }
-            return jobs;
+            return dataTypes;
         }
         #endregion
 
@@ -541,15 +541,15 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
         public IReadOnlyList<IWatchTable> GetPlcWatchTables([Optional]string folderPath)
         {
             var plcSoftware = CheckPlcSoftware(_plcHardware);
-            var jobs = new List<WatchTable>();
+            var tables = new List<WatchTable>();
             if (plcSoftware != null)
             {
                 var watchTableList = new List<PlcWatchTableComposition>(16);
                 var folderStack = new Stack<PlcWatchAndForceTableGroup>(16);
-                var structureStack = BasicHelper.GetFolderStructure(folderPath);
+                var folders = BasicHelper.GetFolderStructure(folderPath);
                 // With no folder path the root watch tables and all user groups are listed; a path
                 // restricts the result to that folder and below.
-                if (structureStack.Count <= 0)
+                if (folders.Count <= 0)
                 {
                     watchTableList.Add(plcSoftware.WatchAndForceTableGroup.WatchTables);
                     foreach (PlcWatchAndForceTableUserGroup group in plcSoftware.WatchAndForceTableGroup.Groups)
@@ -560,14 +560,14 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
                 else
                 {
                     int i = 0;
-                    var structureName = structureStack[i++];
-                    PlcWatchAndForceTableUserGroup subFolder = plcSoftware.WatchAndForceTableGroup.Groups.Find(structureName);
+                    var folderName = folders[i++];
+                    PlcWatchAndForceTableUserGroup subFolder = plcSoftware.WatchAndForceTableGroup.Groups.Find(folderName);
                     // A segment that cannot be found ends the descent with subFolder null, and
                     // nothing is listed.
-                    while (subFolder != null && i < structureStack.Count)
+                    while (subFolder != null && i < folders.Count)
                     {
-                        structureName = structureStack[i++];
-                        subFolder = subFolder.Groups.Find(structureName);
+                        folderName = folders[i++];
+                        subFolder = subFolder.Groups.Find(folderName);
 
                     }
                     // An unresolved path yields an empty result.
@@ -591,11 +591,11 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
                 {
                     foreach (PlcWatchTable watchTable in watchTables)
                     {
-                        jobs.Add(new WatchTable(watchTable));
+                        tables.Add(new WatchTable(watchTable));
                     }
                 }
             }
-            return jobs;
+            return tables;
         }
         #endregion
 
@@ -606,15 +606,15 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
         public IReadOnlyList<IForceTable> GetPlcForceTables()
         {
             var plcSoftware = CheckPlcSoftware(_plcHardware);
-            var jobs = new List<ForceTable>();
+            var tables = new List<ForceTable>();
             if (plcSoftware != null)
             {
                 var forceTableList = new List<PlcForceTableComposition>(16);
                 var folderStack = new Stack<PlcWatchAndForceTableGroup>(16);
-                var structureStack = BasicHelper.GetFolderStructure(null);
+                var folders = BasicHelper.GetFolderStructure(null);
                 // Force tables live in the same group tree as watch tables, so the same folder
                 // walk is used with ForceTables in place of WatchTables.
-                if (structureStack.Count <= 0)
+                if (folders.Count <= 0)
                 {
                     forceTableList.Add(plcSoftware.WatchAndForceTableGroup.ForceTables);
                     foreach (PlcWatchAndForceTableUserGroup group in plcSoftware.WatchAndForceTableGroup.Groups)
@@ -625,12 +625,12 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
                 else
                 {
                     int i = 0;
-                    var structureName = structureStack[i++];
-                    PlcWatchAndForceTableUserGroup subFolder = plcSoftware.WatchAndForceTableGroup.Groups.Find(structureName);
-                    while (subFolder != null && i < structureStack.Count)
+                    var folderName = folders[i++];
+                    PlcWatchAndForceTableUserGroup subFolder = plcSoftware.WatchAndForceTableGroup.Groups.Find(folderName);
+                    while (subFolder != null && i < folders.Count)
                     {
-                        structureName = structureStack[i++];
-                        subFolder = subFolder.Groups.Find(structureName);
+                        folderName = folders[i++];
+                        subFolder = subFolder.Groups.Find(folderName);
 
                     }
                     folderStack.Push(subFolder);
@@ -651,12 +651,12 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
                 {
                     foreach (PlcForceTable forceTable in forceTables)
                     {
-                        jobs.Add(new ForceTable(forceTable));
+                        tables.Add(new ForceTable(forceTable));
                     }
                 }
             }
 
-            return jobs;
+            return tables;
         }
         #endregion
 
@@ -667,15 +667,15 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
         public IReadOnlyList<IExternalSource> GetExternalSources([Optional]string folderPath)
         {
             var plcSoftware = CheckPlcSoftware(_plcHardware);
-            var jobs = new List<ExternalSource>();
+            var sources = new List<ExternalSource>();
             if (plcSoftware != null)
             {
                 var externalSourceList = new List<PlcExternalSourceComposition>(16);
                 var folderStack = new Stack<PlcExternalSourceGroup>(16);
-                var structureStack = BasicHelper.GetFolderStructure(folderPath);
+                var folders = BasicHelper.GetFolderStructure(folderPath);
                 // With no folder path the root sources and all user groups are listed; otherwise
                 // only the resolved folder and its subfolders.
-                if (structureStack.Count <= 0)
+                if (folders.Count <= 0)
                 {
                     externalSourceList.Add(plcSoftware.ExternalSourceGroup.ExternalSources);
                     foreach (PlcExternalSourceUserGroup group in plcSoftware.ExternalSourceGroup.Groups)
@@ -686,12 +686,12 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
                 else
                 {
                     int i = 0;
-                    var structureName = structureStack[i++];
-                    PlcExternalSourceUserGroup subFolder = plcSoftware.ExternalSourceGroup.Groups.Find(structureName);
-                    while (subFolder != null && i < structureStack.Count)
+                    var folderName = folders[i++];
+                    PlcExternalSourceUserGroup subFolder = plcSoftware.ExternalSourceGroup.Groups.Find(folderName);
+                    while (subFolder != null && i < folders.Count)
                     {
-                        structureName = structureStack[i++];
-                        subFolder = subFolder.Groups.Find(structureName);
+                        folderName = folders[i++];
+                        subFolder = subFolder.Groups.Find(folderName);
 
                     }
                     // An unresolved path yields an empty result.
@@ -714,11 +714,11 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
                 {
                     foreach (PlcExternalSource externalSource in externalSources)
                     {
-                        jobs.Add(new ExternalSource(externalSource));
+                        sources.Add(new ExternalSource(externalSource));
                     }
                 }
             }
-            return jobs;
+            return sources;
         }
         #endregion
 
@@ -729,7 +729,7 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
         public IReadOnlyList<ITechnologyObject> GetTechnologyObjects([Optional]string folderPath)
         {
             var plcSoftware = CheckPlcSoftware(_plcHardware);
-            var jobs = new List<TechnologyObject>();
+            var technologyObjectWrappers = new List<TechnologyObject>();
             if (plcSoftware != null)
             {
                 var technologyObjectList = new List<TechnologicalInstanceDBComposition>(16);
@@ -740,11 +740,11 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
                 {
                     foreach (var technologyObject in technologyObjects)
                     {
-                        jobs.Add(new TechnologyObject(technologyObject));
+                        technologyObjectWrappers.Add(new TechnologyObject(technologyObject));
                     }
                 }
             }
-            return jobs;
+            return technologyObjectWrappers;
         }
         #endregion
 
@@ -755,7 +755,7 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
         public IReadOnlyList<ISoftwareUnit> GetSoftwareUnits()
         {
             var plcSoftware = CheckPlcSoftware(_plcHardware);
-            var jobs = new List<SoftwareUnit>();
+            var softwareUnits = new List<SoftwareUnit>();
             if (plcSoftware != null)
             {
                 // Software without a unit provider yields an empty list.
@@ -769,12 +769,12 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
                     {
                         foreach (var unit in units)
                         {
-                            jobs.Add(new SoftwareUnit(unit));
+                            softwareUnits.Add(new SoftwareUnit(unit));
                         }
                     }
                 }
             }
-            return jobs;
+            return softwareUnits;
         }
         #endregion
 
@@ -865,12 +865,12 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
                 {
                     // Warnings, errors and success messages are gathered in that order, and
                     // repeats are removed keeping the first occurrence.
-                    var m_warning = helper.GetCompilerMessages(result, "Warning");
-                    var m_error = helper.GetCompilerMessages(result, "Error");
-                    var m_success = helper.GetCompilerMessages(result, "Success");
-                    messageList.AddRange(m_warning);
-                    messageList.AddRange(m_error);
-                    messageList.AddRange(m_success);
+                    var warnings = helper.GetCompilerMessages(result, "Warning");
+                    var errors = helper.GetCompilerMessages(result, "Error");
+                    var successes = helper.GetCompilerMessages(result, "Success");
+                    messageList.AddRange(warnings);
+                    messageList.AddRange(errors);
+                    messageList.AddRange(successes);
                     messageList = messageList.Distinct().ToList();
                 }
                 foreach (var message in messageList)
@@ -921,12 +921,12 @@ namespace Siemens.TiaPortal.OpennessApi16.Implementations
                     // then success.
                     if (result.Messages != null && result.Messages.Count > 0)
                     {
-                        var m_warning = helper.GetCompilerMessages(result, "Warning");
-                        var m_error = helper.GetCompilerMessages(result, "Error");
-                        var m_success = helper.GetCompilerMessages(result, "Success");
-                        messageList.AddRange(m_warning);
-                        messageList.AddRange(m_error);
-                        messageList.AddRange(m_success);
+                        var warnings = helper.GetCompilerMessages(result, "Warning");
+                        var errors = helper.GetCompilerMessages(result, "Error");
+                        var successes = helper.GetCompilerMessages(result, "Success");
+                        messageList.AddRange(warnings);
+                        messageList.AddRange(errors);
+                        messageList.AddRange(successes);
                         messageList = messageList.Distinct().ToList();
                     }
                     foreach (var message in messageList)
