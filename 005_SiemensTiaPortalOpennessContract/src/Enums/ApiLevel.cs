@@ -1,13 +1,10 @@
 namespace Siemens.TiaPortal.OpennessContracts.Enums
 {
     /// <summary>
-    ///     Which API level will the executable be targeting?
+    ///     Which API level will the executable be targeting? Values are in ascending release order.
     /// </summary>
     public enum ApiLevel
     {
-        /// <summary>
-        /// Values are in ascending release order.
-        /// </summary>
         None = 0,
         V15_1 = 1,
         V16 = 2,

@@ -1,10 +1,10 @@
 namespace Siemens.TiaPortal.OpennessContracts.Enums
 {
+    /// <summary>
+    /// Filter for cross reference exports.
+    /// </summary>
     public enum CrossReferenceFilter
     {
-        /// <summary>
-        /// Filter for cross reference exports.
-        /// </summary>
         AllObjects = 0,
         ObjectsWithReferences = 1,
         ObjectsWithoutReferences = 2,

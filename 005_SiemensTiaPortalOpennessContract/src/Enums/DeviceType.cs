@@ -1,10 +1,10 @@
 namespace Siemens.TiaPortal.OpennessContracts.Enums
 {
+    /// <summary>
+    /// Device kind matching the PLCs, HMIs and Devices maps.
+    /// </summary>
     public enum DeviceType
     {
-        /// <summary>
-        /// Device kind matching the PLCs, HMIs and Devices maps.
-        /// </summary>
         PLC = 0,
         HMI = 1,
         Device = 2

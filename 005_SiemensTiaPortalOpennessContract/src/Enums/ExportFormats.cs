@@ -1,10 +1,10 @@
 namespace Siemens.TiaPortal.OpennessContracts.Enums
 {
+    /// <summary>
+    /// Format choice for exports.
+    /// </summary>
     public enum ExportFormats
     {
-        /// <summary>
-        /// Format choice for exports.
-        /// </summary>
         SimaticML = 0,
         ExternalSource = 1,
         SimaticSD = 2

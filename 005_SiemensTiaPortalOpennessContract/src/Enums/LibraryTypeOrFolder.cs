@@ -1,10 +1,10 @@
 namespace Siemens.TiaPortal.OpennessContracts.Enums
 {
+    /// <summary>
+    /// Tells a library type apart from a type folder.
+    /// </summary>
     public enum LibraryTypeOrFolder
     {
-        /// <summary>
-        /// Tells a library type apart from a type folder.
-        /// </summary>
         LibraryType = 0,
         LibraryTypeFolder = 1
     }

@@ -1,10 +1,10 @@
 namespace Siemens.TiaPortal.OpennessContracts.Enums
 {
+    /// <summary>
+    /// Committed versions are fixed, while InWork versions can still change.
+    /// </summary>
     public enum LibraryTypeVersionState
     {
-        /// <summary>
-        /// Committed versions are fixed, while InWork versions can still change.
-        /// </summary>
         Commited = 0,
         InWork = 1
     }

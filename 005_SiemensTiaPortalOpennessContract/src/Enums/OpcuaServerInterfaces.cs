@@ -1,10 +1,10 @@
 namespace Siemens.TiaPortal.OpennessContracts.Enums
 {
+    /// <summary>
+    /// Choice of OPC UA server interface.
+    /// </summary>
     public enum OpcuaServerInterfaces
     {
-        /// <summary>
-        /// Choice of OPC UA server interface.
-        /// </summary>
         StandardSIMATIC = 0,
         UserDefined = 1
     }

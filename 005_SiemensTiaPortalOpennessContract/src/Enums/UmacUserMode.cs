@@ -1,10 +1,10 @@
 namespace Siemens.TiaPortal.OpennessContracts.Enums
 {
+    /// <summary>
+    /// Whether credentials apply to the project or to the whole system.
+    /// </summary>
     public enum UmacUserMode
     {
-        /// <summary>
-        /// Whether credentials apply to the project or to the whole system.
-        /// </summary>
         Project = 0,
         Global = 1
     }

@@ -1,7 +1,7 @@
 namespace Siemens.TiaPortal.OpennessContracts.Interfaces
 {
     /// <summary>
-    /// Represents an P1 ecternal souce object.
+    /// Represents an external source object.
     /// Documentation on external source files is available in component SOFTNET-TIA-Other.
     /// It is located at path '$(InstallationPath)\Components\SIMATIC\TIA_Portal_Openness_VXX\Documentation\EN\openness_general_integration.chm' and titled 'External source files REST API documentation'.
     /// </summary>

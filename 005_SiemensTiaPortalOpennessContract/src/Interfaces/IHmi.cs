@@ -2,11 +2,11 @@ namespace Siemens.TiaPortal.OpennessContracts.Interfaces
 {
     using Base;
 
+    /// <summary>
+    /// The compile methods report success as a bool.
+    /// </summary>
     public interface IHmi : IBaseScripting, IGetProperties
     {
-        /// <summary>
-        /// The compile methods report success as a bool.
-        /// </summary>
         string GetName();
         void OpenDeviceEditor();
         bool CompileSoftware();

@@ -7,7 +7,7 @@ namespace Siemens.TiaPortal.OpennessContracts.Interfaces
     public interface IPlcTagTable : IPlcDataBase, IBaseScripting, IGetProperties
     {
         /// <summary>
-        /// Gives the tags and user constants of this table.
+        /// Gives the tags of this table; GetUserConstants gives its user constants.
         /// </summary>
         IReadOnlyList<IPlcTag> GetPlcTags();
 

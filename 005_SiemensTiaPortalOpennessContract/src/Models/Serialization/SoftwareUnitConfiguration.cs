@@ -5,7 +5,7 @@ namespace Siemens.TiaPortal.OpennessContracts.Models.Serialization
 
     /// <summary>
     /// Name, namespace preset, author and relations are ordered. Comment has no Order, so it is
-    /// written after them.
+    /// written before them.
     /// </summary>
     [DataContract(Namespace = "TestNamespace1")]
     public class SoftwareUnitConfiguration
