@@ -20,7 +20,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
             _externalSource = externalSource ?? throw new System.ArgumentNullException("externalSource");
         }
 
-        public override string _name => _externalSource.Name;
+        public override string Name => _externalSource.Name;
 
         /// <summary>
         /// Only logs a warning and writes no file, so export of a source file quietly does nothing.

@@ -23,7 +23,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
             _plcForceTable = forceTable ?? throw new ArgumentNullException("forceTable");
         }
 
-        public override string _name => _plcForceTable.Name;
+        public override string Name => _plcForceTable.Name;
 
         protected override void InnerExport(string filePath, ExportOptions exportOptions)
         {

@@ -16,7 +16,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
         private log4net.ILog _log;
 
         /// <inheritdoc />
-        public abstract string _name { get; }
+        public abstract string Name { get; }
 
         /// <summary>
         /// Initialize the <see cref="PlcDataBase"/>
@@ -58,7 +58,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
             // exceptions. Callers only ever see OpennessAccessException for those two types.
             try
             {
-                return _name;
+                return Name;
             }
             catch (Engineering.EngineeringException ex)
             {
@@ -78,9 +78,9 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
         public void Export(ExportFormats format, string targetDirectoryPath,
             ExportOptions exportOptions, bool keepFolderStructure = default)
         {
-            // The ExternalSource format never reaches the file logic below. Every subclass here throws
-            // NotSupportedException for it, and that exception escapes unwrapped because it is
-            // raised outside the try block.
+            // The ExternalSource format never reaches the file logic below. ProgramBlock and UserDataType
+            // generate a source file; every other subclass throws NotSupportedException, which escapes
+            // unwrapped because it is raised outside the try block.
             if (format == ExportFormats.ExternalSource)
             {
                 InnerGenerateExternalSource(targetDirectoryPath, keepFolderStructure);
@@ -167,7 +167,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
         /// <summary>
         /// Initialize an instance of <see cref="PlcTagTable"/>
         /// </summary>
-        /// <param name="plcTagTable">internal aPlcTagTable object</param>
+        /// <param name="plcTagTable">internal PlcTagTable object</param>
         /// <exception cref="ArgumentNullException"><paramref name="plcTagTable"/> is <see langword="null"/></exception>
         internal PlcTagTable(Engineering.SW.Tags.PlcTagTable plcTagTable) : base(plcTagTable, log4net.LogManager.GetLogger(typeof(PlcTagTable)))
         {
@@ -175,7 +175,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
         }
 
         /// <inheritdoc />
-        public override string _name => _plcTagTable.Name;
+        public override string Name => _plcTagTable.Name;
 
         /// <inheritdoc />
         protected override void InnerExport(string filePath, ExportOptions exportOptions)
@@ -270,7 +270,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
         /// <summary>
         /// Initialize an instance of <see cref="PlcTag"/>
         /// </summary>
-        /// <param name="plcTag">internal aPlcTag object</param>
+        /// <param name="plcTag">internal PlcTag object</param>
         /// <exception cref="ArgumentNullException"><paramref name="plcTag"/> is <see langword="null"/></exception>
         internal PlcTag(Engineering.SW.Tags.PlcTag plcTag) : base(plcTag, log4net.LogManager.GetLogger(typeof(PlcTag)))
         {
@@ -278,7 +278,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
         }
 
         /// <inheritdoc />
-        public override string _name => _plcTag.Name;
+        public override string Name => _plcTag.Name;
 
         protected override void InnerExport(string filePath, ExportOptions exportOptions)
         {
@@ -298,7 +298,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
         {
             // Returning null from InitializeLifetimeService gives the remoting object an unlimited
             // lease, so the proxy is not collected while a caller still holds it.
-            return (null);
+            return null;
         }
 
         /// <inheritdoc />
@@ -380,11 +380,11 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
         public override object InitializeLifetimeService()
         {
             // Returns null for an unlimited remoting lease, as in PlcTag.
-            return (null);
+            return null;
         }
 
         /// <inheritdoc />
-        public override string _name => _userConstant.Name;
+        public override string Name => _userConstant.Name;
 
         /// <inheritdoc />
         protected override void InnerExport(string filePath, ExportOptions exportOptions)

@@ -33,7 +33,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
             _plcProgramBlock = programBlock ?? throw new ArgumentNullException("programBlock");
         }
 
-        public override string _name => _plcProgramBlock.Name;
+        public override string Name => _plcProgramBlock.Name;
 
         protected override void InnerExport(string filePath, ExportOptions exportOptions)
         {
@@ -164,9 +164,9 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
                     messages = messages.Distinct().ToList();
                     
                 }
-                foreach (string result in messages)
+                foreach (string message in messages)
                 {
-                    _log.Info(result ?? "");
+                    _log.Info(message ?? "");
                 }
             }
         }
@@ -185,29 +185,29 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
             }
             // Source generation runs through the external source system group found from the
             // block's parent chain, not through the block itself.
-            var generateAccess = GetExternalSourceSystemGroupOverParent(_plcProgramBlock);
-            var chosenAll = new List<IGenerateSource> { _plcProgramBlock};
-            var extenion = "";
+            var externalSourceGroup = GetExternalSourceSystemGroupOverParent(_plcProgramBlock);
+            var objectsToGenerate = new List<IGenerateSource> { _plcProgramBlock};
+            var extension = "";
             try {
 
                 switch(_plcProgramBlock.ProgrammingLanguage)
                 {
                     case ProgrammingLanguage.STL:
-                        extenion = "awl"; break;
+                        extension = "awl"; break;
                     case ProgrammingLanguage.SCL:
-                        extenion = "scl"; break;
+                        extension = "scl"; break;
                     case ProgrammingLanguage.DB:
-                        extenion = "db"; break;
+                        extension = "db"; break;
                     // Any other language, for example LAD or FBD, gets only a warning and writes
                     // no file.
                     default:
                         _log.Warn($"PLC Program block {_plcProgramBlock.Name} is of type {_plcProgramBlock.ProgrammingLanguage} and not supported for generation source ");
                         return;
                 }
-                var extFilePath = BasicHelper.BuildPath(targetDirectoryPath, null, _plcProgramBlock.Name, extenion);
+                var extFilePath = BasicHelper.BuildPath(targetDirectoryPath, null, _plcProgramBlock.Name, extension);
                 if (keepFolderStructure)
                 {
-                    extFilePath = BasicHelper.BuildPath(targetDirectoryPath, GetParentGroupName<PlcBlockUserGroup>(_plcProgramBlock), _plcProgramBlock.Name, extenion);
+                    extFilePath = BasicHelper.BuildPath(targetDirectoryPath, GetParentGroupName<PlcBlockUserGroup>(_plcProgramBlock), _plcProgramBlock.Name, extension);
                 }
                 // An existing file is deleted first, so the new output replaces it and does not
                 // collide with it.
@@ -219,7 +219,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
                 // target file needs an existing directory.
                 Directory.CreateDirectory(BasicHelper.NameToPathName(Path.GetDirectoryName(extFilePath)));
 
-                generateAccess.GenerateSource(chosenAll, new FileInfo(extFilePath));
+                externalSourceGroup.GenerateSource(objectsToGenerate, new FileInfo(extFilePath));
 
                 _log.Info("PLC program block " + _plcProgramBlock.Name + " external source successfully generated");
             }

@@ -25,7 +25,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
             _plcSystemBlock = systemBlock ?? throw new ArgumentNullException("systemBlock");
         }
 
-        public override string _name => _plcSystemBlock.Name;
+        public override string Name => _plcSystemBlock.Name;
 
         /// <summary>
         /// Returns without a file and without a log entry for protected blocks and for DB_ARRAY or
@@ -63,8 +63,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
         }
 
         /// <summary>
-        /// Unlike the other wrappers, engineering exceptions here are converted without being
-        /// logged.
+        /// As in TechnologyObject, engineering exceptions here are converted without being logged.
         /// </summary>
         public bool IsConsistent()
         {
@@ -122,9 +121,9 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
                     
                     messages = messages.Distinct().ToList();
                 }
-                foreach (string result in messages)
+                foreach (string message in messages)
                 {
-                    _log.Info(result ?? "");
+                    _log.Info(message ?? "");
                 }
             }
         }

@@ -38,7 +38,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
         #endregion
         #region PUBLIC PROPERTY
 
-        public override string _name => _technologyObject.Name;
+        public override string Name => _technologyObject.Name;
         #endregion
         #region PUBLIC METHODS
         protected override void InnerExport(string filePath, ExportOptions exportOptions)
@@ -153,19 +153,14 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
                             throw new ArgumentOutOfRangeException(nameof(filter), filter, null);
                     }
                     
-                    BasicHelper.BuildPath(targetDirectoryPath,
-                        null,
-                        _technologyObject.Name+ "_XRef",
-                        "xml");
-                    
-                    var XRefFilePath = BasicHelper.BuildPath(targetDirectoryPath,
+                    var xRefFilePath = BasicHelper.BuildPath(targetDirectoryPath,
                         GetParentGroupName<TechnologicalInstanceDBUserGroup>(_technologyObject),
                         _technologyObject.Name+ "_XRef",
                         "xml");
 
                     CrossReferences crossReferences = BasicHelper.GetCrossReferences(crossRefService.GetCrossReferences(xRefFilter));
                 
-                    BasicHelper.WriteXml(XRefFilePath,crossReferences);
+                    BasicHelper.WriteXml(xRefFilePath,crossReferences);
                 }
             } 
             catch (Exception ex) when (ex is Engineering.EngineeringException ||

@@ -64,16 +64,15 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
             }
             // The source is written through the external source system group found from the type's
             // parent chain.
-            var generateAccess = GetExternalSourceSystemGroupOverParent(_userDataType);
-            var chosenAll = new List<IGenerateSource> { _userDataType };
-            var extenion = "udt";
+            var externalSourceGroup = GetExternalSourceSystemGroupOverParent(_userDataType);
+            var objectsToGenerate = new List<IGenerateSource> { _userDataType };
+            var extension = "udt";
             try
             {
-                // The literal "udt" here matches extenion, so both paths use the same file name.
-                var extFilePath = BasicHelper.BuildPath(targetDirectoryPath, null, _userDataType.Name, "udt");
+                var extFilePath = BasicHelper.BuildPath(targetDirectoryPath, null, _userDataType.Name, extension);
                 if (keepFolderStructure)
                 {
-                    extFilePath = BasicHelper.BuildPath(targetDirectoryPath, GetParentGroupName<PlcTypeUserGroup>(_userDataType), _userDataType.Name, extenion);
+                    extFilePath = BasicHelper.BuildPath(targetDirectoryPath, GetParentGroupName<PlcTypeUserGroup>(_userDataType), _userDataType.Name, extension);
                 }
                 // Deleting an existing file first lets the generated source replace it.
                 if (File.Exists(extFilePath))
@@ -84,7 +83,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
                 // GenerateSource writes.
                 Directory.CreateDirectory(BasicHelper.NameToPathName(Path.GetDirectoryName(extFilePath)));
 
-                generateAccess.GenerateSource(chosenAll, new FileInfo(extFilePath));
+                externalSourceGroup.GenerateSource(objectsToGenerate, new FileInfo(extFilePath));
 
                 _log.Info("PLC User data type: " + _userDataType.Name + " external source successfully generated");
             }
@@ -102,7 +101,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
             }
         }
 
-        public override string _name => _userDataType.Name;
+        public override string Name => _userDataType.Name;
 
         /// <summary>
         /// Protected types are logged and skipped, so no file is written for them.
@@ -172,9 +171,9 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
                     messages = messages.Distinct().ToList();
                     
                 }
-                foreach (string result in messages)
+                foreach (string message in messages)
                 {
-                    _log.Info(result ?? "");
+                    _log.Info(message ?? "");
                 }
             }
         }

@@ -23,7 +23,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
             _plcWatchTable = watchTable ?? throw new ArgumentNullException("watchTable");
         }
 
-        public override string _name => _plcWatchTable.Name;
+        public override string Name => _plcWatchTable.Name;
 
         protected override void InnerExport(string filePath, ExportOptions exportOptions)
         {

@@ -27,7 +27,7 @@ namespace Siemens.TiaPortal.OpennessApi19.Implementations
         #endregion
 
         #region PUBLIC PROPERTY
-        public override string _name => _externalSource.Name;
+        public override string Name => _externalSource.Name;
         #endregion
         #region PUBLIC METHODS
         protected override void InnerExport(string filePath, ExportOptions exportOptions)

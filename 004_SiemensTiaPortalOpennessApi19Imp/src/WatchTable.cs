@@ -28,7 +28,7 @@ namespace Siemens.TiaPortal.OpennessApi19.Implementations
         #endregion
         #region PUBLIC PROPERTY
 
-        public override string _name => _plcWatchTable.Name;
+        public override string Name => _plcWatchTable.Name;
         #endregion
         #region PUBLIC METHODS
         protected override void InnerExport(string filePath, ExportOptions exportOptions)
