@@ -48,13 +48,13 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
             {
                 return;
             }
-            foreach (var dependency in files.Where(f => f.Declared.Intersect(file.Names).Any()))
+            foreach (var dependency in files.Where(f => f.Declared.Intersect(file.Referenced).Any()))
             {
                 Import(dependency, files, imported, root, externalSourceGroup, rootDirectory);
             }
             var relative = Path.GetRelativePath(rootDirectory, Path.GetDirectoryName(file.Path));
             var folders = BasicHelper.GetFolderStructure(relative == "." ? null : relative);
-            PlcBlockGroup group = folders.Aggregate(root, (g, folder) => (PlcBlockGroup)g.Groups.Find(folder) ?? g.Groups.Create(folder));
+            PlcBlockGroup group = folders.Aggregate(root, (g, folder) => g.Groups.Find(folder) ?? g.Groups.Create(folder));
             try
             {
                 if (file.Path.EndsWith(".xml"))
@@ -81,12 +81,12 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
                 // A source declares its blocks after their keyword, and a data block names the
                 // block it is an instance of on a line of its own.
                 var text = File.ReadAllText(filePath);
-                return new FileDependencies { Path = filePath, Declared = Quoted(text, @"^\s*(?:ORGANIZATION_BLOCK|FUNCTION_BLOCK|FUNCTION|DATA_BLOCK)\s+""([^""]+)"""), Names = Quoted(text, @"^\s*""([^""]+)""\s*$") };
+                return new FileDependencies { Path = filePath, Declared = Quoted(text, @"^\s*(?:ORGANIZATION_BLOCK|FUNCTION_BLOCK|FUNCTION|DATA_BLOCK)\s+""([^""]+)"""), Referenced = Quoted(text, @"^\s*""([^""]+)""\s*$") };
             }
-            var names = XElement.Load(filePath).DescendantsAndSelf()
+            var referenced = XElement.Load(filePath).DescendantsAndSelf()
                 .SelectMany(e => e.Attributes("InstanceOfName").Select(a => a.Value).Concat(e.Name.LocalName == "InstanceOfName" ? new[] { e.Value } : new string[0]))
                 .Where(n => n.Length > 0).ToList();
-            return new FileDependencies { Path = filePath, Declared = new List<string> { Path.GetFileNameWithoutExtension(filePath) }, Names = names };
+            return new FileDependencies { Path = filePath, Declared = new List<string> { Path.GetFileNameWithoutExtension(filePath) }, Referenced = referenced };
         }
 
         private static List<string> Quoted(string text, string pattern) =>
@@ -96,7 +96,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
         {
             internal string Path;
             internal List<string> Declared;
-            internal List<string> Names;
+            internal List<string> Referenced;
         }
     }
 }

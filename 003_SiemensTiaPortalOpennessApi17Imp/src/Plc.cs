@@ -46,7 +46,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
         #endregion
 
         /// <summary>
-        /// Initializes a new instance of the <see cref="Plc"/> class of type <see cref="BaseObject"/>.
+        /// Initializes a new instance of the <see cref="Plc"/> class of type <see cref="BaseScripting"/>.
         /// </summary>
         /// <param name="plcHardware"></param>
         internal Plc(DeviceItem plcHardware) : base(plcHardware)
@@ -88,8 +88,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
             }
             catch (Exception eException) when (eException is EngineeringException || eException is NonRecoverableException)
             {
-                OpennessAccessException openessErr = new OpennessAccessException(eException.Message?.Trim());
-                throw openessErr;
+                throw new OpennessAccessException(eException.Message?.Trim());
             }
         }
 
@@ -123,8 +122,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
             }
             catch (Exception eException) when (eException is EngineeringException || eException is NonRecoverableException)
             {
-                var openessErr = new OpennessAccessException(eException.Message?.Trim());
-                throw openessErr;
+                throw new OpennessAccessException(eException.Message?.Trim());
             }
         }
         #endregion
@@ -144,8 +142,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
             }
             catch (Exception eException) when (eException is EngineeringException || eException is NonRecoverableException)
             {
-                OpennessAccessException openessErr = new OpennessAccessException(eException.Message?.Trim());
-                throw openessErr;
+                throw new OpennessAccessException(eException.Message?.Trim());
             }
 
             return stringReturn;
@@ -162,8 +159,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
             }
             catch (Exception eException) when (eException is EngineeringException || eException is NonRecoverableException)
             {
-                var openessErr = new OpennessAccessException(eException.Message?.Trim());
-                throw openessErr;
+                throw new OpennessAccessException(eException.Message?.Trim());
             }
         }
 
@@ -209,8 +205,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
             }
             catch (Exception eException) when (eException is EngineeringException || eException is NonRecoverableException)
             {
-                var openessErr = new OpennessAccessException(eException.Message?.Trim());
-                throw openessErr;
+                throw new OpennessAccessException(eException.Message?.Trim());
             }
 
             return stringReturn;
@@ -262,11 +257,9 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
             }
             catch (Exception eException) when (eException is EngineeringException || eException is NonRecoverableException)
             {
-                // Only this method logs the engineering error before rethrowing it; the other
-                // wrappers just rethrow.
+                // The engineering error is logged before it is rethrown.
                 _log.Error(eException.Message?.Trim() ?? string.Empty);
-                OpennessAccessException openessErr = new OpennessAccessException(eException.Message?.Trim());
-                throw openessErr;
+                throw new OpennessAccessException(eException.Message?.Trim());
             }
 
             return stringReturn;
@@ -281,7 +274,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
         /// <returns>All files are downloaded Successfully (true/false)</returns>
         public string DownloadToMemoryCard(string downloadDirectoryPath)
         {
-            throw new NotSupportedException($"The method is not supported in this API version.");
+            throw new NotSupportedException("The method is not supported in this API version.");
         }
 
         /// <summary>
@@ -318,8 +311,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
             }
             catch (Exception eException) when (eException is EngineeringException || eException is NonRecoverableException)
             {
-                var openessErr = new OpennessAccessException(eException.Message?.Trim());
-                throw openessErr;
+                throw new OpennessAccessException(eException.Message?.Trim());
             }
             return isContentDifferent;
         }
@@ -487,7 +479,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
             if (sw != null)
             {
                 List<PlcBlockComposition> plcBlockCompositions = new List<PlcBlockComposition>(16);
-                Stack<PlcSystemBlockGroup> plcBlockUserGroups = new Stack<PlcSystemBlockGroup>(16);
+                Stack<PlcSystemBlockGroup> plcSystemBlockGroups = new Stack<PlcSystemBlockGroup>(16);
                 if (sw.BlockGroup.SystemBlockGroups != null && sw.BlockGroup.SystemBlockGroups.Count > 0)
                 {
                     // The folder path is always null here, so the else branch below never runs and
@@ -500,30 +492,30 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
                         // walked; the blocks held directly in that group are never collected.
                         foreach (var group in sw.BlockGroup.SystemBlockGroups[0].Groups)
                         {
-                            plcBlockUserGroups.Push(group);
+                            plcSystemBlockGroups.Push(group);
                         }
                     }
                     else
                     {
                         var i = 0;
-                        PlcSystemBlockGroup plcBlockGroup = sw.BlockGroup.SystemBlockGroups[0].Groups.Find(folders[i++]);
-                        while (plcBlockGroup != null && i < folders.Count)
+                        PlcSystemBlockGroup plcSystemBlockGroup = sw.BlockGroup.SystemBlockGroups[0].Groups.Find(folders[i++]);
+                        while (plcSystemBlockGroup != null && i < folders.Count)
                         {
-                            plcBlockGroup = plcBlockGroup.Groups.Find(folders[i++]);
+                            plcSystemBlockGroup = plcSystemBlockGroup.Groups.Find(folders[i++]);
                         }
 
                         // This push has no null check, unlike the other listing methods, so a null
-                        // group would fail at the Pop below.
-                        plcBlockUserGroups.Push(plcBlockGroup);
+                        // group would fail at group.Blocks after the Pop below.
+                        plcSystemBlockGroups.Push(plcSystemBlockGroup);
                     }
 
-                    while (plcBlockUserGroups.Count > 0)
+                    while (plcSystemBlockGroups.Count > 0)
                     {
-                        var group = plcBlockUserGroups.Pop();
+                        var group = plcSystemBlockGroups.Pop();
                         plcBlockCompositions.Add(group.Blocks);
-                        foreach (PlcSystemBlockGroup userGroup in @group.Groups)
+                        foreach (PlcSystemBlockGroup userGroup in group.Groups)
                         {
-                            plcBlockUserGroups.Push(userGroup);
+                            plcSystemBlockGroups.Push(userGroup);
                         }
                     }
 
@@ -616,10 +608,10 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
         public IReadOnlyList<IWatchTable> GetPlcWatchTables([Optional] string folderPath)
         {
             PlcSoftware sw = CheckPlcSoftware(_plcHardware);
-            List<WatchTable> types = new List<WatchTable>();
+            List<WatchTable> tables = new List<WatchTable>();
             if (sw != null)
             {
-                List<PlcWatchTableComposition> plcWatchAndForceTableCompositions = new List<PlcWatchTableComposition>(16);
+                List<PlcWatchTableComposition> plcWatchTableCompositions = new List<PlcWatchTableComposition>(16);
                 Stack<PlcWatchAndForceTableGroup> plcWatchAndForceTableGroups = new Stack<PlcWatchAndForceTableGroup>(16);
 
                 ReadOnlyCollection<string> folders = BasicHelper.GetFolderStructure(folderPath);
@@ -628,7 +620,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
                 // group.
                 if (folders.Count <= 0)
                 {
-                    plcWatchAndForceTableCompositions.Add(sw.WatchAndForceTableGroup.WatchTables);
+                    plcWatchTableCompositions.Add(sw.WatchAndForceTableGroup.WatchTables);
                     foreach (PlcWatchAndForceTableUserGroup group in sw.WatchAndForceTableGroup.Groups)
                     {
                         plcWatchAndForceTableGroups.Push(group);
@@ -653,23 +645,23 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
                 while (plcWatchAndForceTableGroups.Count > 0)
                 {
                     PlcWatchAndForceTableGroup group = plcWatchAndForceTableGroups.Pop();
-                    plcWatchAndForceTableCompositions.Add(group.WatchTables);
+                    plcWatchTableCompositions.Add(group.WatchTables);
                     foreach (PlcWatchAndForceTableUserGroup userGroup in group.Groups)
                     {
                         plcWatchAndForceTableGroups.Push(userGroup);
                     }
                 }
 
-                foreach (PlcWatchTableComposition composition in plcWatchAndForceTableCompositions)
+                foreach (PlcWatchTableComposition composition in plcWatchTableCompositions)
                 {
                     foreach (PlcWatchTable watchTable in composition)
                     {
-                        types.Add(new WatchTable(watchTable));
+                        tables.Add(new WatchTable(watchTable));
                     }
                 }
             }
 
-            return types;
+            return tables;
         }
 
         /// <summary>
@@ -679,7 +671,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
         public IReadOnlyList<IForceTable> GetPlcForceTables()
         {
             PlcSoftware sw = CheckPlcSoftware(_plcHardware);
-            List<ForceTable> types = new List<ForceTable>();
+            List<ForceTable> tables = new List<ForceTable>();
             if (sw != null)
             {
                 List<PlcForceTableComposition> plcForceTableCompositions = new List<PlcForceTableComposition>(16);
@@ -723,12 +715,12 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
                 {
                     foreach (PlcForceTable forceTable in composition)
                     {
-                        types.Add(new ForceTable(forceTable));
+                        tables.Add(new ForceTable(forceTable));
                     }
                 }
             }
 
-            return types;
+            return tables;
         }
 
         /// <summary>
@@ -804,9 +796,9 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
             {
                 // Only technology objects in the root group are listed, and the folderPath
                 // argument is never used.
-                List<TechnologicalInstanceDBComposition> tooCompositions = new List<TechnologicalInstanceDBComposition>(16);
-                tooCompositions.Add(sw.TechnologicalObjectGroup.TechnologicalObjects);
-                foreach (TechnologicalInstanceDBComposition composition in tooCompositions)
+                List<TechnologicalInstanceDBComposition> technologyObjectCompositions = new List<TechnologicalInstanceDBComposition>(16);
+                technologyObjectCompositions.Add(sw.TechnologicalObjectGroup.TechnologicalObjects);
+                foreach (TechnologicalInstanceDBComposition composition in technologyObjectCompositions)
                 {
                     foreach (TechnologicalInstanceDB technologyObject in composition)
                     {
@@ -832,10 +824,10 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
                 PlcUnitProvider plcUnitProvider = sw.GetService<PlcUnitProvider>();
                 if (plcUnitProvider != null)
                 {
-                    List<PlcUnitComposition> puisCompositions = new List<PlcUnitComposition>(16);
+                    List<PlcUnitComposition> unitCompositions = new List<PlcUnitComposition>(16);
                     // Only units directly in the unit group are listed.
-                    puisCompositions.Add(plcUnitProvider.UnitGroup.Units);
-                    foreach (PlcUnitComposition composition in puisCompositions)
+                    unitCompositions.Add(plcUnitProvider.UnitGroup.Units);
+                    foreach (PlcUnitComposition composition in unitCompositions)
                     {
                         foreach (PlcUnit softwareUnit in composition)
                         {
@@ -858,9 +850,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
             Siemens.Engineering.Safety.SafetyAdministration safetyAdmin = _plcHardware.GetService<Siemens.Engineering.Safety.SafetyAdministration>();
             if (safetyAdmin != null)
                 {
-                OpennessApi17.Implementations.SafetyAdministration _safetyAdministration = 
-                    new OpennessApi17.Implementations.SafetyAdministration(safetyAdmin, _plcHardware);
-                return _safetyAdministration;
+                return new OpennessApi17.Implementations.SafetyAdministration(safetyAdmin, _plcHardware);
             }
 
             return null;
@@ -915,7 +905,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
         public bool CompileHardware()
         {
             // The result text is not written here; it follows line by line in the loop below.
-            _log.Info($"Compile the hardware. Result: ");
+            _log.Info("Compile the hardware. Result: ");
             CompilerResult result = null;
             var hwCompilable = _plcHardware.GetService<ICompilable>();
             var compileMessages = new List<string>();
@@ -1040,13 +1030,13 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
         /// <param name="full">Includes upgrade of the compiler version of the PLC software</param>
         public void UpgradeHardware(bool full)
         {
-            throw new NotSupportedException($"The method is not supported in this API version.");
+            throw new NotSupportedException("The method is not supported in this API version.");
         }
 
         /// <summary>
         /// Imports blocks including sub directories from aml, scl and db files
         /// </summary>
-        /// <para name="importRootDirectory">The root import folder path</para>
+        /// <param name="importRootDirectory">The root import folder path</param>
         public void ImportBlocks(string importRootDirectory)
         {
             // There is no null check on the software; a CPU without PlcSoftware throws a
@@ -1097,14 +1087,14 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
                 // Chains straight through the software and the unit provider, so a CPU without
                 // either one throws a NullReferenceException, which the catch filter below does
                 // not handle.
-                PlcUnitComposition puis = CheckPlcSoftware(_plcHardware).GetService<PlcUnitProvider>().UnitGroup.Units;
+                PlcUnitComposition units = CheckPlcSoftware(_plcHardware).GetService<PlcUnitProvider>().UnitGroup.Units;
                 string[] dirs = Directory.GetDirectories(importRootDirectory);
                 foreach (string dir in dirs)
                 {
-                    string puiName = Path.GetFileName(dir);
+                    string unitName = Path.GetFileName(dir);
                     // Each top-level folder becomes a new unit named after that folder. A unit
                     // name that already exists makes Create throw, which stops the whole import.
-                    PlcUnit plcUnit = puis.Create(puiName);
+                    PlcUnit plcUnit = units.Create(unitName);
                     foreach (string file in Directory.GetFiles(dir, "SoftwareUnitConfiguration.xml"))
                     {
                         // The relations file may rename the unit, so the unit Create returned is
@@ -1136,11 +1126,11 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
             }
             catch (Exception eException) when (eException is EngineeringException || eException is NonRecoverableException)
             {
-                var openessErr = new OpennessAccessException(eException.Message?.Trim());
+                var opennessError = new OpennessAccessException(eException.Message?.Trim());
                 // The wrapped error is logged before it is rethrown, so it also shows up in the
                 // log when the caller catches it.
-                _log.Error(string.Empty, openessErr);
-                throw openessErr;
+                _log.Error(string.Empty, opennessError);
+                throw opennessError;
             }
         }
 
@@ -1158,7 +1148,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
                 SafetyPrintout safetyPrintout = _plcHardware.GetService<SafetyPrintout>();
                 if (safetyPrintout != null)
                 {
-                    _log.Info($"Start safety printout...");
+                    _log.Info("Start safety printout...");
                     // An explicit path wins. Without one, the file goes to the project's UserFiles
                     // folder and is named after the CPU, for example F-Printout_PLC_1.pdf.
                     if (!string.IsNullOrEmpty(fullOutputPath) )
@@ -1182,7 +1172,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
 
                     if (success)
                     {
-                        _log.Info($@"Successfully generated safety summary: {file}");
+                        _log.Info($"Successfully generated safety summary: {file}");
                     }
                     
                 }
@@ -1194,7 +1184,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
                 // Every exception is logged and turned into a false result; this method never
                 // throws.
                 var opennessError = new OpennessAccessException(eException.Message?.Trim());
-                _log.Error($@" ", opennessError);
+                _log.Error(" ", opennessError);
             }
 
             return false;
@@ -1204,10 +1194,10 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
         {
             // The unit's author and name are overwritten from the configuration file before any
             // relations are created.
-            var softwareUnit = BasicHelper.ReadXml<SoftwareUnitConfiguration>(fileName);
-            plcUnit.Author = softwareUnit.Author;
-            plcUnit.Name = softwareUnit.Name;
-            foreach (var relationship in softwareUnit.Relations)
+            var unitConfiguration = BasicHelper.ReadXml<SoftwareUnitConfiguration>(fileName);
+            plcUnit.Author = unitConfiguration.Author;
+            plcUnit.Name = unitConfiguration.Name;
+            foreach (var relationship in unitConfiguration.Relations)
             {
                 switch (relationship.RelationType)
                 {
@@ -1235,7 +1225,8 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
         /// <param name="importRootDirectory"></param>
         public void ImportTechnologyObjects(string importRootDirectory)
         {
-            // No null check; a CPU without software throws before the try block.
+            // No null check; for a CPU without software the first file fails inside the try, and
+            // the catch logs it and rethrows it as OpennessAccessException.
             PlcSoftware sw = CheckPlcSoftware(_plcHardware);
             try
             {
@@ -1263,8 +1254,8 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
             {
                 // Files in this folder are imported before its subfolders are walked, so the
                 // blocks of a parent group exist before those of its children.
-                ImportToPlc(plcBlockGroup, plcExternalSourceGroup, directory);
-                CreateGroupInTiaPortal(plcBlockGroup, plcExternalSourceGroup, directory);
+                ImportBlockFiles(plcBlockGroup, plcExternalSourceGroup, directory);
+                CreateBlockGroupsInTiaPortal(plcBlockGroup, plcExternalSourceGroup, directory);
             }
             catch (Exception e) when (!(e is OpennessAccessException))
             {
@@ -1275,7 +1266,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
             }
         }
 
-        private void CreateGroupInTiaPortal(
+        private void CreateBlockGroupsInTiaPortal(
             PlcBlockGroup plcBlockGroup,
             PlcExternalSourceGroup plcExternalSourceGroup, string directory)
         {
@@ -1285,9 +1276,9 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
                 // again merges into it instead of failing on Create.
                 if (plcBlockGroup.Groups.Find(Path.GetFileName(userGroup)) == null)
                 {
-                    PlcBlockUserGroup creatGroup =
+                    PlcBlockUserGroup createdGroup =
                         plcBlockGroup.Groups.Create(Path.GetFileName(userGroup));
-                    CreateBlockGroupsAndImportFiles(creatGroup, plcExternalSourceGroup,
+                    CreateBlockGroupsAndImportFiles(createdGroup, plcExternalSourceGroup,
                         userGroup);
                 }
                 else
@@ -1299,7 +1290,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
             }
         }
 
-        private static void ImportToPlc(PlcBlockGroup plcBlockGroup,
+        private static void ImportBlockFiles(PlcBlockGroup plcBlockGroup,
             PlcExternalSourceGroup plcExternalSourceGroup, string directory)
         {
             foreach (string file in Directory.GetFiles(directory))
@@ -1355,7 +1346,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
 
                 // Subfolders are turned into tag groups of the same name after this folder's files
                 // are imported.
-                CreatesPlcTagTableGroupsInTiaPortal(plcTagTableGroup, directory);
+                CreatePlcTagTableGroupsInTiaPortal(plcTagTableGroup, directory);
             }
             catch (Exception e) when (!(e is OpennessAccessException))
             {
@@ -1366,15 +1357,15 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
             }
         }
 
-        private void CreatesPlcTagTableGroupsInTiaPortal(PlcTagTableGroup plcTagTableGroup,
+        private void CreatePlcTagTableGroupsInTiaPortal(PlcTagTableGroup plcTagTableGroup,
             string directory)
         {
             foreach (string userGroup in Directory.GetDirectories(directory))
             {
                 if (plcTagTableGroup.Groups.Find(Path.GetFileName(userGroup)) == null)
                 {
-                    PlcTagTableUserGroup tagTable = plcTagTableGroup.Groups.Create(Path.GetFileName(userGroup));
-                    CreateTagGroupAndImportFiles(tagTable, userGroup);
+                    PlcTagTableUserGroup createdGroup = plcTagTableGroup.Groups.Create(Path.GetFileName(userGroup));
+                    CreateTagGroupAndImportFiles(createdGroup, userGroup);
                 }
                 else
                 {
@@ -1388,9 +1379,9 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
         {
             try
             {
-                ImportFiles(plcTypeGroup, plcExternalSourceGroup, directory);
+                ImportTypeFiles(plcTypeGroup, plcExternalSourceGroup, directory);
 
-                CreatesGroupInTiaPortal(plcTypeGroup, plcExternalSourceGroup, directory);
+                CreateTypeGroupsInTiaPortal(plcTypeGroup, plcExternalSourceGroup, directory);
             }
             catch (Exception e) when (!(e is OpennessAccessException))
             {
@@ -1405,7 +1396,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
         /// Nvts cannot be imported via api so they are being copied for the api to be advised by the file content monitor to import.
         /// </summary>
         ///<param name="unitName">The name of the unit</param> 
-        /// <para name="importRootDirectory">the root import folder path</para>
+        /// <param name="importRootDirectory">the root import folder path</param>
         private void ImportNamedValueTypes(string unitName, string importRootDirectory)
         {
             var plcItemName = _plcHardware.Name;
@@ -1436,16 +1427,16 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
                     }
                 }
 
-                var tempFilePaths = new List<string>();
+                var subfolderFilePaths = new List<string>();
                 foreach (var directory in directories)
                 {
                     foreach (var file in Directory.EnumerateFiles(directory, searchPattern))
                     {
-                        tempFilePaths.Add(file);
+                        subfolderFilePaths.Add(file);
                     }
                 }
 
-                foreach (var file in tempFilePaths)
+                foreach (var file in subfolderFilePaths)
                 {
                     var fileName = Path.GetFileNameWithoutExtension(file);
                     // The path is split on its separators, and the parts after the "PLC data
@@ -1471,7 +1462,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
             }
         }
 
-        private void CreatesGroupInTiaPortal(PlcTypeGroup plcTypeGroup,
+        private void CreateTypeGroupsInTiaPortal(PlcTypeGroup plcTypeGroup,
             PlcExternalSourceGroup plcExternalSourceGroup, string directory)
         {
             foreach (string userGroup in Directory.GetDirectories(directory))
@@ -1480,8 +1471,8 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
                 // imported again.
                 if (plcTypeGroup.Groups.Find(Path.GetFileName(userGroup)) == null)
                 {
-                    PlcTypeUserGroup creatGroup = plcTypeGroup.Groups.Create(Path.GetFileName(userGroup));
-                    CreateTypeGroupsAndImportFiles(creatGroup, plcExternalSourceGroup, userGroup);
+                    PlcTypeUserGroup createdGroup = plcTypeGroup.Groups.Create(Path.GetFileName(userGroup));
+                    CreateTypeGroupsAndImportFiles(createdGroup, plcExternalSourceGroup, userGroup);
                 }
                 else
                 {
@@ -1492,7 +1483,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
             }
         }
 
-        private static void ImportFiles(PlcTypeGroup plcTypeGroup,
+        private static void ImportTypeFiles(PlcTypeGroup plcTypeGroup,
             PlcExternalSourceGroup plcExternalSourceGroup, string directory)
         {
             foreach (string file in Directory.GetFiles(directory))
@@ -1539,7 +1530,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
                     plcWatchAndForceTableGroup.WatchTables.Import(new FileInfo(file), ImportOptions.Override);
                 }
 
-                CreatesPlcWatchAndForceTableGroupsInTiaPortal(plcWatchAndForceTableGroup, directory);
+                CreatePlcWatchAndForceTableGroupsInTiaPortal(plcWatchAndForceTableGroup, directory);
             }
             catch (Exception e) when (!(e is OpennessAccessException))
             {
@@ -1550,7 +1541,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
             }
         }
 
-        private void CreatesPlcWatchAndForceTableGroupsInTiaPortal(
+        private void CreatePlcWatchAndForceTableGroupsInTiaPortal(
             PlcWatchAndForceTableGroup plcWatchAndForceTableGroup, string directory)
         {
             foreach (string userGroup in Directory.GetDirectories(directory))
