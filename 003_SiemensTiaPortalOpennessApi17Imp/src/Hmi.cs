@@ -15,7 +15,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
 {
 
     /// <summary>
-    /// The HMI implementation of the version 16.0.X.Y of the application programming interface. </summary>
+    /// The HMI implementation of the version 17.0.X.Y of the application programming interface. </summary>
     /// <remarks> 
     /// 
     /// This class can't be inherited and has no public constructor. Is is completely managed by the TIA Portal.
@@ -149,7 +149,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
 
             foreach (var message in warningErrorSuccessList)
             {
-               _log.Info( message != null ? Convert.ToString(message) : "");
+               _log.Info(message ?? "");
             }
 
             // True when the messages the helper read hold no error.
@@ -191,11 +191,11 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
         /// </summary>
         public void UpgradeHardware(bool full)
         {
-            List<DeviceItem> planedHmiDeviceList = GetDeviceItemsWithValidOrderNumbers();
+            List<DeviceItem> deviceItemsWithValidOrderNumbers = GetDeviceItemsWithValidOrderNumbers();
 
             // With no item that has a valid order number, the method only logs and returns, so
             // nothing is changed.
-            if (planedHmiDeviceList.Count <= 0)
+            if (deviceItemsWithValidOrderNumbers.Count <= 0)
             {
                 _log.Warn("Type identifier for the HMI: " + _hmi.Name + " could not be found, Upgrade not possible");
                 return;
@@ -203,9 +203,9 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
 
             var upgradeHw = new HwUpgrader();
 
-            foreach (var deviceItem in planedHmiDeviceList)
+            foreach (var deviceItem in deviceItemsWithValidOrderNumbers)
             {
-                if (full) // only firmware version will be updated or complete device will be replaced
+                if (full) // firmware and device version; otherwise firmware only
                 {
                     upgradeHw.UpgradeHardwareFirmwareAndDeviceVersion(deviceItem);
                 }
@@ -304,7 +304,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
 
                 foreach (var message in warningErrorSuccessList)
                 {
-                   _log.Info(message != null ? Convert.ToString(message) : "");
+                   _log.Info(message ?? "");
                 }
 
                 return !compilerHelper.IsCompileFailed();

@@ -77,11 +77,11 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
         var patternLayout = new PatternLayout { ConversionPattern = "%date [%thread] %-5level %logger %method - %message%newline" };
         patternLayout.ActivateOptions();
         var timestamp = DateTime.Now.ToString("yyyyMMddTHHmmss");
-        var assemblyDirectory = (new FileInfo(_rollingFileAppender.File)).DirectoryName;
+        var logDirectory = (new FileInfo(_rollingFileAppender.File)).DirectoryName;
 
         var appender = new RollingFileAppender
         {
-            File = Path.Combine(assemblyDirectory, "Upgrader_" + projectName + "_" + timestamp + ".log"),
+            File = Path.Combine(logDirectory, "Upgrader_" + projectName + "_" + timestamp + ".log"),
             ImmediateFlush = true,
             AppendToFile = true,
             RollingStyle = RollingFileAppender.RollingMode.Date,

@@ -157,7 +157,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
 			{
 				throw new ArgumentNullException("targetDirectoryPath");
 			}
-			if (archiveName.Length > 88)
+			if (archiveName.Length > MaxTiaPortalArchiveNameLength)
 			{
 				throw new ArgumentOutOfRangeException("archiveName", "The archive name is too long");
 			}
@@ -165,7 +165,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
 			// The limit covers the full directory plus archiveName, without the added extension.
 			// For example, a 240-character directory, a separator and an 11-character name make
 			// 252, which is rejected.
-			if (Path.Combine(directoryInfo.FullName, archiveName).Length > 251)
+			if (Path.Combine(directoryInfo.FullName, archiveName).Length > MaxTiaPortalArchivePathLength)
 			{
 				throw new ArgumentOutOfRangeException("targetDirectoryPath", "The archive path is too long.");
 			}
@@ -223,12 +223,12 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
 			{
 				throw new ArgumentNullException("targetDirectoryPath");
 			}
-			if (projectName.Length > 94)
+			if (projectName.Length > MaxTiaPortalProjectNameLength)
 			{
 				throw new ArgumentOutOfRangeException("projectName", "The project name is too long.");
 			}
 			DirectoryInfo directoryInfo = new DirectoryInfo(targetDirectoryPath);
-			if (Path.Combine(directoryInfo.FullName, projectName).Length > 143)
+			if (Path.Combine(directoryInfo.FullName, projectName).Length > MaxTiaPortalProjectPathLength)
 			{
 				throw new ArgumentOutOfRangeException("targetDirectoryPath", "The project path is too long.");
 			}
@@ -424,9 +424,9 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
 			_log.Info("Start upgrading the hardware");
 			HwUpgrader hwUpgrader = new HwUpgrader();
 			List<Device> allDevices = GetAllDevices();
-			foreach (Device item in allDevices)
+			foreach (Device device in allDevices)
 			{
-				foreach (DeviceItem deviceItem in item.DeviceItems)
+				foreach (DeviceItem deviceItem in device.DeviceItems)
 				{
 					// The safety offline program is logged into for each item before it is
 					// upgraded. A failure ends the whole run with an error, and items upgraded
@@ -456,9 +456,9 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
 		public void UpdateModuleDescription()
 		{
 			List<Device> allDevices = GetAllDevices();
-			foreach (Device item in allDevices)
+			foreach (Device device in allDevices)
 			{
-				foreach (DeviceItem deviceItem in item.DeviceItems)
+				foreach (DeviceItem deviceItem in device.DeviceItems)
 				{
 					ModuleDescriptionUpdater service = deviceItem.GetService<ModuleDescriptionUpdater>();
 					if (service == null)
@@ -503,10 +503,9 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
 					}
 					foreach (DeviceItem deviceItem in device.DeviceItems.Where((DeviceItem e) => e.Classification != DeviceItemClassifications.CPU))
 					{
-						IEnumerable<DeviceItem> enumerable = deviceItem.DeviceItems.Where((DeviceItem e) => e.Classification == DeviceItemClassifications.CPU);
-						foreach (DeviceItem item in enumerable)
+						foreach (DeviceItem plcItem in deviceItem.DeviceItems.Where((DeviceItem e) => e.Classification == DeviceItemClassifications.CPU))
 						{
-							list.Add(new Plc(item));
+							list.Add(new Plc(plcItem));
 						}
 					}
 				}
@@ -651,13 +650,12 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
 		{
 			try
 			{
-				ProjectBase tiaProject = _tiaProject;
 				List<string> plcNames = new List<string>();
 				List<string> hmiNames = new List<string>();
 				_log.Info("Start SiVArc generation");
 				// PLCs are named by their software name, HMIs by their device name. Generation
 				// runs only when both lists are non-empty.
-				foreach (Device device in tiaProject.Devices)
+				foreach (Device device in _tiaProject.Devices)
 				{
 					PlcSoftware plcSoftware = GetPlcSoftware(device);
 					if (plcSoftware != null)
@@ -669,9 +667,9 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
 						hmiNames.Add(device.Name);
 					}
 				}
-				if (hmiNames.Count > 0 & (plcNames.Count > 0))
+				if (hmiNames.Count > 0 && plcNames.Count > 0)
 				{
-					Sivarc sivarc = tiaProject?.GetService<Sivarc>();
+					Sivarc sivarc = _tiaProject?.GetService<Sivarc>();
 					if (sivarc != null)
 					{
 						_log.Info("HMI's: " + string.Join(", ", hmiNames));
@@ -714,7 +712,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
 			ReturnCode returnCode = ReturnCode.Error;
 			try
 			{
-				string item = null;
+				string effectiveSecret = null;
 				// An explicit secret wins only when no variable name is given, and the environment
 				// variable is read only when no secret is given. If both are given, neither is
 				// used and the helper receives null.
@@ -728,13 +726,13 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
 					}
 					else
 					{
-						item = environmentVariable;
+						effectiveSecret = environmentVariable;
 					}
 				}
 				if (!string.IsNullOrEmpty(secret) && string.IsNullOrEmpty(secretEnvValueName))
 				{
 					_log.Info("Set secret...");
-					item = secret;
+					effectiveSecret = secret;
 				}
 				if (string.IsNullOrWhiteSpace(importFilePath))
 				{
@@ -744,20 +742,20 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
 				{
 					throw new FileNotFoundException(null, importFilePath);
 				}
-				UmacConfigurator service = _tiaProject.GetService<UmacConfigurator>();
+				UmacConfigurator umacConfigurator = _tiaProject.GetService<UmacConfigurator>();
 				UmcServerConfigurator serverConfigurator = _tiaProject.GetService<UmcServerConfigurator>();
 				// If either service is missing, nothing is imported and the result stays
 				// Error.
-				if (service != null && serverConfigurator != null)
+				if (umacConfigurator != null && serverConfigurator != null)
 				{
-					UmcUmacHelper umcUmacHelper = new UmcUmacHelper(service, serverConfigurator, _tiaProject);
-					umcUmacHelper.Import(importFilePath, item);
+					UmcUmacHelper umcUmacHelper = new UmcUmacHelper(umacConfigurator, serverConfigurator, _tiaProject);
+					umcUmacHelper.Import(importFilePath, effectiveSecret);
 					returnCode = ReturnCode.Success;
 				}
 			}
 			catch (Exception ex)
 			{
-				// Every exception, including the argument and file checks below, is turned into
+				// Every exception, including the argument and file checks above, is turned into
 				// ReturnCode.Error. This method never throws.
 				OpennessAccessException accessException = new OpennessAccessException(ex.Message?.Trim());
 				_log.Error("", accessException);
@@ -774,12 +772,12 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
 				{
 					throw new ArgumentNullException("exportFilePath");
 				}
-				UmacConfigurator service = _tiaProject.GetService<UmacConfigurator>();
+				UmacConfigurator umacConfigurator = _tiaProject.GetService<UmacConfigurator>();
 				UmcServerConfigurator serverConfigurator = _tiaProject.GetService<UmcServerConfigurator>();
 				// If either service is missing, nothing is exported and no error is raised.
-				if (service != null && serverConfigurator != null)
+				if (umacConfigurator != null && serverConfigurator != null)
 				{
-					UmcUmacHelper umcUmacHelper = new UmcUmacHelper(service, serverConfigurator, _tiaProject);
+					UmcUmacHelper umcUmacHelper = new UmcUmacHelper(umacConfigurator, serverConfigurator, _tiaProject);
 					// GetDirectoryName returns null for a root path, which is rejected here. An
 					// existing export file is deleted before writing.
 					Directory.CreateDirectory(Path.GetDirectoryName(exportFilePath) ?? throw new InvalidOperationException());

@@ -12,7 +12,7 @@ using System.Linq;
 using DLog = log4net.ILog;
 using DLogManager = log4net.LogManager;
 using SerializationModel = Siemens.TiaPortal.OpennessContracts.Models.Serialization;
-using SEnginering = Siemens.Engineering.Safety;
+using EngineeringSafety = Siemens.Engineering.Safety;
 
 namespace Siemens.TiaPortal.OpennessApi17.Implementations
 {
@@ -28,7 +28,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
         #region private members
         const string _safetyAdministrationConfigurationFileName = "SafetyAdministrationConfiguration";
         [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
-        private readonly SEnginering.SafetyAdministration _safetyAdministration;
+        private readonly EngineeringSafety.SafetyAdministration _safetyAdministration;
         [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
         private readonly DeviceItem _plc;
         private DLog _log = DLogManager.GetLogger(typeof(SafetyAdministration));
@@ -41,7 +41,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
         /// <param name="safetyAdministration"></param>
         /// <param name="plc"></param>
         /// <exception cref="ArgumentNullException"></exception>
-        internal SafetyAdministration(SEnginering.SafetyAdministration safetyAdministration, DeviceItem plc)
+        internal SafetyAdministration(EngineeringSafety.SafetyAdministration safetyAdministration, DeviceItem plc)
         {
             _safetyAdministration = safetyAdministration ?? throw new ArgumentNullException(nameof(safetyAdministration));
             _plc = plc ?? throw new ArgumentNullException(nameof(plc));
@@ -272,7 +272,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
                     var availableVersions = _safetyAdministration.Settings.GetApplicableSafetySystemVersions();
                     // The stored version is matched against the versions applicable to this
                     // controller; when none matches, the current version stays unchanged.
-                    SEnginering.SafetySystemVersion safetySystemVersion = availableVersions.FirstOrDefault(x => x.Value == saConf.Settings.SafetySystemVersionValue);
+                    EngineeringSafety.SafetySystemVersion safetySystemVersion = availableVersions.FirstOrDefault(x => x.Value == saConf.Settings.SafetySystemVersionValue);
 
                     if (safetySystemVersion != null) 
                     {

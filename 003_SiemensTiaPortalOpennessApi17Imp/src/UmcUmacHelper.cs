@@ -21,15 +21,15 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
 
         private readonly ILog _log = LogManager.GetLogger(typeof(UmcUmacHelper));
 
-        private readonly UmacConfigurator _service;
+        private readonly UmacConfigurator _umacConfigurator;
 
         private readonly UmcServerConfigurator _serverConfigurator;
 
         private readonly ProjectBase _project;
 
-        internal UmcUmacHelper(UmacConfigurator service, UmcServerConfigurator serverConfigurator, ProjectBase project)
+        internal UmcUmacHelper(UmacConfigurator umacConfigurator, UmcServerConfigurator serverConfigurator, ProjectBase project)
         {
-            _service = service;
+            _umacConfigurator = umacConfigurator;
             _serverConfigurator = serverConfigurator;
             _project = project;
         }
@@ -53,17 +53,17 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
             UmcUmacConfiguration configuration = CryptoHelper.Decrypt(Read(path), secret);
             GeneralSettingsDefinition settings = configuration.GeneralSettings;
             ImportConfigDefinition import = configuration.ImportConfig;
-            Clear(_service.ProjectUsers, settings.DeleteProjectUsersBeforeImporting);
-            Clear(_service.CustomRoles, settings.DeleteCustomRolesBeforeImporting);
+            Clear(_umacConfigurator.ProjectUsers, settings.DeleteProjectUsersBeforeImporting);
+            Clear(_umacConfigurator.CustomRoles, settings.DeleteCustomRolesBeforeImporting);
             Clear(_serverConfigurator.UserGroups, settings.DeleteUmcUserGroupsBeforeImporting);
             Clear(_serverConfigurator.Users, settings.DeleteUmcUsersBeforeImporting);
             foreach (var role in import.CustomRoles)
             {
-                if (Keep(_service.CustomRoles.Find(role.Key), settings.OverwriteConfiguration))
+                if (Keep(_umacConfigurator.CustomRoles.Find(role.Key), settings.OverwriteConfiguration))
                 {
                     continue;
                 }
-                UmacRole created = _service.CustomRoles.Create(role.Key);
+                UmacRole created = _umacConfigurator.CustomRoles.Create(role.Key);
                 created.Comment = role.Value.Comment;
                 created.Rights = role.Value.EngineeringFunctionRights
                     .Concat(DeviceRights("PLCs", role.Value.DeviceFunctionRights.PLCs))
@@ -72,9 +72,9 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
             }
             foreach (var user in import.ProjectUsers)
             {
-                if (!Keep(_service.ProjectUsers.Find(user.Key), settings.OverwriteConfiguration))
+                if (!Keep(_umacConfigurator.ProjectUsers.Find(user.Key), settings.OverwriteConfiguration))
                 {
-                    _service.ProjectUsers.Create(user.Key, BasicHelper.ToSecureString(user.Value.Password)).Rights = user.Value.Roles;
+                    _umacConfigurator.ProjectUsers.Create(user.Key, BasicHelper.ToSecureString(user.Value.Password)).Rights = user.Value.Roles;
                 }
             }
             foreach (var group in import.UmcUserGroups)
@@ -101,7 +101,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
         {
             var configuration = new UmcUmacConfiguration();
             ImportConfigDefinition export = configuration.ImportConfig;
-            foreach (UmacRole role in _service.CustomRoles)
+            foreach (UmacRole role in _umacConfigurator.CustomRoles)
             {
                 var definition = new CustomRoleDefinition { Comment = role.Comment };
                 foreach (string right in role.Rights)
@@ -122,7 +122,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
                 }
                 export.CustomRoles[role.Name] = definition;
             }
-            foreach (UmacUser user in _service.ProjectUsers)
+            foreach (UmacUser user in _umacConfigurator.ProjectUsers)
             {
                 export.ProjectUsers[user.Name] = new ProjectUserDefinition { Roles = user.Rights.ToList() };
             }
