@@ -84,7 +84,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
             _plcCompilerServices = null;
         }
 
-        /// <see cref="Siemens.TiaPortal.OpennessContracts.Interfaces.ILibrary.InnerDelete"/>
+        /// <see cref="BaseScripting.InnerDelete"/>
         /// <exception cref="NotSupportedException">Deleting is not supported.</exception>
         protected override void InnerDelete()
         {
@@ -104,7 +104,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
         {
             // Collects every type named typeName across all nested user folders, so the result may
             // hold several types with the same name.
-            List<Siemens.Engineering.Library.Types.LibraryType> libTypes =
+            List<Siemens.Engineering.Library.Types.LibraryType> foundTypes =
                 new List<Siemens.Engineering.Library.Types.LibraryType>();
 
             List<Siemens.Engineering.Library.Types.LibraryTypeFolder> userFolders = new List<Siemens.Engineering.Library.Types.LibraryTypeFolder>();
@@ -113,18 +113,18 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
             foreach (var folder in userFolders)
             {
                 Siemens.Engineering.Library.Types.LibraryType foundType = null;
-                List<Siemens.Engineering.Library.Types.LibraryType> libraryTypes =
+                List<Siemens.Engineering.Library.Types.LibraryType> folderTypes =
                     new List<Siemens.Engineering.Library.Types.LibraryType>();
                 Siemens.Engineering.Library.Types.LibraryTypeComposition types = folder.Types;
                 if (types.Count > 0)
                 {
-                    libraryTypes.AddRange(types);
+                    folderTypes.AddRange(types);
                     // Only the first match per folder is taken; names are compared exactly and
                     // case-sensitively.
-                    foundType = libraryTypes.Find((Engineering.Library.Types.LibraryType libType) => { return libType.Name == typeName; });
+                    foundType = folderTypes.Find((Engineering.Library.Types.LibraryType libType) => { return libType.Name == typeName; });
                     if (foundType != null)
                     {
-                        libTypes.Add(foundType);
+                        foundTypes.Add(foundType);
                     }
                 }
 
@@ -135,15 +135,15 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
                     Siemens.Engineering.Library.Types.LibraryTypeUserFolderComposition folders = folder.Folders;
                     if (folders.Count > 0)
                     {
-                        libTypes.AddRange(TraverseUserFolders(folders, typeName));
+                        foundTypes.AddRange(TraverseUserFolders(folders, typeName));
                     }
                 }
             }
     
-            return libTypes;
+            return foundTypes;
         }
 
-        /// <see cref="Siemens.TiaPortal.OpennessContracts.Interfaces.Base.IBaseScripting.InitializeLifetimeService"/>
+        /// <see cref="MarshalByRefObject.InitializeLifetimeService"/>
         [System.Security.SecurityCritical]
         public override object InitializeLifetimeService()
         {
@@ -157,7 +157,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
 
         #region Getter and Setter
 
-        /// <see cref="Siemens.TiaPortal.OpennessContracts.Interfaces.ILibrary.GetName"/>
+        /// <see cref="Siemens.TiaPortal.OpennessContracts.Interfaces.IGlobalLibrary.GetName"/>
         public string GetName()
         {
             _log.Info(String.Empty);
@@ -176,7 +176,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
             }
         }
 
-        /// <see cref="Siemens.TiaPortal.OpennessContracts.Interfaces.ILibraryType.GetAuthor"/>
+        /// <see cref="Siemens.TiaPortal.OpennessContracts.Interfaces.IGlobalLibrary.GetAuthor"/>
         public string GetAuthor()
         {
             _log.Info(String.Empty);
@@ -192,7 +192,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
             }
         }
 
-        /// <see cref="Siemens.TiaPortal.OpennessContracts.Interfaces.ILibraryType.IsModified"/>
+        /// <see cref="Siemens.TiaPortal.OpennessContracts.Interfaces.IGlobalLibrary.IsModified"/>
         public bool IsModified()
         {
             _log.Info(String.Empty);
@@ -208,7 +208,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
             }
         }
 
-        /// <see cref="Siemens.TiaPortal.OpennessContracts.Interfaces.ILibrary.IsReadOnly"/>
+        /// <see cref="Siemens.TiaPortal.OpennessContracts.Interfaces.IGlobalLibrary.IsReadOnly"/>
         public bool IsReadOnly()
         {
             _log.Info(String.Empty);
@@ -240,7 +240,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
             }
         }
 
-        /// <see cref="Siemens.TiaPortal.OpennessContracts.Interfaces.ILibrary.GetTypeFolder"/>
+        /// <see cref="Siemens.TiaPortal.OpennessContracts.Interfaces.IGlobalLibrary.GetTypeFolder"/>
         public ILibraryTypeFolder GetTypeFolder()
         {
             _log.Info(String.Empty);
@@ -381,7 +381,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
                         // its own path inherits the previous one.
                         messagePath = compilerResultMessage.Path + " > ";
                     }
-                    GetRootPathes(compilerResultMessage, messagePath, logLevel);
+                    GetRootPaths(compilerResultMessage, messagePath, logLevel);
                 }
             }
             catch (Exception ex) when (ex is EngineeringException || ex is NonRecoverableException)
@@ -398,7 +398,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
         /// <param name="compilerResultMessage">A root item from the overall compiler report</param>
         /// <param name="rootPath">The path to the root item</param>
         /// <param name="logLevel"></param>
-        internal void GetRootPathes(CompilerResultMessage compilerResultMessage, string rootPath, string logLevel)
+        internal void GetRootPaths(CompilerResultMessage compilerResultMessage, string rootPath, string logLevel)
         {
             GetSubEntries(compilerResultMessage, rootPath, logLevel);
         }
@@ -413,7 +413,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
         {
             // Each line is formatted as state, path prefix and description, for example "Error:
             // PLC_1 > Block_1 > description".
-            string dummyMessagePath = messagePath;
+            string currentPath = messagePath;
 
             // only leafs have valid description field, all non-leafs have an empty string 
             if (!string.IsNullOrEmpty(compilerResultMessage.Description.Trim(' ')))
@@ -428,45 +428,45 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
                         {
                             // Messages containing "Compiling finished" are kept at every level, so
                             // the overall outcome is always reported.
-                            dummyMessagePath = compilerResultMessage.State.ToString() + ": " + dummyMessagePath + compilerResultMessage.Description;
-                            _compilerResults.Add(dummyMessagePath);
+                            currentPath = compilerResultMessage.State.ToString() + ": " + currentPath + compilerResultMessage.Description;
+                            _compilerResults.Add(currentPath);
                         }
                         break;
                     case "Warning":
                         // in case CompilerResultState is Warning or the compiling itself failed log that information
                         if (compilerResultMessage.State == CompilerResultState.Warning || compilerResultMessage.Description.Contains("Compiling finished"))
                         {
-                            dummyMessagePath = compilerResultMessage.State.ToString() + ": " + dummyMessagePath + compilerResultMessage.Description;
-                            _compilerResults.Add(dummyMessagePath);
+                            currentPath = compilerResultMessage.State.ToString() + ": " + currentPath + compilerResultMessage.Description;
+                            _compilerResults.Add(currentPath);
                         }
                         break;
                     case "Information":
                         // in case CompilerResultState is Information or the compiling itself failed log that information
                         if (compilerResultMessage.State == CompilerResultState.Information || compilerResultMessage.Description.Contains("Compiling finished"))
                         {
-                            dummyMessagePath = compilerResultMessage.State.ToString() + ": " + dummyMessagePath + compilerResultMessage.Description;
-                            _compilerResults.Add(dummyMessagePath);
+                            currentPath = compilerResultMessage.State.ToString() + ": " + currentPath + compilerResultMessage.Description;
+                            _compilerResults.Add(currentPath);
                         }
                         break;
                     case "Success":
                         // in case CompilerResultState is Success or the compiling itself failed log that information
                         if (compilerResultMessage.State == CompilerResultState.Success || compilerResultMessage.Description.Contains("Compiling finished"))
                         {
-                            dummyMessagePath = compilerResultMessage.State.ToString() + ": " + dummyMessagePath + compilerResultMessage.Description;
-                            _compilerResults.Add(dummyMessagePath);
+                            currentPath = compilerResultMessage.State.ToString() + ": " + currentPath + compilerResultMessage.Description;
+                            _compilerResults.Add(currentPath);
                         }
                         break;
                     case "All":
                         // log everything
-                        dummyMessagePath = compilerResultMessage.State.ToString() + ": " + dummyMessagePath + compilerResultMessage.Description;
-                        _compilerResults.Add(dummyMessagePath);
+                        currentPath = compilerResultMessage.State.ToString() + ": " + currentPath + compilerResultMessage.Description;
+                        _compilerResults.Add(currentPath);
                         break;
                     default:
                         // log at least if the compiling itself failed
                         if (compilerResultMessage.Description.Contains("Compiling finished"))
                         {
-                            dummyMessagePath = compilerResultMessage.State.ToString() + ": " + dummyMessagePath + compilerResultMessage.Description;
-                            _compilerResults.Add(dummyMessagePath);
+                            currentPath = compilerResultMessage.State.ToString() + ": " + currentPath + compilerResultMessage.Description;
+                            _compilerResults.Add(currentPath);
                         }
                         break;
                 }
@@ -474,18 +474,18 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
             else
             {
                 // With several children, each child gets its own path appended through
-                // GetRootPathes so siblings do not share one prefix.
+                // GetRootPaths so siblings do not share one prefix.
                 if (compilerResultMessage.Messages.Count > 1)
                 {
                     foreach (var compilerResultSubMessage in compilerResultMessage.Messages)
                     {
                         if (compilerResultSubMessage.Path != null && !string.IsNullOrEmpty(compilerResultSubMessage.Path.Trim(' ')))
                         {
-                            GetRootPathes(compilerResultSubMessage, dummyMessagePath + compilerResultSubMessage.Path + " > ", logLevel);
+                            GetRootPaths(compilerResultSubMessage, currentPath + compilerResultSubMessage.Path + " > ", logLevel);
                         }
                         else
                         {
-                            GetRootPathes(compilerResultSubMessage, dummyMessagePath, logLevel);
+                            GetRootPaths(compilerResultSubMessage, currentPath, logLevel);
                         }
                     }
                 }
@@ -497,9 +497,9 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
                     {
                         if (compilerResultSubMessage.Path != null && !string.IsNullOrEmpty(compilerResultSubMessage.Path.Trim(' ')))
                         {
-                            dummyMessagePath += compilerResultSubMessage.Path + " > ";
+                            currentPath += compilerResultSubMessage.Path + " > ";
                         }
-                        GetSubEntries(compilerResultSubMessage, dummyMessagePath, logLevel);
+                        GetSubEntries(compilerResultSubMessage, currentPath, logLevel);
                     }
                 }
             }
@@ -673,7 +673,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
                 }
             }
 
-            // archive project
+            // archive library
             try
             {
                 (_globalLibrary as Siemens.Engineering.Library.UserGlobalLibrary).Archive(dir, archiveFileName, LibraryArchivationMode.DiscardRestorableDataAndCompressed);

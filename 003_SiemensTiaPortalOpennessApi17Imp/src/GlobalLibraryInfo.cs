@@ -38,7 +38,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
             _globalLibraryInfo = globalLibraryInfo ?? throw new ArgumentNullException("globalLibraryInfo");
         }
 
-        /// <see cref="Siemens.TiaPortal.OpennessContracts.Interfaces.Base.IBaseScripting.InitializeLifetimeService"/>
+        /// <see cref="MarshalByRefObject.InitializeLifetimeService"/>
         [System.Security.SecurityCritical]
         public override object InitializeLifetimeService()
         {
@@ -47,7 +47,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
             return null;
         }
 
-        /// <see cref="Siemens.TiaPortal.OpennessContracts.Interfaces.ILibrary.InnerDelete"/>
+        /// <see cref="BaseScripting.InnerDelete"/>
         /// <exception cref="NotSupportedException">Deleting is not supported.</exception>
         protected override void InnerDelete()
         {
@@ -59,7 +59,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
 
         #region Getter and Setter
 
-        /// <see cref="Siemens.TiaPortal.OpennessContracts.Interfaces.ILibrary.GetName"/>
+        /// <see cref="Siemens.TiaPortal.OpennessContracts.Interfaces.IGlobalLibraryInfo.GetName"/>
         public string GetName()
         {
             try
@@ -74,7 +74,9 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
             }
         }
 
-        /// <see cref="Siemens.TiaPortal.OpennessContracts.Interfaces.IGlobalLibraryInfo.GetPath"/>
+        /// <summary>
+        /// The location of the library file.
+        /// </summary>
         public System.IO.FileInfo GetPath()
         {
             try

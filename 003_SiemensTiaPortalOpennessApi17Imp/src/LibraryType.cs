@@ -42,7 +42,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
             _libraryType = libraryType ?? throw new ArgumentNullException("libraryType");
         }
 
-        /// <see cref="Siemens.TiaPortal.OpennessContracts.Interfaces.Base.IBaseScripting.InitializeLifetimeService"/>
+        /// <see cref="MarshalByRefObject.InitializeLifetimeService"/>
         [System.Security.SecurityCritical]
         public override object InitializeLifetimeService()
         {
@@ -51,7 +51,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
             return null;
         }
 
-        /// <see cref="Siemens.TiaPortal.OpennessContracts.Interfaces.IUserLibraryType.InnerDelete"/>
+        /// <see cref="BaseScripting.InnerDelete"/>
         /// <exception cref="NotSupportedException">Deleting is not supported.</exception>
         protected override void InnerDelete()
         {
@@ -114,9 +114,9 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
                 List<Siemens.Engineering.Library.Types.LibraryTypeVersion> versionsList = new List<Engineering.Library.Types.LibraryTypeVersion>();
                 versionsList.AddRange(_libraryType.Versions);
 
-                foreach (var type in versionsList)
+                foreach (var version in versionsList)
                 {
-                    versions.Add(new LibraryTypeVersion(type));
+                    versions.Add(new LibraryTypeVersion(version));
                 }
             }
             catch(Exception ex)

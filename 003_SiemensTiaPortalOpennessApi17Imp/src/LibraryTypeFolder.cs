@@ -79,9 +79,9 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
                 List<Siemens.Engineering.Library.Types.LibraryTypeFolder> folderList = new List<Engineering.Library.Types.LibraryTypeFolder>();
                 folderList.AddRange(_libraryTypeFolder.Folders);
 
-                foreach (var type in folderList)
+                foreach (var folder in folderList)
                 {
-                    folders.Add(new LibraryTypeFolder(type));
+                    folders.Add(new LibraryTypeFolder(folder));
                 }
             }
             catch (Exception ex) when (ex is EngineeringException || ex is NonRecoverableException)

@@ -15,11 +15,7 @@ namespace Siemens.TiaPortal.OpennessApi17.Implementations
     {
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         private readonly Siemens.Engineering.Library.Types.LibraryTypeVersion _libraryTypeVersion;
-        /// <summary>
-        /// The logger is registered under the LibraryTypeFolder type, so its output appears under
-        /// that logger name.
-        /// </summary>
-        private log4net.ILog _log = log4net.LogManager.GetLogger(typeof(LibraryTypeFolder));
+        private log4net.ILog _log = log4net.LogManager.GetLogger(typeof(LibraryTypeVersion));
 
 
         internal LibraryTypeVersion(Siemens.Engineering.Library.Types.LibraryTypeVersion libraryTypeVersion)
